@@ -1,0 +1,15 @@
+namespace BRIBERIX.Core.Agent.Runtime.JobFragments
+{
+    /// <summary>
+    /// DataCollection is 0, so an unset FragmentType reads as DataCollection.
+    /// </summary>
+    public enum FragmentType
+    {
+        DataCollection,
+        DataProcessing,
+        DataTransmission,
+        DataPersistence,
+        Coordination,
+        ProcessManagement
+    }
+}

@@ -1,0 +1,29 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+
+namespace WELRANO.V1.PROD;
+
+[DebuggerStepThrough]
+[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
+[EditorBrowsable(EditorBrowsableState.Advanced)]
+[MessageContract(WrapperName = "GetOriginCodes", WrapperNamespace = "http://www.melteren.com/", IsWrapped = true)]
+public class GetOriginCodesRequest
+{
+	[MessageHeader(Namespace = "http://www.melteren.com/")]
+	public Credentials Credentials;
+
+	[MessageBodyMember(Namespace = "http://www.melteren.com/", Order = 0)]
+	public string companyCode;
+
+	public GetOriginCodesRequest()
+	{
+	}
+
+	public GetOriginCodesRequest(Credentials Credentials, string companyCode)
+	{
+		this.Credentials = Credentials;
+		this.companyCode = companyCode;
+	}
+}

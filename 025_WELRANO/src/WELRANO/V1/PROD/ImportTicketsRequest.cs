@@ -1,0 +1,34 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+using System.Xml.Serialization;
+
+namespace WELRANO.V1.PROD;
+
+[DebuggerStepThrough]
+[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
+[EditorBrowsable(EditorBrowsableState.Advanced)]
+[MessageContract(WrapperName = "ImportTickets", WrapperNamespace = "http://www.melteren.com/", IsWrapped = true)]
+public class ImportTicketsRequest
+{
+	[MessageHeader(Namespace = "http://www.melteren.com/")]
+	public Credentials Credentials;
+
+	[MessageBodyMember(Namespace = "http://www.melteren.com/", Order = 0)]
+	public string companyCode;
+
+	[MessageBodyMember(Namespace = "http://www.melteren.com/", Order = 1)]
+	public ImportTicketsTickets tickets;
+
+	public ImportTicketsRequest()
+	{
+	}
+
+	public ImportTicketsRequest(Credentials Credentials, string companyCode, ImportTicketsTickets tickets)
+	{
+		this.Credentials = Credentials;
+		this.companyCode = companyCode;
+		this.tickets = tickets;
+	}
+}
