@@ -30,7 +30,7 @@ namespace BRIBERIX.Core.Agent.Runtime
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                return AgentTypes.Win;
+                return AgentTypes.Windows;
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {

@@ -30,6 +30,7 @@ namespace BRIBERIX.Core.Models
             GasSensor = 16,
             AxisCamera = 17,
             Android = 18,
+            Client = 19,
         }
     }
 }

@@ -17,7 +17,7 @@ public static class AgentTypeIconHelper {
       foreach (var agentType in agentTypes) {
          var iconHtml = agentType switch {
             AgentTypesEnum.AgentTypes.Base => $"<i class='fas fa-cog text-primary' aria-hidden='true' title='Base Agent' {iconStyle}></i>",
-            AgentTypesEnum.AgentTypes.Tag => $"<i class='fas fa-tags text-info' aria-hidden='true' title='Tag Reader' {iconStyle}></i>",
+            AgentTypesEnum.AgentTypes.TagReader => $"<i class='fas fa-tags text-info' aria-hidden='true' title='Tag Reader' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.CardReader => $"<i class='fas fa-id-card text-warning' aria-hidden='true' title='Card Reader' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.Camera => $"<i class='fas fa-camera text-danger' aria-hidden='true' title='Camera' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.AxisCamera => $"<i class='fas fa-video text-danger' aria-hidden='true' title='Axis Camera' {iconStyle}></i>",
@@ -30,10 +30,10 @@ public static class AgentTypeIconHelper {
             AgentTypesEnum.AgentTypes.Server => $"<i class='fas fa-server text-primary' aria-hidden='true' title='Server' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.Workstation => $"<i class='fas fa-desktop text-info' aria-hidden='true' title='Workstation' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.CreditCard => $"<i class='fas fa-credit-card text-warning' aria-hidden='true' title='Credit Card' {iconStyle}></i>",
-            AgentTypesEnum.AgentTypes.WindowsOperatingSystem => $"<i class='fab fa-windows text-secondary' aria-hidden='true' title='Windows OS' {iconStyle}></i>",
-            AgentTypesEnum.AgentTypes.LinuxOperatingSystem => $"<i class='fab fa-linux text-danger' aria-hidden='true' title='Linux OS' {iconStyle}></i>",
+            AgentTypesEnum.AgentTypes.Windows => $"<i class='fab fa-windows text-secondary' aria-hidden='true' title='Windows OS' {iconStyle}></i>",
+            AgentTypesEnum.AgentTypes.Linux => $"<i class='fab fa-linux text-danger' aria-hidden='true' title='Linux OS' {iconStyle}></i>",
             AgentTypesEnum.AgentTypes.GasSensor => $"<i class='fas fa-mask-ventilator text-primary' aria-hidden='true' title='Gas Sensor' {iconStyle}></i>",
-            AgentTypesEnum.AgentTypes.AndroidDevice => $"<i class='fab fa-android text-success' aria-hidden='true' title='Android Device' {iconStyle}></i>",
+            AgentTypesEnum.AgentTypes.Android => $"<i class='fab fa-android text-success' aria-hidden='true' title='Android Device' {iconStyle}></i>",
             _ => string.Empty
          };
 

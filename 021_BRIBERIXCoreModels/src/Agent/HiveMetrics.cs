@@ -74,4 +74,11 @@ namespace BRIBERIX.Core.Models.Agent
         public int Port { get; set; }
         public DateTime LastSeen { get; set; }
     }
+
+    /// <summary>
+    /// A link between two nodes of a NetworkTopology.
+    /// </summary>
+    public class NetworkConnection
+    {
+    }
 }

@@ -1,3 +1,5 @@
+using BRIBERIX.Core.Models.Agent;
+
 namespace BRIBERIX.Core.Models.GlobalRegistry {
     /// <summary>
     /// Agent registration request for Global Registry

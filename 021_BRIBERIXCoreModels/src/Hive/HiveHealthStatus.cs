@@ -1,7 +1,8 @@
 namespace BRIBERIX.Core.Models.Hive
 {
     /// <summary>
-    /// Unknown is the first member and so the default value of this enum.
+    /// Unknown is the first member and so the default value of this enum. The members run from
+    /// best to worst after Unknown, since hive health is averaged over their numbers.
     /// </summary>
     public enum HiveHealthStatus
     {
@@ -9,6 +10,8 @@ namespace BRIBERIX.Core.Models.Hive
         Excellent,
         Good,
         Warning,
+        Degraded,
+        Unstable,
         Critical,
         Offline
     }

@@ -92,3 +92,10 @@ public class ServiceNowException : Exception
     {
     }
 }
+
+/// <summary>
+/// ServiceNow error body, returned under "error" instead of a result
+/// </summary>
+public class ServiceNowError
+{
+}

@@ -101,3 +101,79 @@ public class ZApiVideoRequest
     [JsonPropertyName("seed")]
     public int? Seed { get; set; }
 }
+
+/// <summary>
+/// Z.ai chat message: a role ("system", "user", "assistant") and its text
+/// </summary>
+public class ZApiMessage
+{
+    [JsonPropertyName("role")]
+    public string Role { get; set; } = string.Empty;
+
+    [JsonPropertyName("content")]
+    public string Content { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Z.ai API tool definition, sent in ZApiChatRequest.Tools
+/// </summary>
+public class ZApiTool
+{
+}
+
+/// <summary>
+/// Z.ai Chat API response model
+/// </summary>
+public class ZApiChatResponse
+{
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("choices")]
+    public List<ZApiChoice>? Choices { get; set; }
+
+    [JsonPropertyName("usage")]
+    public ZApiUsage? Usage { get; set; }
+}
+
+/// <summary>
+/// One answer of a chat response
+/// </summary>
+public class ZApiChoice
+{
+    [JsonPropertyName("message")]
+    public ZApiMessage? Message { get; set; }
+}
+
+/// <summary>
+/// Token counts of a chat response
+/// </summary>
+public class ZApiUsage
+{
+    [JsonPropertyName("total_tokens")]
+    public int TotalTokens { get; set; }
+}
+
+/// <summary>
+/// Z.ai API video generation response model; Videos is filled once Status is "completed"
+/// </summary>
+public class ZApiVideoResponse
+{
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [JsonPropertyName("videos")]
+    public List<ZApiVideo>? Videos { get; set; }
+}
+
+/// <summary>
+/// One generated video
+/// </summary>
+public class ZApiVideo
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+}

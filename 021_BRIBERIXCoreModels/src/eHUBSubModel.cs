@@ -1,0 +1,9 @@
+namespace BRIBERIX.Core.Models;
+
+/// <summary>
+/// An eHUB subscription row (the eHUBSubscriptions table).
+/// </summary>
+public class eHUBSubModel
+{
+    public int Id { get; set; }
+}
