@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using BRIBERIX.Core.Helper.Logging;
 using BRIBERIX.Core.Helper.Http;
+using BRIBERIX.Core.Models.Agent;
 using BRIBERIX.Core.Models.GlobalRegistry;
 
 namespace BRIBERIX.Core.Agent.GlobalRegistry

@@ -5,10 +5,7 @@ using System.Threading.Tasks;
 using BRIBERIX.Core.Cache;
 using BRIBERIX.Core.Device.Subscription;
 using BRIBERIX.Core.Helper.Api;
-using BRIBERIX.Core.Helper.Data;
 using BRIBERIX.Core.Helper.Logging;
-using BRIBERIX.Core.Models.Constants;
-using BRIBERIX.Core.Models.DataModels;
 
 namespace BRIBERIX.Core.Agent.Hive.Local
 {

@@ -203,7 +203,7 @@ namespace BRIBERIX.Core.Cache.Sql
                 translatedSql = Regex.Replace(translatedSql, @"\bTINYINT\b", "INTEGER", RegexOptions.IgnoreCase);
 
                 // Replace DATETIME -> TEXT (since we store dates as TEXT in SQLite)
-                translatedSql = Regex.Replace(translatedSql, @"\bDATETIME2?\b", "TEXT", RegexOptions.IgnoreCase);
+                translatedSql = Regex.Replace(translatedSql, @"\bDATETIME2?\b(?!\s*\()", "TEXT", RegexOptions.IgnoreCase);
 
                 // Replace SMALLDATETIME -> TEXT
                 translatedSql = Regex.Replace(translatedSql, @"\bSMALLDATETIME\b", "TEXT", RegexOptions.IgnoreCase);

@@ -20,7 +20,7 @@ namespace BRIBERIX.Core.Cache.Sql
 
             // This connection string is passed only to the synchronizer. The connections handed
             // out by CreateConnection get the bare path.
-            var sqliteConnectionString = $"Data Source={_sqliteDbPath};Version=3;";
+            var sqliteConnectionString = $"Data Source={_sqliteDbPath};";
             _synchronizer = new SimpleSynchronizer(_azureConnectionString, sqliteConnectionString, _logger);
         }
 

@@ -1,6 +1,4 @@
 using BRIBERIX.Core.Helper.Logging;
-using BRIBERIX.Core.Data.Http.Abstracts;
-using BRIBERIX.Core.Data.Http;
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;

@@ -51,7 +51,7 @@ namespace BRIBERIX.Core.Cache.OleDb.Examples
                 var cacheManager = new OleDbCacheManager(oleDbConnectionString, sqliteDbPath, cacheConfig);
 
                 // Use connection with automatic caching and failover
-                using var connection = connectionFactory.CreateConnection(timeoutSeconds: 5); // 5 second timeout for source
+                using var connection = connectionFactory.CreateConnection(connectivityTimeoutSeconds: 5); // 5 second timeout for source
                 // The connection must be open before CurrentConnectionType is read, because that
                 // property reports which side was chosen.
                 await connection.OpenAsync();
@@ -165,7 +165,7 @@ namespace BRIBERIX.Core.Cache.OleDb.Examples
                 // Perform synchronization
                 Console.WriteLine("Performing synchronization...");
                 // fullRefresh true asks for a full reload of every listed table.
-                var result = await connectionFactory.SynchronizeAsync(tableNames, fullRefresh: true);
+                var result = await connectionFactory.SynchronizeAsync(tableNames, bidirectional: true);
 
                 // A failed run reports its reason in ErrorMessage.
                 if (result.IsSuccess)

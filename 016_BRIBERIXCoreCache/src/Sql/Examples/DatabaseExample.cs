@@ -69,7 +69,7 @@ namespace BRIBERIX.Core.Cache.Sql.Examples
         {
             // A 5 second command timeout keeps a count query from hanging for long when the server
             // becomes slow after the mode was chosen.
-            using var connection = _connectionFactory.CreateConnection(commandTimeout: 5);
+            using var connection = _connectionFactory.CreateConnection(connectivityTimeoutSeconds: 5);
             await connection.OpenAsync();
 
             _logger.LogDebug($"Querying users using {connection.CurrentConnectionType}");
@@ -146,7 +146,7 @@ namespace BRIBERIX.Core.Cache.Sql.Examples
 
                 // conflictResolutionWins is always true in this example; the factory decides what
                 // that value means.
-                var result = await _connectionFactory.SynchronizeAsync(_tableNames, conflictResolutionWins: true);
+                var result = await _connectionFactory.SynchronizeAsync(_tableNames, bidirectional: true);
 
                 // A null result and an unsuccessful result both lead here, so the warning also
                 // covers a sync that ran but did not succeed.
@@ -181,7 +181,7 @@ namespace BRIBERIX.Core.Cache.Sql.Examples
                 _logger.LogInformation("Starting database maintenance...");
 
                 // Create a test connection to refresh connectivity
-                using var testConnection = _connectionFactory.CreateConnection(commandTimeout: 3);
+                using var testConnection = _connectionFactory.CreateConnection(connectivityTimeoutSeconds: 3);
                 // This probes the server separately and does not switch the test connection's own
                 // mode.
                 bool isOnline = await testConnection.TestConnectivityAsync();
@@ -216,7 +216,7 @@ namespace BRIBERIX.Core.Cache.Sql.Examples
         /// <returns>DataTable with product information</returns>
         public async Task<DataTable> GetTopProductsAsync(int count = 10)
         {
-            using var connection = _connectionFactory.CreateConnection(commandTimeout: 5);
+            using var connection = _connectionFactory.CreateConnection(connectivityTimeoutSeconds: 5);
             await connection.OpenAsync();
 
             var command = connection.CreateCommand();

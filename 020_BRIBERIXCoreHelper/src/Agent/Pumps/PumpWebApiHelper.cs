@@ -1,6 +1,3 @@
-using BRIBERIX.Core.Data.Tables;
-using BRIBERIX.Core.Helper.Data;
-using BRIBERIX.Core.Helper.EnumHelpers;
 using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Helper.Logging;
 using BRIBERIX.Core.Models;

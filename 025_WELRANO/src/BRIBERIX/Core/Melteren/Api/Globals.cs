@@ -49,9 +49,18 @@ namespace BRIBERIX.Core.Melteren.Api
             }
 
             _configuration = builder.Build();
+            // The service address and keys come from the settings file when it names them.
+            V1_TEST_URL = _configuration[nameof(V1_TEST_URL)] ?? V1_TEST_URL;
+            V1_LAYOUT_PROD_API_KEY = _configuration[nameof(V1_LAYOUT_PROD_API_KEY)] ?? V1_LAYOUT_PROD_API_KEY;
+            V2_LAYOUT_TEST_API_KEY = _configuration[nameof(V2_LAYOUT_TEST_API_KEY)] ?? V2_LAYOUT_TEST_API_KEY;
         }
 
         public static IConfigurationRoot Configuration => _configuration;
+        /// <summary>
+        /// The default company code of the fetch methods, read from the "MIBETRO_COMPANYCODE"
+        /// setting on every access.
+        /// </summary>
+        public static string MIBETRO_COMPANYCODE => Configuration[nameof(MIBETRO_COMPANYCODE)];
         /// <summary>
         /// The section is re-bound on every access, picking up reloaded files; a missing section
         /// yields an empty list.
