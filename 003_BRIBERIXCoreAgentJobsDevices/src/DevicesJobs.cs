@@ -6,10 +6,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIBERIX.Core.Helper.Agent;
-using BRIBERIX.Core.Helper.Enums;
 using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Helper.Logging;
-using BRIBERIX.Core.Helper.TimeKeeper.Utilities;
 using Microsoft.Extensions.Configuration;
 using BRIBERIX.Core.Agent.Runtime;
 using BRIBERIX.Core.Agent.Runtime.SwarmManagement;
@@ -440,7 +438,7 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
                 string dataBitsStr = Parameters?["dataBits"];
                 string stopBitsStr = Parameters?["stopBits"];
                 string command = Parameters?["command"];
-                string intervalStr = Parameters?["interval"];
+                string intervalStr = Parameters?.GetValueOrDefault("interval");
 
                 if (string.IsNullOrWhiteSpace(portName) ||
                     string.IsNullOrWhiteSpace(baudRateStr) ||

@@ -184,12 +184,9 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
                     order.IDOC.EDIDC40.DIRECT = "2";
                     order.IDOC.EDIDC40.MESTYP = "Z_ZBLK_ZZBLK";
                     var EDIDC = order.IDOC.EDIDC40;
-                    order.IDOC.EDIDC40.SNDPOR = EDIDC.RCVPOR.Trim();
-                    order.IDOC.EDIDC40.SNDPRT = EDIDC.RCVPRT.Trim();
-                    order.IDOC.EDIDC40.SNDPRN = EDIDC.RCVPRN.Trim();
-                    order.IDOC.EDIDC40.RCVPOR = EDIDC.SNDPOR.Trim();
-                    order.IDOC.EDIDC40.RCVPRT = EDIDC.SNDPRT.Trim();
-                    order.IDOC.EDIDC40.RCVPRN = EDIDC.SNDPRN.Trim();
+                    (EDIDC.SNDPOR, EDIDC.RCVPOR) = (EDIDC.RCVPOR.Trim(), EDIDC.SNDPOR.Trim());
+                    (EDIDC.SNDPRT, EDIDC.RCVPRT) = (EDIDC.RCVPRT.Trim(), EDIDC.SNDPRT.Trim());
+                    (EDIDC.SNDPRN, EDIDC.RCVPRN) = (EDIDC.RCVPRN.Trim(), EDIDC.SNDPRN.Trim());
                     // These handling-unit values come straight from the transfer row and are
                     // trimmed, e.g. " 12.5 " becomes "12.5".
                     order.IDOC.E1EDL20.E1EDL37.EXIDV = documentid?.Trim() ?? string.Empty;
@@ -200,7 +197,7 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
                     // The tick prefix keeps repeated output for the same order from reusing one
                     // file name, e.g. "638...123_80001234.xml".
                     var outputFile = Path.Combine(outputPath, $"{DateTime.Now.Ticks}_{orderNo.Trim()}.xml");
-                    File.WriteAllText(outputFile, xmlContent);
+                    File.WriteAllText(outputFile, xmlContent, System.Text.Encoding.Unicode);
                     remove.Add(file);
                     // Only the first PROCESSED file whose VBELN matches is converted. Later files
                     // with the same delivery number stay where they are.

@@ -161,7 +161,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
 
                 // An unset BillingCustomer aborts the insert; for a change this leaves the order
                 // deleted.
-                string billingCustomer = Parameters?["BillingCustomer"] ?? "NO ID";
+                string billingCustomer = GetParameter("BillingCustomer", "NO ID");
                 if(billingCustomer == "NO ID")
                 {
                     LoggingHelper<IXNONIX_SAP_IN_JOB>.LogError("BillingCustomer is not set in the parameters!!", false);
@@ -175,16 +175,16 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                 using (SqlCommand command = new SqlCommand(insertQuery, connection))
                 {
                     // Parameters for fixed or parameterized data
-                    command.Parameters.AddWithValue("@RECIDNO", Parameters?["SQL_RECIDNO"] ?? "0");
-                    command.Parameters.AddWithValue("@RECIDTYPE", Parameters?["SQL_RECIDTYPE"] ?? "0");
+                    command.Parameters.AddWithValue("@RECIDNO", GetParameter("SQL_RECIDNO", "0"));
+                    command.Parameters.AddWithValue("@RECIDTYPE", GetParameter("SQL_RECIDTYPE", "0"));
 
                     command.Parameters.AddWithValue("@ORDERNO", idoc?.E1EDL20.VBELN);
                     // The ?? only guards a null POSNR value; a missing E1EDL24 element throws
                     // NullReferenceException first.
                     command.Parameters.AddWithValue("@ORDERID", idoc?.E1EDL20.E1EDL24.POSNR ?? string.Empty);
-                    command.Parameters.AddWithValue("@BADGEID", Parameters?["SQL_BADGEID"] ?? "0");
+                    command.Parameters.AddWithValue("@BADGEID", GetParameter("SQL_BADGEID", "0"));
 
-                    command.Parameters.AddWithValue("@PLANT", Parameters?["SQL_PLANT"] ?? "0");
+                    command.Parameters.AddWithValue("@PLANT", GetParameter("SQL_PLANT", "0"));
                     command.Parameters.AddWithValue("@SHIPCOND", idoc?.E1EDL20.VSBED ?? string.Empty);
 
                     command.Parameters.AddWithValue("@VEHICLEI", string.Empty);
@@ -218,13 +218,13 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     command.Parameters.AddWithValue("@LOADAMT", idoc?.E1EDL20.E1EDL24.LFIMG ?? "0"); // Ensure zero if null
 
                     // Other fixed parameters
-                    command.Parameters.AddWithValue("@MAXWGT", Parameters?["SQL_MAXWGT"] ?? "0");
-                    command.Parameters.AddWithValue("@LOADFLAG", Parameters?["SQL_LOADFLAG"] ?? "0");
-                    command.Parameters.AddWithValue("@COMMENTS", Parameters?["SQL_COMMENTS"] ?? string.Empty);
+                    command.Parameters.AddWithValue("@MAXWGT", GetParameter("SQL_MAXWGT", "0"));
+                    command.Parameters.AddWithValue("@LOADFLAG", GetParameter("SQL_LOADFLAG", "0"));
+                    command.Parameters.AddWithValue("@COMMENTS", GetParameter("SQL_COMMENTS", string.Empty));
 
                     // Last parameters
                     command.Parameters.AddWithValue("@CUSTNO", customer.PARTNERID ?? "NO ID");
-                    command.Parameters.AddWithValue("@ACTIVE", Parameters?["SQL_ACTIVE"] ?? "0");
+                    command.Parameters.AddWithValue("@ACTIVE", GetParameter("SQL_ACTIVE", "0"));
 
                     // Every parameter value is logged before execution, as a trace of exactly what
                     // was sent.

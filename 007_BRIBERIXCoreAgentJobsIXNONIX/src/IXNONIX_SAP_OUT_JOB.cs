@@ -111,13 +111,13 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
         /// The file name is the order number, so a later record with the same VBELN overwrites the
         /// earlier file. Returns false and logs on any write or serialization error.
         /// </summary>
-        private bool SaveFile(E1EDL20 record)
+        private bool SaveFile(OUT.E1EDL20 record)
         {
             try
             {
                 // do our serialization
-                XmlSerializer _serializer = new(typeof(E1EDL20));
-                using TextWriter writer = new StreamWriter((Parameters?["OutFilePath"] ?? string.Empty) + @"\" + record.VBELN + ".xml");
+                XmlSerializer _serializer = new(typeof(OUT.E1EDL20));
+                using TextWriter writer = new StreamWriter(Path.Combine(Parameters?["OutFilePath"] ?? string.Empty, record.VBELN + ".xml"));
                 _serializer.Serialize(writer, record);
                 return true;
             }
@@ -132,9 +132,9 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
         /// Reads at most 100 orders per tick, highest ORDERIDNO first. A large backlog is worked
         /// off over several ticks, newest first.
         /// </summary>
-        private List<E1EDL20> GetData(SqlConnection connection)
+        private List<OUT.E1EDL20> GetData(SqlConnection connection)
         {
-            List<E1EDL20> data = [];
+            List<OUT.E1EDL20> data = [];
             // The NOT EXISTS join below needs ORDERS_PROCESSED, so the table is checked before the
             // select.
             MakeSureOurTableExists(connection);
@@ -165,7 +165,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                             try
                             {
                                 // get the data
-                                var d = new E1EDL20
+                                var d = new OUT.E1EDL20
                                 {
                                     VBELN = reader["ORDERNO"].ToString() ?? string.Empty,
                                     BTGEW = red["LOADAMT"].ToString() ?? string.Empty,
@@ -192,7 +192,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                                 // add the line items
                                 d.E1EDL24 = [];
 
-                                d.E1EDL24.Add(new E1EDL24
+                                d.E1EDL24.Add(new OUT.E1EDL24
                                 {
                                     POSNR = red["ORDERID"].ToString() ?? string.Empty,
                                     MATNR = red["MATCODE"].ToString() ?? string.Empty,
@@ -246,7 +246,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
         /// </summary>
         private void MakeSureOurTableExists(SqlConnection connection)
         {
-            DatabaseHelper.VerifyAndCreateOrdersProcessedTable(connection);
+            DatabaseHelper.VerifyAndCreateOrdersProcessedTable(connection, false);
         }
 
         private void CreateOutFilePath()

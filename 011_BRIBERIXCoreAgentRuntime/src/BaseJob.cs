@@ -234,8 +234,8 @@ public class BaseJob : IAgentJob, IDisposable
     /// <summary>
     /// Method to start the job, starts timing and sends start and periodic notifications.
     /// </summary>
-    /// <param name="log"></param>
-    public void StartTick(bool log = true)
+    /// <param name="throttle"></param>
+    public void StartTick(bool throttle = true)
     {
         //try and get verbose from the job parameters
         if (Parameters?.ContainsKey("verbose") == true && bool.TryParse(Parameters["verbose"], out bool verboseValue))
@@ -383,8 +383,8 @@ public class BaseJob : IAgentJob, IDisposable
     /// <summary>
     /// Method to end the job, signals the manualresetevent and queues any next jobs.
     /// </summary>
-    /// <param name="log"></param>
-    public void EndTick(bool log = true)
+    /// <param name="throttle"></param>
+    public void EndTick(bool throttle = true)
     {
         // Only the first EndTick after a start does any work, and later calls before the next
         // StartTick are ignored. RunCount therefore rises by exactly one per run.

@@ -31,6 +31,41 @@ public abstract class BaseJobSwarming : BaseJobSharding
     /// </summary>
     protected virtual int MaxDevicesPerSatellite => 10;
 
+    protected BaseJobSwarming(string agentHash, IConfigurationRoot configuration, ICacheService cacheService)
+        : base(agentHash, configuration, cacheService)
+    {
+    }
+
+    /// <summary>
+    /// Without a cache service a MemoryCacheService is built for this job.
+    /// </summary>
+    protected BaseJobSwarming(string agentHash, IConfigurationRoot configuration)
+        : this(agentHash, configuration, new MemoryCacheService())
+    {
+    }
+
+    /// <summary>
+    /// Also starts the swarm controller, once, when ShouldEnableSwarmCoordination allows it.
+    /// </summary>
+    protected override void InitializeSharding()
+    {
+        base.InitializeSharding();
+        if (SwarmController == null && ShouldEnableSwarmCoordination())
+        {
+            SwarmController = new SwarmController(AgentHash, Configuration);
+            _ = SwarmController.StartAsync();
+            UseSwarmCoordination = true;
+        }
+    }
+
+    /// <summary>
+    /// A running swarm controller also routes the job through ExecuteWithShardingAsync.
+    /// </summary>
+    protected override bool ShouldEnableSharding()
+    {
+        return (UseSwarmCoordination && SwarmController != null) || base.ShouldEnableSharding();
+    }
+
     /// <summary>
     /// This hides base.ShouldStop rather than overriding it, so the swarm shutdown below runs only
     /// when the property is set through a BaseJobSwarming-typed reference. Setting it through a
@@ -104,7 +139,7 @@ public abstract class BaseJobSwarming : BaseJobSharding
         // Check if swarming mode is enabled and agent is in swarm mode
         var isSwarmingEnabled = bool.TryParse(Configuration["SwarmManagement:Enabled"], out var swarmEnabled) && swarmEnabled;
         // All three gates must pass: Enabled parses as true, AgentMode is exactly "Master" or
-        // "Satellite" (case-sensitive), and the job's "useSwarm" parameter parses as true. A
+        // "Satellite" (case-sensitive), and the job's "use_swarm" parameter parses as true. A
         // missing or unparsable value at any step gives false.
         if (!isSwarmingEnabled)
             return false;
@@ -115,9 +150,9 @@ public abstract class BaseJobSwarming : BaseJobSharding
             return false;
             
         // Check if job is configured to use swarm coordination
-        if (Parameters?.ContainsKey("useSwarm") == true)
+        if (Parameters?.ContainsKey("use_swarm") == true)
         {
-            return bool.TryParse(Parameters["useSwarm"], out var useSwarm) && useSwarm;
+            return bool.TryParse(Parameters["use_swarm"], out var useSwarm) && useSwarm;
         }
         
         return false; // Default to traditional execution

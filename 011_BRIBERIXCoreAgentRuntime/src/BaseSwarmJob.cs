@@ -102,7 +102,7 @@ public abstract class BaseSwarmJob : BaseJobSharding
     {
         // Only the parameter value "true" (any case) enables the swarm. Null parameters, a missing
         // key, "1" and "yes" all leave it off.
-        var enableSwarm = Parameters?.GetValueOrDefault("enable_swarm", "false");
+        var enableSwarm = Parameters?.GetValueOrDefault("use_swarm", "false");
         return enableSwarm?.ToLower() == "true";
     }
 

@@ -270,8 +270,8 @@ public class FragmentExecutionEngine
     private bool AreDependenciesSatisfied(IJobFragment fragment, List<string> completedFragments, FragmentContext context)
     {
         // Compares the dependency set held by the context with the IDs completed so far in this
-        // call.
-        return context.Dependencies.AreRequiredDependenciesSatisfied(completedFragments);
+        // call; a required fragment itself needs only those listed before it.
+        return GetMissingDependencies(fragment, completedFragments, context).Count == 0;
     }
 
     /// <summary>
@@ -284,8 +284,10 @@ public class FragmentExecutionEngine
     private List<string> GetMissingDependencies(IJobFragment fragment, List<string> completedFragments, FragmentContext context)
     {
         // Keeps the order of RequiredFragments. Contains uses exact, case-sensitive string
-        // equality.
-        return context.Dependencies.RequiredFragments.Where(dep => !completedFragments.Contains(dep)).ToList();
+        // equality. RequiredFragments reads as a chain: for one of its own entries only the
+        // entries before it count.
+        return context.Dependencies.RequiredFragments.TakeWhile(dep => dep != fragment.FragmentId)
+            .Where(dep => !completedFragments.Contains(dep)).ToList();
     }
 
     /// <summary>

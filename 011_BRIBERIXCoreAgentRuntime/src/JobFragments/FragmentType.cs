@@ -10,6 +10,24 @@ namespace BRIBERIX.Core.Agent.Runtime.JobFragments
         DataTransmission,
         DataPersistence,
         Coordination,
-        ProcessManagement
+        ProcessManagement,
+        Default,
+        Dependent,
+        Drone,
+        Local,
+        MonitoringFragment,
+        Process,
+        Reporting,
+        Distributable,
+        Computational,
+        Network,
+        Custom,
+        Output,
+        Validation,
+        Infrastructure,
+        ProcessingFragment,
+        Processor,
+        CPU,
+        Data
     }
 }
