@@ -42,9 +42,9 @@ namespace BRIBERIX.Core.Agent.Jobs.QuickBooks
                 var companyFileName = Parameters?["companyFileName"];
                 var customerListId = Parameters?["customerListId"];
                 var connectionString = Parameters?["connectionString"];
-                var seqnumColumn = Parameters?["seqnumColumn"] ?? "seqnum";
-                var dateoutColumn = Parameters?["dateoutColumn"] ?? "dateout";
-                var weightColumn = Parameters?["weightColumn"] ?? "weight";
+                var seqnumColumn = GetParameter("seqnumColumn", "seqnum");
+                var dateoutColumn = GetParameter("dateoutColumn", "dateout");
+                var weightColumn = GetParameter("weightColumn", "weight");
 
                 if (string.IsNullOrWhiteSpace(tableName) || 
                     string.IsNullOrWhiteSpace(companyFileName) || 

@@ -25,7 +25,7 @@ namespace BRIBERIX.Core.QuickBooks
         /// </summary>
         private static readonly IReadOnlyList<string> DefaultFields = new List<string>
         {
-            "ListID", "TimeCreated", "TimeModified", "EditSequence", "TxnNumber",
+            "TxnID", "TimeCreated", "TimeModified", "EditSequence", "TxnNumber",
             "CustomerRef", "ClassRef", "TemplateRef", "TxnDate", "RefNumber",
             "BillAddress", "ShipAddress", "IsActive", "PONumber", "TermsRef",
             "DueDate", "SalesRepRef", "Subtotal", "ItemSalesTaxRef", "SalesTaxPercentage",
@@ -190,7 +190,7 @@ namespace BRIBERIX.Core.QuickBooks
                 {
                     // The new record's id is read from the reply. If it is absent, the status
                     // message from the reply goes into the error instead.
-                    return responseDynamic.ListID.Value.ToString();
+                    return responseDynamic.TxnID.Value.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -284,7 +284,7 @@ namespace BRIBERIX.Core.QuickBooks
 
                 try
                 {
-                    return responseDynamic.ListID.Value.ToString();
+                    return responseDynamic.TxnID.Value.ToString();
                 }
                 catch (Exception ex)
                 {

@@ -18,7 +18,7 @@ public class Invoice : IDisposable
     private readonly Session _session;
     private static readonly IReadOnlyList<string> DefaultFields = new List<string>
     {
-        "ListID", "TimeCreated", "TimeModified", "EditSequence", "TxnNumber",
+        "TxnID", "TimeCreated", "TimeModified", "EditSequence", "TxnNumber",
         "CustomerRef", "ClassRef", "ARAccountRef", "TemplateRef", "TxnDate",
         "RefNumber", "BillAddress", "ShipAddress", "IsPending", "IsFinanceCharge",
         "PONumber", "TermsRef", "DueDate", "SalesRepRef", "Subtotal",
@@ -313,7 +313,7 @@ public class Invoice : IDisposable
                         dataExtMod.DataExtName.SetValue(customField.Item1);
                         dataExtMod.DataExtValue.SetValue(customField.Item3);
                         dataExtMod.OwnerID.SetValue("0");
-                        dataExtMod.ORListTxn.TxnDataExt.TxnDataExtType.SetValue(ENTxnDataExtType.dxttInvoice);
+                        dataExtMod.ORListTxn.TxnDataExt.TxnDataExtType.SetValue(ENTxnDataExtType.tdetInvoice);
                         dataExtMod.ORListTxn.TxnDataExt.TxnID.SetValue(txnId);
                         // The responses are joined with newlines. With custom fields present, the
                         // returned string is several XML documents in a row, not one parseable
@@ -459,7 +459,7 @@ public class Invoice : IDisposable
                         dataExtMod.DataExtName.SetValue(customField.Item1);
                         dataExtMod.DataExtValue.SetValue(customField.Item3);
                         dataExtMod.OwnerID.SetValue("0");
-                        dataExtMod.ORListTxn.TxnDataExt.TxnDataExtType.SetValue(ENTxnDataExtType.dxttInvoice);
+                        dataExtMod.ORListTxn.TxnDataExt.TxnDataExtType.SetValue(ENTxnDataExtType.tdetInvoice);
                         dataExtMod.ORListTxn.TxnDataExt.TxnID.SetValue(txnId);
                         // The responses are joined with newlines. With custom fields present, the
                         // returned string is several XML documents in a row, not one parseable

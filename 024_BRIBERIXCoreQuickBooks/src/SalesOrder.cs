@@ -228,15 +228,14 @@ public class SalesOrder : IDisposable
             string response = await Task.Run(() => _session.DoAction().ToXMLString(), cancellationToken);
             XmlDocument doc = new();
             doc.LoadXml(response);
+            // Cleared so the second DoAction sends only the data extension requests.
+            _session.ResetMessageRequest();
 
             // Handle asset data extension
             if (!string.IsNullOrEmpty(asset))
             {
                 try
                 {
-                    // The message set is not reset after the add, so the SalesOrderAdd request is
-                    // still in it. The second DoAction sends it again together with the data
-                    // extension requests.
                     IDataExtMod dataExtMod = _session.MessageRequest.AppendDataExtModRq();
                     dataExtMod.DataExtName.SetValue("Asset No.");
                     dataExtMod.DataExtValue.SetValue(asset);
@@ -441,14 +440,13 @@ public class SalesOrder : IDisposable
             string response = _session.DoAction().ToXMLString();
             XmlDocument doc = new();
             doc.LoadXml(response);
+            _session.ResetMessageRequest();
 
             // Handle asset data extension
             if (!string.IsNullOrEmpty(asset))
             {
                 try
                 {
-                    // The message set still holds the add request, because it is not reset after
-                    // the add.
                     IDataExtMod dataExtMod = _session.MessageRequest.AppendDataExtModRq();
                     dataExtMod.DataExtName.SetValue("Asset No.");
                     dataExtMod.DataExtValue.SetValue(asset);
