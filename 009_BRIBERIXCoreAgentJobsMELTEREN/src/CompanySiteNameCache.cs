@@ -1,4 +1,3 @@
-using BRIBERIX.Core.Agent.Runtime.TransportJobs;
 using BRIBERIX.Core.Helper;
 using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Models;

@@ -19,6 +19,8 @@ public class PingProviderDeviceJob : BaseJob
     /// <param name="configuration">The configuration instance for accessing application settings.</param>
     public PingProviderDeviceJob(string agentHash, IConfigurationRoot configuration) : base(agentHash, configuration) { }
 
+    private BRIBERIX.Core.Finance.BRIBERIXPaymentProviderFactory? _providerFactory;
+
     /// <summary>
     /// Tick method - contains the device ping logic.
     /// </summary>
@@ -74,9 +76,10 @@ public class PingProviderDeviceJob : BaseJob
                 return;
             }
 
-            // Create factory and payment service
-            var providerFactory = new BRIBERIX.Core.Finance.BRIBERIXPaymentProviderFactory(Configuration);
-            var paymentService = new BRIBERIX.Core.Finance.BRIBERIXPaymentService(providerFactory);
+            // Create factory and payment service; the factory watches its settings file, so one
+            // factory serves every tick of this job.
+            _providerFactory ??= new BRIBERIX.Core.Finance.BRIBERIXPaymentProviderFactory(Configuration);
+            var paymentService = new BRIBERIX.Core.Finance.BRIBERIXPaymentService(_providerFactory);
 
             LogJobInformation($"Created payment service for provider: {paymentProvider}", true);
 

@@ -105,7 +105,7 @@ namespace BRIBERIX.Core.Finance
                 PaymentProviderType.Stripe => new PaymentProviderConfiguration
                 {
                     ApiKey = _configuration["Stripe:SecretKey"] ?? "",
-                    ApiUrl = "https://api.stripe.com",
+                    ApiUrl = _configuration["Stripe:ApiBase"] ?? "https://api.stripe.com",
                     PublishableKey = _configuration["Stripe:PublishableKey"] ?? ""
                 },
                 _ => throw new ArgumentException($"Unsupported payment provider type: {providerType}")

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BRIBERIX.Core.Helper;
 using BRIBERIX.Core.Models;
-using BRIBERIX.Core.Models.Banking;
 using Microsoft.Extensions.Configuration;
 
 namespace BRIBERIX.Core.Finance;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BRIBERIX.Core.Helper;
 using Microsoft.Extensions.Configuration;
 
 namespace BRIBERIX.Core.Finance;

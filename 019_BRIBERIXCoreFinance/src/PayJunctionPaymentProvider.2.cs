@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Stripe;
-using BRIBERIX.Core.Helper;
 using BRIBERIX.Core.Models.Finance.PayJunctionApiModels;
 
 namespace BRIBERIX.Core.Finance

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
-using BRIBERIX.Core.Helper;
 
 namespace BRIBERIX.Core.Finance
 {
