@@ -113,6 +113,9 @@ namespace BRIBERIX.Core.Blockchain
             await _chainLock.WaitAsync();
             try
             {
+                // The Weight column is decimal(18,2), so the block is hashed with the weight as it is
+                // read back: two places, rounded as SQL Server rounds.
+                scaleData.Weight = decimal.Round(scaleData.Weight, 2, MidpointRounding.AwayFromZero) + 0.00m;
                 // The block links to the last block in list order, which is insertion order here.
                 // Verification links by timestamp order instead.
                 var block = new ScaleBlock
@@ -363,11 +366,13 @@ namespace BRIBERIX.Core.Blockchain
                     .OrderBy(b => b.Timestamp)
                     .ToListAsync();
 
+                // char(64) pads the genesis "0" with blanks and the stored Timestamp comes back with
+                // no kind; both are restored as hashed (the Timestamp was UTC).
                 var blocks = entities.Select(e => new ScaleBlock
                 {
-                    Hash = e.Hash,
-                    PreviousHash = e.PreviousHash,
-                    Timestamp = e.Timestamp,
+                    Hash = e.Hash.TrimEnd(),
+                    PreviousHash = e.PreviousHash.TrimEnd(),
+                    Timestamp = DateTime.SpecifyKind(e.Timestamp, DateTimeKind.Utc),
                     Nonce = e.Nonce,
                     Data = new ScaleData
                     {

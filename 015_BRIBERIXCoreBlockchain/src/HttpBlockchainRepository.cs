@@ -18,7 +18,10 @@ namespace BRIBERIX.Core.Blockchain
         {
             try
             {
-                return await HttpHelper.CreateBlockchainBlock(scaleData);
+                // HttpHelper answers "" on any failure; throwing it lets ScaleBlockchain buffer the
+                // reading offline.
+                var hash = await HttpHelper.CreateBlockchainBlock(scaleData);
+                return string.IsNullOrEmpty(hash) ? throw new HttpRequestException("The API returned no block hash") : hash;
             }
             catch (Exception ex)
             {

@@ -30,8 +30,9 @@ public class ZApiService
         // depending on it throws.
         _apiKey = configuration["zapi"] ?? throw new InvalidOperationException("Z.AI API key not found in configuration");
         // The trailing slash matters: relative paths like "chat/completions" are appended to it,
-        // whereas without it the last segment "v4" would be replaced.
-        _baseUrl = "https://api.z.ai/api/paas/v4/";
+        // whereas without it the last segment "v4" would be replaced. "zapiBaseUrl" points it at
+        // another host, e.g. a stand-in.
+        _baseUrl = configuration["zapiBaseUrl"] ?? "https://api.z.ai/api/paas/v4/";
 
         // Configure HTTP client
         _httpClient.BaseAddress = new Uri(_baseUrl);
