@@ -1,0 +1,187 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments;
+using BRIBERIX.Core.Agent.Runtime.Commands;
+using BRIBERIX.Core.Agent.Runtime.JobFragments;
+using BRIBERIX.Core.Cache;
+using BRIBERIX.Core.Device.Subscription;
+using BRIBERIX.Core.Helper.Agent;
+using BRIBERIX.Core.Helper.Http;
+using Microsoft.Extensions.Configuration;
+
+/// <summary>
+/// A program built beside the tests, run as `dotnet NAME.dll …` with its output kept; Dispose kills it.
+/// </summary>
+public sealed class Proc : IDisposable
+{
+    private readonly Process _process;
+    private readonly StringBuilder _output = new();
+
+    public Proc(string dll, Dictionary<string, string> environment, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
+        foreach (var arg in args.Prepend(Path.Combine(AppContext.BaseDirectory, dll))) start.ArgumentList.Add(arg);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    /// <summary>The output lines that hold every part.</summary>
+    public List<string> Lines(params string[] parts) { lock (_output) return _output.ToString().Split('\n').Where(l => parts.All(l.Contains)).ToList(); }
+
+    public bool WaitFor(params string[] parts)
+    {
+        for (var i = 0; i < 300 && Lines(parts).Count == 0; i++) Thread.Sleep(200);
+        return Lines(parts).Count > 0;
+    }
+
+    public int WaitForExit()
+    {
+        if (!_process.WaitForExit(90000)) _process.Kill(true);
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    public void Dispose() { try { _process.Kill(true); _process.WaitForExit(); } catch (InvalidOperationException) { } }
+}
+
+/// <summary>
+/// The portal stand-in on a free loopback port, seeded with two agents of one site: agent A runs
+/// TenantConfigurationExampleJob and AgentDataSenderExampleJob (to B), agent B runs
+/// AgentDataReceiverExampleJob. Each agent is its own process with its own hash and cache folder.
+/// </summary>
+public sealed class Site : IDisposable
+{
+    public const string Key = "local-test-key";
+    public static readonly string Address = $"http://127.0.0.1:{FreePort()}";
+    public readonly string A = $"agent-a-{Environment.ProcessId}", B = $"agent-b-{Environment.ProcessId}";
+    public readonly string Folder = Directory.CreateTempSubdirectory("agent-tests").FullName;
+    public readonly Proc Portal, AgentA, AgentB;
+
+    /// <summary>ApiHelper reads the portal's address once per process, so it is set before any test.</summary>
+    [ModuleInitializer]
+    public static void SetPortal() => Environment.SetEnvironmentVariable("BRIBERIX_ApiBaseAddress", Address);
+
+    public Site()
+    {
+        var seed = Path.Combine(Folder, "seed.json");
+        File.WriteAllText(seed, $$"""
+        {
+          "ApiKeys": ["{{Key}}"],
+          "Companies": [{ "Id": 1, "Name": "Test Company" }],
+          "Sites": [{ "Id": 1, "Name": "Test Site" }],
+          "Agents": [{ "Id": 1, "Hash": "{{A}}", "CompanyId": 1, "SiteId": 1 }, { "Id": 2, "Hash": "{{B}}", "CompanyId": 1, "SiteId": 1 }],
+          "Jobs": [
+            { "Id": 1, "Name": "Tenant configuration example", "InterfaceFullName": "BRIBERIX.Core.Agent.Jobs.GENERAL.TenantConfigurationExampleJob", "AssignedAgents": ["{{A}}"] },
+            { "Id": 2, "Name": "Sender", "InterfaceFullName": "BRIBERIX.Core.Agent.Jobs.GENERAL.AgentDataSenderExampleJob",
+              "Parameters": { "target_agent_hash": "{{B}}", "send_interval_seconds": "2" }, "AssignedAgents": ["{{A}}"] },
+            { "Id": 3, "Name": "Receiver", "InterfaceFullName": "BRIBERIX.Core.Agent.Jobs.GENERAL.AgentDataReceiverExampleJob",
+              "Parameters": { "data_types": "example_data" }, "AssignedAgents": ["{{B}}"] }
+          ],
+          "TenantConfigurations": [{ "Id": 1, "Company": 1, "Site": 1, "Key": "timeout_seconds", "Value": "45", "IsActive": true }]
+        }
+        """);
+        Portal = new Proc("PortalStandIn.dll", new(), "--urls", Address, "--seed", seed);
+        Assert.True(Portal.WaitFor("listening on"));
+        AgentA = Agent(A);
+        AgentB = Agent(B);
+        Assert.True(AgentA.WaitFor("connected to") && AgentB.WaitFor("connected to"));
+    }
+
+    /// <summary>An agent process under this hash, pointed at the stand-in by environment settings.</summary>
+    public Proc Agent(string hash, params string[] args) => new("BRIBERIX.Core.Agent.Jobs.dll", new()
+    {
+        ["BRIBERIX_ApiBaseAddress"] = Address,
+        ["BRIBERIX_LoggingServerAddress"] = Address,
+        ["BRIBERIX_AgentHash"] = hash,
+        ["BRIBERIX_CacheSettings__Directory"] = Path.Combine(Folder, hash)
+    }, args);
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public void Dispose()
+    {
+        AgentA.Dispose();
+        AgentB.Dispose();
+        Portal.Dispose();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
+
+public class AgentTests(Site site) : IClassFixture<Site>
+{
+    [Fact]
+    public void AssignedJob_RunsOnItsAgentWithTenantConfiguration_AndReportsToThePortal()
+    {
+        Assert.True(site.Portal.WaitFor($"OnJobStart to {site.A}", "Job is starting."));
+        Assert.True(site.Portal.WaitFor($"OnJobCompleted to {site.A}", "Job is completing."));
+        Assert.True(site.Portal.WaitFor("Tenant configuration keys for Tenant configuration example: timeout_seconds"));
+    }
+
+    [Fact]
+    public async Task DirectCommands_SentToTheOtherAgent_AreAnswered()
+    {
+        await using var client = new AgentSignalRClient(Site.Key, site.A);
+
+        var queen = (await client.SendDirectCommandAsync(site.B, "AreYouQueen", null, 30000)).Single();
+        Assert.Equal(true, queen["success"]);
+        Assert.Equal(site.B, queen["agent_hash"]);
+        Assert.Equal(false, queen["is_queen"]);
+
+        var printer = (await client.SendDirectCommandAsync(site.B, "GetDefaultTicketPrinter", null, 30000)).Single();
+        Assert.Equal("success", printer["status"]);
+        Assert.True(printer.ContainsKey("defaultPrinter"));
+    }
+
+    [Fact]
+    public void SendDataToAgent_FromOneAgent_RaisesDataReceivedOnTheOther()
+    {
+        Assert.True(site.Portal.WaitFor("Data received - Type: example_data, From: agent-a-"));
+        Assert.True(site.AgentA.WaitFor("Data sent successfully (Message #1)"));
+    }
+
+    [Fact]
+    public async Task FragmentSentToTheOtherAgent_RunsThereAndItsResultComesBack()
+    {
+        var fragment = new DataProcessingFragment();
+        Assert.True(await FragmentDistributionHelper.SendFragmentToAgentAsync(fragment, new FragmentContext { JobId = 5, ShardGroupId = "group-5" },
+            site.B, site.A, new MemoryCacheService(), new ConfigurationBuilder().Build()));
+        Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.A}", fragment.FragmentId, "\"Success\":true", $"\"ExecutingAgentHash\":\"{site.B}\""));
+    }
+
+    [Fact]
+    public async Task Dispatch_AnswersAnUnknownCommandWithAnError_AndDropsAMalformedMessage()
+    {
+        await using var client = new AgentSignalRClient(Site.Key, site.A);
+        var unknown = (await client.SendDirectCommandAsync(site.B, "NoSuchCommand", null, 30000)).Single();
+        Assert.Equal(false, unknown["success"]);
+        Assert.Equal("Unknown direct command type NoSuchCommand", unknown["error"]);
+
+        await HttpHelper.Send(new SendAgentMessageRequest { AgentHash = site.B, Caller = site.A, Method = "ReceiveDirectMessage", Level = 1, Message = "not json" });
+        Assert.True(site.AgentB.WaitFor("Malformed direct message dropped: not json"));
+    }
+
+    [Fact]
+    public void JobNamedOnTheCommandLine_RunsItsTicksAndEnds_AnUnknownJobFails()
+    {
+        var hash = $"agent-c-{Environment.ProcessId}";
+        using (var agent = site.Agent(hash, "--job", "BRIBERIX.Core.Agent.Jobs.GENERAL.TenantConfigurationExampleJob", "verbose=false", "--ticks", "2"))
+            Assert.Equal(0, agent.WaitForExit());
+        Assert.True(site.Portal.WaitFor($"OnJobCompleted to {hash}"));
+        Assert.Equal(2, site.Portal.Lines($"OnJobStart to {hash}").Count);
+
+        using var unknown = site.Agent($"agent-d-{Environment.ProcessId}", "--job", "No.Such.Job");
+        Assert.Equal(1, unknown.WaitForExit());
+    }
+}
