@@ -107,7 +107,7 @@ namespace BRIBERIX.Core.Cache
                         SET @EndSeqNum = CAST(@NumericPortion + @BlockSize - 1 AS NVARCHAR(100));
 
                         INSERT INTO SequenceNumberBlocks (AgentIdHash, StartSeqNum, EndSeqNum, AssignedDate, IsUsed)
-                        VALUES (@AgentIdHash, CAST(@NumericPortion AS NVARCHAR(100)), @EndSeqNum, GETDATE(), 0);
+                        VALUES (@AgentIdHash, CAST(@NumericPortion AS NVARCHAR(100)), @EndSeqNum, GETDATE(), 1);
 
                         SELECT CAST(@NumericPortion AS NVARCHAR(100)) AS StartSeqNum,
                                @EndSeqNum AS EndSeqNum;

@@ -57,8 +57,8 @@ public class EhubContextFactory : IDesignTimeDbContextFactory<EhubContext>
     /// <returns>Configuration builder with environment-specific settings added</returns>
     private static IConfigurationBuilder ConfigureEnvironmentBasedSettings(IConfigurationBuilder configurationBuilder, string? explicitFileName = null)
     {
-        // Set to true as soon as AddJsonFile returns without throwing. This flag alone decides
-        // whether appsettings.json is added as a fallback.
+        // Set to true once a file is chosen, and cleared below when that file does not exist. This
+        // flag alone decides whether appsettings.json is added as a fallback.
         bool envSpecificFileLoaded = false;
 
         // Check for ASP.NET Core environment variable first, then fallback
@@ -122,14 +122,23 @@ public class EhubContextFactory : IDesignTimeDbContextFactory<EhubContext>
             }
         }
 
+        // AddJsonFile only records the file and Build opens it, so a chosen file that is missing is
+        // taken out again here and counts as not loaded.
+        if (envSpecificFileLoaded && configurationBuilder.Sources[^1] is FileConfigurationSource chosen
+            && !(chosen.FileProvider ?? configurationBuilder.GetFileProvider()).GetFileInfo(chosen.Path!).Exists)
+        {
+            configurationBuilder.Sources.Remove(chosen);
+            envSpecificFileLoaded = false;
+        }
+
         // Always fallback to the original appsettings.json if no environment-specific file was loaded
         // This ensures backwards compatibility and prevents missing configuration errors
         if (!envSpecificFileLoaded)
         {
             try
             {
-                // Reached only when no earlier AddJsonFile call threw. It never adds a second file
-                // on top of a selected one.
+                // Reached when no file was chosen or the chosen one is missing. It never adds a
+                // second file on top of a selected one.
                 configurationBuilder.AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
                 Console.WriteLine($"Loading appsettings.json as fallback");
             }

@@ -10,13 +10,16 @@ namespace BRIBERIX.Core.Helper.Agent;
 
 public class PingWebApiHelper : IPing
 {
+   /// <summary>
+   /// Key for the portal; when not set, the process-wide HttpHelper.API_KEY that the agent's start sets is used.
+   /// </summary>
    public static string API_KEY { get; set; }
 
    private static HttpClient CreateHttpClient() {
       var httpClient = new HttpClient {
          Timeout = TimeSpan.FromSeconds(60)
       };
-      httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", API_KEY);
+      httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", API_KEY ?? BRIBERIX.Core.Helper.Http.HttpHelper.API_KEY);
       return httpClient;
    }
 

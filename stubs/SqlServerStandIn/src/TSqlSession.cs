@@ -89,6 +89,8 @@ CREATE TEMP VIEW ""sys.objects"" AS SELECT * FROM ""sys.tables""
   UNION ALL SELECT name COLLATE NOCASE, rowid, 1, 'V', 'VIEW', 0 FROM main.sqlite_master WHERE type = 'view'
   UNION ALL SELECT name COLLATE NOCASE, 1000000 + rowid, 1, 'P', 'SQL_STORED_PROCEDURE', 0 FROM main.__tsql_procs;
 CREATE TEMP VIEW ""sys.extended_properties"" AS SELECT 1 AS class, 0 AS major_id, 0 AS minor_id, '' AS name, NULL AS value WHERE 0;
+CREATE TEMP VIEW ""sys.identity_columns"" AS SELECT t.object_id, c.name COLLATE NOCASE AS name FROM ""sys.tables"" t JOIN pragma_table_info(t.name) c
+  WHERE c.pk = 1 AND upper(c.type) = 'INTEGER' AND (SELECT count(*) FROM pragma_table_info(t.name) WHERE pk > 0) = 1;
 CREATE TEMP VIEW ""sys.indexes"" AS
   SELECT t.object_id, CASE WHEN (SELECT count(*) FROM pragma_table_info(t.name) WHERE pk > 0) = 1 AND EXISTS (SELECT 1 FROM pragma_table_info(t.name) WHERE pk = 1 AND upper(type) = 'INTEGER') THEN 1 ELSE 0 END AS index_id,
     'PK_' || t.name AS name, 'CLUSTERED' AS type_desc, 1 AS is_primary_key FROM ""sys.tables"" t
@@ -833,7 +835,7 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
                         limits.Add((depth, count));
                     }
                     continue;
-                case "DELETE" when i + 1 < t.Count && !t[i + 1].Is("FROM"): o.Add(k); o.Add(new Tok(K.Word, "FROM")); continue;
+                case "DELETE" when i + 1 < t.Count && !t[i + 1].Is("FROM") && !(i > 0 && t[i - 1].Is("ON")): o.Add(k); o.Add(new Tok(K.Word, "FROM")); continue;
                 case "INSERT" when i + 1 < t.Count && !t[i + 1].Is("INTO"): o.Add(k); o.Add(new Tok(K.Word, "INTO")); continue;
                 case "SCOPE_IDENTITY" when nextIs("("): o.Add(new Tok(K.Word, "last_insert_rowid()")); i = Match(t, i + 1); continue;
                 case "CURRENT_TIMESTAMP": o.Add(new Tok(K.Word, "GETDATE()")); continue;
