@@ -438,7 +438,7 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
                 string dataBitsStr = Parameters?["dataBits"];
                 string stopBitsStr = Parameters?["stopBits"];
                 string command = Parameters?["command"];
-                string intervalStr = Parameters?.GetValueOrDefault("interval");
+                string intervalStr = GetParameter("interval");
 
                 if (string.IsNullOrWhiteSpace(portName) ||
                     string.IsNullOrWhiteSpace(baudRateStr) ||

@@ -5,11 +5,12 @@ namespace Desktop.Tests;
 /// <summary>The desktop manager's direct commands, run the way a user runs them: mono on the built exe.</summary>
 public class DesktopManagerTests
 {
+    // The source folder, not the build output, which --artifacts-path puts outside the tree.
+    static string Here([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
+
     static (int Code, string Output) Run(params string[] args)
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "BRIBERIX.sln"))) dir = Path.GetDirectoryName(dir)!;
-        var exe = Path.Combine(dir, "027_BRIBERIXFrameworkDesktop/bin/Debug/net48/BRIBERIX.Framework.Desktop.exe");
+        var exe = Path.Combine(Path.GetDirectoryName(Here())!, "../../027_BRIBERIXFrameworkDesktop/bin/Debug/net48/BRIBERIX.Framework.Desktop.exe");
         var psi = new ProcessStartInfo("xvfb-run", ["-a", "mono", exe, .. args]) { RedirectStandardOutput = true };
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();

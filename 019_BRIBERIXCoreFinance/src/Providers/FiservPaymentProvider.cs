@@ -18,6 +18,9 @@ public class FiservPaymentProvider : IDRTPaymentProvider
     private readonly HttpClient _gateway = new();
     private readonly HttpClient _terminal = new();
 
+    /// <summary>
+    /// Creates the provider for the account settings BRIBERIXPaymentProviderFactory reads.
+    /// </summary>
     public FiservPaymentProvider(PaymentProviderConfiguration configuration)
     {
         _configuration = configuration;

@@ -13,6 +13,9 @@ public class StripePaymentProvider : IDRTPaymentProvider
 {
     private readonly StripeClient _client;
 
+    /// <summary>
+    /// Creates the provider for the account settings BRIBERIXPaymentProviderFactory reads.
+    /// </summary>
     public StripePaymentProvider(PaymentProviderConfiguration configuration)
     {
         _client = new StripeClient(apiKey: configuration.ApiKey, apiBase: string.IsNullOrEmpty(configuration.ApiUrl) ? null : configuration.ApiUrl.TrimEnd('/'));

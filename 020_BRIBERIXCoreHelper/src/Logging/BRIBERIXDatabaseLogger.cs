@@ -8,8 +8,5 @@ public class BRIBERIXDatabaseLogger : BaseLogger
 {
     public BRIBERIXDatabaseLogger(string agentHash)
     {
-        AgentHash = agentHash;
     }
-
-    public string AgentHash { get; }
 }

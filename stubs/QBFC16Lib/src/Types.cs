@@ -51,7 +51,7 @@ public interface IMsgSetResponse { string ToXMLString(); }
 
 public interface IAccountQuery { IBSTRList IncludeRetElementList { get; } }
 public interface ICreditCardChargeQuery { IBSTRList IncludeRetElementList { get; } }
-public interface ICustomerQuery { IBSTRList IncludeRetElementList { get; } }
+public interface ICustomerQuery { }
 public interface IEstimateQuery { IBSTRList IncludeRetElementList { get; } }
 public interface IItemQuery { IBSTRList IncludeRetElementList { get; } }
 public interface IItemSalesTaxQuery { IBSTRList IncludeRetElementList { get; } }

@@ -123,7 +123,7 @@ public class PumpDbHelper : BasePump
             if (lines.Length > 3) {
                reading = lines[2] + " " + lines[3];
 
-               LoggingHelper.LogInformation(">>> Scale Data: " + reading.Trim(), true);
+               LoggingHelper.LogError(">>> Scale Data: " + reading.Trim(), true);
 
                // Save the data to the database
                cScale.LastReadValue = reading.Trim();

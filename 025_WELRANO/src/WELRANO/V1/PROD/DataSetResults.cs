@@ -5,10 +5,14 @@ using System.Xml.Serialization;
 
 namespace WELRANO.V1.PROD;
 
+/// <summary>
+/// The DataSet a lookup returns: its schema in Any and its rows as a diffgram in Any1. Each
+/// Get…Result type below is this shape under its own name.
+/// </summary>
 [DebuggerStepThrough]
 [GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
-[XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetMaterialCodesResponseGetMaterialCodesResult
+[XmlType(Namespace = "http://www.melteren.com/")]
+public class DataSetResult
 {
 	private XmlElement[] anyField;
 
@@ -41,292 +45,49 @@ public class GetMaterialCodesResponseGetMaterialCodesResult
 	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetVehiclesResponseGetVehiclesResult
+public class GetMaterialCodesResponseGetMaterialCodesResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetContainersResponseGetContainersResult
+public class GetVehiclesResponseGetVehiclesResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetFacilityCodesResponseGetFacilityCodesResult
+public class GetContainersResponseGetContainersResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetOriginCodesResponseGetOriginCodesResult
+public class GetFacilityCodesResponseGetFacilityCodesResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetCustomersResponseGetCustomersResult
+public class GetOriginCodesResponseGetOriginCodesResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetWasteGeneratorCodesResponseGetWasteGeneratorCodesResult
+public class GetCustomersResponseGetCustomersResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetContractsResponseGetContractsResult
+public class GetWasteGeneratorCodesResponseGetWasteGeneratorCodesResult : DataSetResult
 {
-	private XmlElement[] anyField;
-
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
 }
 
-[DebuggerStepThrough]
-[GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
 [XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
-public class GetContractDetailsResponseGetContractDetailsResult
+public class GetContractsResponseGetContractsResult : DataSetResult
 {
-	private XmlElement[] anyField;
+}
 
-	private XmlElement any1Field;
-
-	[XmlAnyElement(Namespace = "http://www.w3.org/2001/XMLSchema", Order = 0)]
-	public XmlElement[] Any
-	{
-		get
-		{
-			return anyField;
-		}
-		set
-		{
-			anyField = value;
-		}
-	}
-
-	[XmlAnyElement(Namespace = "urn:schemas-microsoft-com:xml-diffgram-v1", Order = 1)]
-	public XmlElement Any1
-	{
-		get
-		{
-			return any1Field;
-		}
-		set
-		{
-			any1Field = value;
-		}
-	}
+[XmlType(AnonymousType = true, Namespace = "http://www.melteren.com/")]
+public class GetContractDetailsResponseGetContractDetailsResult : DataSetResult
+{
 }
 
 [DebuggerStepThrough]

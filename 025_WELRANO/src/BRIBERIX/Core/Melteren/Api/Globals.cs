@@ -49,10 +49,8 @@ namespace BRIBERIX.Core.Melteren.Api
             }
 
             _configuration = builder.Build();
-            // The service address and keys come from the settings file when it names them.
+            // The service address comes from the settings file when it names one.
             V1_TEST_URL = _configuration[nameof(V1_TEST_URL)] ?? V1_TEST_URL;
-            V1_LAYOUT_PROD_API_KEY = _configuration[nameof(V1_LAYOUT_PROD_API_KEY)] ?? V1_LAYOUT_PROD_API_KEY;
-            V2_LAYOUT_TEST_API_KEY = _configuration[nameof(V2_LAYOUT_TEST_API_KEY)] ?? V2_LAYOUT_TEST_API_KEY;
         }
 
         public static IConfigurationRoot Configuration => _configuration;
