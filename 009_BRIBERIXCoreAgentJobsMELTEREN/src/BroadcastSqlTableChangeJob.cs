@@ -93,7 +93,7 @@ namespace BRIBERIX.Core.Agent.Jobs.MELTEREN
                 LoggingHelper<BroadcastSqlTableChangeJob>.LogInformation("Using polling mode for reliable change detection.", true);
                 // Initial connection for polling
                 _sqlConnection = new SqlConnection(_connectionString);
-                // This connection is replaced inside PollingMode before it is used, and
+                // PollingMode closes this connection and opens its own, and
                 // DiscoverTableStructure runs again there. Column names are appended a second
                 // time, so each name in _dataColumns appears twice. The fingerprint is still
                 // consistent because every hash is built from that same list.
@@ -115,7 +115,7 @@ namespace BRIBERIX.Core.Agent.Jobs.MELTEREN
                 try
                 {
                     // Only the most recently created connection is closed here. The one opened in
-                    // Tick is overwritten by PollingMode and is not closed at this point.
+                    // Tick was closed by PollingMode when it opened its own.
                     if (_sqlConnection != null)
                         await _sqlConnection.CloseAsync();
                 }
@@ -214,6 +214,8 @@ namespace BRIBERIX.Core.Agent.Jobs.MELTEREN
             LoggingHelper<BroadcastSqlTableChangeJob>.LogInformation($"Starting polling mode for table: {_tableName}", true);
             
             // Recreate connection for polling mode
+            if (_sqlConnection != null)
+                await _sqlConnection.CloseAsync();
             _sqlConnection = new SqlConnection(_connectionString);
             await _sqlConnection.OpenAsync();
             
