@@ -77,8 +77,8 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
 
                 // Attempt to send data to devices communication (await)
                 var success = await AgentCommunicationHelper.SendDataToAgentAsync(
-                    fromAgentHash: AgentHash,
-                    toAgentHash: _targetAgentHash,
+                    senderAgentHash: AgentHash,
+                    targetAgentHash: _targetAgentHash,
                     dataType: _dataType,
                     data: dataToSend,
                     timeoutMs: 30000 // 30 second timeout

@@ -211,6 +211,16 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
         }
 
         /// <summary>
+        /// Runs the fragments and sends their output to the target agent.
+        /// </summary>
+        protected override async Task<bool> ExecuteWithShardingAsync()
+        {
+            var result = await ExecuteShardsAsync();
+            await ProcessFragmentResultsAsync(result.FragmentResults);
+            return result.TotalFragmentCount > 0 && result.AllFragmentsSucceeded;
+        }
+
+        /// <summary>
         /// Each successful, non-empty fragment result is sent as its own message. These sends
         /// neither check nor update _lastSendTime.
         /// </summary>

@@ -193,6 +193,20 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
         }
 
         /// <summary>
+        /// With use_swarm and no swarm controller the swarm members' fragments run here and their
+        /// aggregated output is sent to the target agent; otherwise the swarm or traditional path
+        /// sends.
+        /// </summary>
+        protected override async Task<bool> ExecuteWithShardingAsync()
+        {
+            if (!UseSwarmCoordination || SwarmController != null)
+                return await base.ExecuteWithShardingAsync();
+            var result = await ExecuteShardsAsync();
+            await ProcessFragmentResultsAsync(result.FragmentResults);
+            return result.TotalFragmentCount > 0 && result.AllFragmentsSucceeded;
+        }
+
+        /// <summary>
         /// Unlike the sharding job, this method collects all successful results into one message
         /// rather than sending one message per fragment.
         /// </summary>

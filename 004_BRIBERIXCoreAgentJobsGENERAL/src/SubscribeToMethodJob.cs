@@ -19,10 +19,15 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
     public class SubscribeToMethodJob :   BaseJobSharding
     {
         /// <summary>
-        /// Held so Dispose can detach the handler and release the connection; each traditional run
-        /// replaces it without disposing the previous instance.
+        /// Held so Dispose can detach the handler and release the connection; made once, by the
+        /// first traditional run that starts it.
         /// </summary>
         private Subscribe? _subscription;
+
+        /// <summary>
+        /// Sends the job's log lines to the console instead of the log file ("useConsole" parameter)
+        /// </summary>
+        private bool UseConsole => bool.TryParse(GetParameter("useConsole"), out var useConsole) && useConsole;
 
         /// <summary>
         /// Initializes a new instance of the SubscribeToMethodJob class
@@ -178,6 +183,10 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
         {
             try
             {
+                // Subscribes once; later runs keep the live subscription.
+                if (_subscription != null)
+                    return (true, "SignalR subscription already active");
+
                 LoggingHelper<SubscribeToMethodJob>.LogInformation(
                     $"Setting up SignalR subscription for method '{method}' on agent '{targetAgentHash}'", UseConsole);
 
@@ -210,6 +219,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
                     $"Error setting up SignalR subscription: {ex.Message}", UseConsole);
                 // Exceptions are turned into a false result so the caller decides whether to
                 // monitor.
+                _subscription = null;
                 return (false, ex.Message);
             }
         }

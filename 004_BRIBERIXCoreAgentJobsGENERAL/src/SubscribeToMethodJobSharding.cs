@@ -24,6 +24,11 @@ public class SignalRSubscriptionFragment : BaseFragmentCommand
     /// </summary>
     private Subscribe? _subscription;
 
+    /// <summary>
+    /// Context of the latest run; the subscription's messages go to its shared data.
+    /// </summary>
+    private FragmentContext? _context;
+
     public override async Task<FragmentResult> ExecuteAsync(FragmentContext context)
     {
         var fragmentStartTime = DateTime.UtcNow;
@@ -123,6 +128,11 @@ public class SignalRSubscriptionFragment : BaseFragmentCommand
     {
         try
         {
+            // Subscribes once; later runs keep the live subscription and take its messages.
+            _context = context;
+            if (_subscription != null)
+                return (true, "SignalR subscription already active", _subscription);
+
             LoggingHelper<SignalRSubscriptionFragment>.LogInformation(
                 $"Setting up SignalR subscription for method '{method}' on agent '{targetAgentHash}'");
 
@@ -146,11 +156,11 @@ public class SignalRSubscriptionFragment : BaseFragmentCommand
                     LoggingHelper<SignalRSubscriptionFragment>.LogInformation($"SignalR Message Received - Agent: {agent}, Message: {message}");
 
                     // Store received message in context for processing
-                    context.SetSharedData("latest_message", message);
+                    _context!.SetSharedData("latest_message", message);
                     // Each message overwrites these keys, so only the most recent message is
                     // visible to the monitor.
-                    context.SetSharedData("latest_message_agent", agent);
-                    context.SetSharedData("latest_message_time", DateTime.UtcNow);
+                    _context.SetSharedData("latest_message_agent", agent);
+                    _context.SetSharedData("latest_message_time", DateTime.UtcNow);
                 }
                 catch (Exception ex)
                 {
@@ -170,6 +180,7 @@ public class SignalRSubscriptionFragment : BaseFragmentCommand
         catch (Exception ex)
         {
             LoggingHelper<SignalRSubscriptionFragment>.LogError($"Error setting up SignalR subscription: {ex.Message}");
+            _subscription = null;
             return (false, ex.Message, null);
         }
     }

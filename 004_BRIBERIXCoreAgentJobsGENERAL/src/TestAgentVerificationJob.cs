@@ -36,6 +36,21 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
         {
             // Register a simple test fragment that reports agent verification results
             AddFragment(new AgentVerificationTestFragment());
+
+            // The "fragments" parameter names further fragments of this part to run after it, in
+            // order, e.g. "IpCheckFragment,IpErrorDetectionFragment,IpEmailAlertFragment"; the
+            // job's parameters reach them as shared data.
+            foreach (var name in GetParameter("fragments").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                var type = typeof(AgentVerificationTestFragment).Assembly.GetType($"{typeof(AgentVerificationTestFragment).Namespace}.{name}");
+                if (type == null || !typeof(IJobFragment).IsAssignableFrom(type))
+                {
+                    LoggingHelper<TestAgentVerificationJob>.LogWarning($"Unknown fragment '{name}' in parameter fragments");
+                    continue;
+                }
+                var constructor = type.GetConstructors()[0];
+                AddFragment((IJobFragment)constructor.Invoke(constructor.GetParameters().Select(p => p.DefaultValue).ToArray()));
+            }
             
             LoggingHelper<TestAgentVerificationJob>.LogInformation($"Registered {Fragments.Count} test fragments for TestAgentVerificationJob");
         }

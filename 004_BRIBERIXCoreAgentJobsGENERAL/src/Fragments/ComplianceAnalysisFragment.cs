@@ -56,6 +56,9 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
 
                 // Simulate compliance analysis processing
                 var analysisResult = await AnalyzeCompliance(contractId, complianceType, consumedRecords);
+                // With no records the branches compute 0/0 (NaN); no records means no violations.
+                if (double.IsNaN(analysisResult.ComplianceScore))
+                    analysisResult.ComplianceScore = 1.0;
 
                 // Success mirrors the analysis result, while the output keys below are written
                 // either way, so callers can read the score even on failure.
@@ -181,9 +184,8 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
 
             // Simulate compliance results
             var violations = Math.Max(0, recordCount / 10); // 10% violation rate
-            // With recordCount 0 this is 0/0, which gives NaN, and Math.Max(0.0, NaN) returns NaN,
-            // so the score is NaN rather than 1. Example: 50 records gives 5 violations and score
-            // 0.9.
+            // With recordCount 0 this is 0/0, which gives NaN (ExecuteAsync reports it as 1).
+            // Example: 50 records gives 5 violations and score 0.9.
             var score = Math.Max(0.0, 1.0 - (double)violations / recordCount);
 
             return new AnalysisResult

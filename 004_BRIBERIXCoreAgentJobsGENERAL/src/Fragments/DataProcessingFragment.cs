@@ -50,9 +50,9 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
                 var agentHash = context.GetSharedData<string>("original_agent_hash", null) ?? "";
                 var processingMode = context.GetSharedData<string>("processing_mode", null) ?? "distributed";
                 var dataTypes = context.GetSharedData<string>("data_types", null) ?? "sensor_data,scale_data";
-                // Only a string value is parsed; a missing or non-numeric value falls back to 3
+                // shard_count is an int, as the jobs write it; a missing value falls back to 3
                 // shards.
-                var shardCount = int.TryParse(context.GetSharedData<string>("shard_count", null), out var count) ? count : 3;
+                var shardCount = context.GetSharedData<int>("shard_count", 3);
 
                 var processingResults = await ExecuteDistributedProcessingAsync(agentHash, processingMode, dataTypes, shardCount);
 

@@ -2,9 +2,7 @@ using BRIBERIX.Core.Agent.Runtime.JobFragments;
 using BRIBERIX.Core.Helper.Logging;
 using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Helper.Agent;
-using BRIBERIX.Core.Cache.Interfaces;
 using BRIBERIX.Core.Cache;
-using BRIBERIX.Core.Cache.Extensions;
 using System.Data.SqlClient;
 
 namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments

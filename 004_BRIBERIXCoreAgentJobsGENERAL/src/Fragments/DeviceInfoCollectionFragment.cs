@@ -240,7 +240,8 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
 
                 foreach (var drive in drives)
                 {
-                    if (drive.IsReady)
+                    // Zero-size mounts (e.g. /proc on Linux) would give a NaN percentage, which JSON can't hold
+                    if (drive.IsReady && drive.TotalSize > 0)
                     {
                         diskInfo[drive.Name] = new
                         {

@@ -405,7 +405,7 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
                         })
                     };
 
-                    var responses = await signalRClient.SendCommandAsync<Dictionary<string, object>>(targetAgent, messageRequest, 120000);
+                    var responses = await signalRClient.SendCommandAsync(targetAgent, messageRequest, 120000);
                     
                     if (responses != null && responses.Count > 0)
                     {

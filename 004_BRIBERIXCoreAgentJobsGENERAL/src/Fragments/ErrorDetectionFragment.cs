@@ -1,10 +1,8 @@
 using BRIBERIX.Core.Agent.Runtime.JobFragments;
 using BRIBERIX.Core.Helper.Agent;
-using BRIBERIX.Core.Helper.External_Caller;
 using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Helper.Logging;
 using BRIBERIX.Core.Models.Agent;
-using BRIBERIX.Core.Models.Agent.Job;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,6 @@ using BRIBERIX.Core.Device.Subscription;
 using BRIBERIX.Core.Helper.Api;
 using BRIBERIX.Core.Helper.Logging;
 using BRIBERIX.Core.Models.Hive;
-using BRIBERIX.Core.Models.Jobs.Disk;
 using Newtonsoft.Json;
 using System.Net.Mail;
 

@@ -37,14 +37,12 @@ public class ShardCoordinationFragment : IJobFragment
             
             // Extract configuration from shared data
             var agentHash = context.GetSharedData<string>("original_agent_hash")?? "";
-            // shard_count and enable_consensus are read as strings. A missing or unparsable count
-            // falls back to 3, and anything other than a parsable "true" disables consensus.
-            var shardCountStr = context.GetSharedData<string>("shard_count") ?? "3";
+            // shard_count is an int and enable_consensus a bool, as the job's parameters become
+            // shared data. A missing count falls back to 3, a missing flag disables consensus.
             // A negative count makes Enumerable.Range throw during discovery, which ends the
             // fragment with Success = false. A count of zero discovers nothing and also fails.
-            var shardCount = int.TryParse(shardCountStr, out var sc) ? sc : 3;
-            var enableConsensusStr = context.GetSharedData<string>("enable_consensus") ?? "false";
-            var enableConsensus = bool.TryParse(enableConsensusStr, out var ec) && ec;
+            var shardCount = context.GetSharedData<int>("shard_count", 3);
+            var enableConsensus = context.GetSharedData<bool>("enable_consensus", false);
             
             // Execute shard coordination logic
             var coordinationResults = await ExecuteShardCoordinationAsync(agentHash, shardCount, enableConsensus);
@@ -78,13 +76,12 @@ public class ShardCoordinationFragment : IJobFragment
     {
         // Check if coordination is properly configured
         var agentHash = context.GetSharedData<string>("original_agent_hash");
-        var shardCount = context.GetSharedData<string>("shard_count");
+        var hasShardCount = context.HasSharedData("shard_count");
         
         await Task.Delay(1); // Minimal async operation
         
-        // This only checks that both keys are present. A non-numeric shard_count passes here and
-        // later falls back to 3.
-        return !string.IsNullOrEmpty(agentHash) && !string.IsNullOrEmpty(shardCount);
+        // This only checks that both keys are present.
+        return !string.IsNullOrEmpty(agentHash) && hasShardCount;
     }
 
     public bool CanExecuteOnAgent(string agentHash)
