@@ -238,11 +238,10 @@ namespace BRIBERIX.Core.Agent.Hive
                 }
 
                 var queenHash = queenData.GetValueOrDefault("current_queen", "")?.ToString() ?? "";
-                // Only a boxed bool true counts. A string "true" or any other type stored under
-                // am_i_queen yields false.
-                var amIQueen = queenData.GetValueOrDefault("am_i_queen", false) is bool amI && amI;
-                // Only a boxed int is accepted. A long or a string under hive_size yields 0.
-                var hiveSize = queenData.GetValueOrDefault("hive_size", 0) is int size ? size : 0;
+                // Read through their text, since the file and SQLite caches give the values back
+                // as JsonElement and the Redis cache gives a long rather than an int.
+                var amIQueen = bool.TryParse(queenData.GetValueOrDefault("am_i_queen", false)?.ToString(), out var amI) && amI;
+                var hiveSize = int.TryParse(queenData.GetValueOrDefault("hive_size", 0)?.ToString(), out var size) ? size : 0;
 
                 // "NONE" and empty both mean that no queen is known, and the caller gets null.
                 if (string.IsNullOrEmpty(queenHash) || queenHash == "NONE")

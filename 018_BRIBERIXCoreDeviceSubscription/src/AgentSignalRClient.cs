@@ -23,6 +23,7 @@ namespace BRIBERIX.Core.Device.Subscription
         public event ResultReceivedHandler? OnResultReceived;
 
         private readonly object _lockObject = new();
+        private readonly SemaphoreSlim _startLock = new(1, 1);
         private bool _disposed = false;
 
         public AgentSignalRClient(string apiKey, string classOwnerRegisteredAgentHash)
@@ -134,10 +135,21 @@ namespace BRIBERIX.Core.Device.Subscription
             });
         }
 
+        /// <summary>
+        /// Starts one connection at a time: a caller that comes while another start runs waits for
+        /// it, so its send does not go out before this agent is registered and its reply is missed.
+        /// </summary>
         public async Task StartConnectionAsync()
         {
-            // Only a Disconnected connection is started. While it is Connecting or Reconnecting,
-            // this returns at once without waiting for the connection.
+            await _startLock.WaitAsync();
+            try { await StartConnectionOnceAsync(); }
+            finally { _startLock.Release(); }
+        }
+
+        private async Task StartConnectionOnceAsync()
+        {
+            // Only a Disconnected connection is started. While it is Reconnecting, this returns at
+            // once without waiting for the connection.
             if (_hubConnection.State == HubConnectionState.Disconnected)
             {
                 int retryCount = 0;

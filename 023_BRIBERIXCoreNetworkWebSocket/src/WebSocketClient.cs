@@ -325,6 +325,8 @@ public class WebSocketClient
         if (_isShuttingDown) return;
         _isShuttingDown = true;
         _cts.Cancel();
+        // The cancelled source ends the old loops; the connection that follows gets a fresh one.
+        _cts = new CancellationTokenSource();
 
         try
         {
@@ -338,10 +340,8 @@ public class WebSocketClient
             LoggingHelper<WebSocketClient>.LogWarning($"Error during WebSocket cleanup: {ex.Message}", false);
         }
 
-        if (!_isShuttingDown)
-        {
-            await AttemptReconnect();
-        }
+        // _isShuttingDown keeps the other loop out until the reconnect clears it.
+        await AttemptReconnect();
     }
     
     private async Task AttemptReconnect()
@@ -351,6 +351,8 @@ public class WebSocketClient
 
         LoggingHelper<WebSocketClient>.LogInformation("Attempting to reconnect to WebSocket server...");
         await Task.Delay(5000);
+        // Cleared before the attempt, so a failed attempt schedules the next one.
+        _isReconnecting = false;
         await ConnectAsync();
     }
 

@@ -6,6 +6,7 @@ using BRIBERIX.Core.Cache;
 using BRIBERIX.Core.Device.Subscription;
 using BRIBERIX.Core.Helper.Api;
 using BRIBERIX.Core.Helper.Logging;
+using Newtonsoft.Json.Linq;
 
 namespace BRIBERIX.Core.Agent.Hive.Local
 {
@@ -161,15 +162,15 @@ namespace BRIBERIX.Core.Agent.Hive.Local
                         };
 
                         // Optional fields keep their defaults when absent or of the wrong type.
-                        // For example, hive_cache_data that is not exactly a Dictionary<string,
-                        // object> leaves an empty dictionary.
+                        // The reply is parsed by Newtonsoft, so hive_cache_data and statistics
+                        // arrive as JObject and are turned into dictionaries here.
                         if (response.TryGetValue("cache_type", out var cacheTypeObj))
                             cacheData.CacheType = cacheTypeObj?.ToString() ?? "";
 
-                        if (response.TryGetValue("hive_cache_data", out var hiveCacheObj) && hiveCacheObj is Dictionary<string, object> hiveCache)
+                        if (response.TryGetValue("hive_cache_data", out var hiveCacheObj) && AsDictionary(hiveCacheObj) is Dictionary<string, object> hiveCache)
                             cacheData.HiveCacheData = hiveCache;
 
-                        if (response.TryGetValue("statistics", out var statsObj) && statsObj is Dictionary<string, object> stats)
+                        if (response.TryGetValue("statistics", out var statsObj) && AsDictionary(statsObj) is Dictionary<string, object> stats)
                             cacheData.Statistics = stats;
 
                         // A successful reply can still carry an error text, and it is kept next to
@@ -389,6 +390,12 @@ namespace BRIBERIX.Core.Agent.Hive.Local
                 return false;
             }
         }
+
+        /// <summary>
+        /// A reply value as a dictionary: as it is, or converted from the JObject Newtonsoft gives.
+        /// </summary>
+        private static Dictionary<string, object>? AsDictionary(object? value) =>
+            value as Dictionary<string, object> ?? (value as JObject)?.ToObject<Dictionary<string, object>>();
 
         public void Dispose()
         {

@@ -137,7 +137,7 @@ namespace BRIBERIX.Core.Agent.Runtime.Commands
                 }
 
                 // Serialize response
-                var resultJson = JsonConvert.SerializeObject(response);
+                var resultJson = JsonConvert.SerializeObject(response, new JsonElementConverter());
 
                 // Send response back to caller
                 LoggingHelper<AreYouQueenCommand>.LogInformation(

@@ -159,7 +159,7 @@ public class GetLocalHiveCacheCommand : BaseRealtimeCommand
             hiveCacheData["statistics"] = cacheStats;
 
             // Serialize and send response
-            var responseJson = JsonConvert.SerializeObject(hiveCacheData);
+            var responseJson = JsonConvert.SerializeObject(hiveCacheData, new JsonElementConverter());
             
             LoggingHelper<GetLocalHiveCacheCommand>.LogInformation(
                 $"🐝📁 Sending local hive cache response to {_callerHash}: {responseJson.Length} chars", true);
@@ -192,4 +192,15 @@ public class GetLocalHiveCacheCommand : BaseRealtimeCommand
 
         return Task.CompletedTask;
     }
+}
+
+/// <summary>
+/// Writes the JsonElement values that the file and SQLite caches give back as their own JSON;
+/// Newtonsoft alone would write only their ValueKind.
+/// </summary>
+internal sealed class JsonElementConverter : JsonConverter<System.Text.Json.JsonElement>
+{
+    public override void WriteJson(JsonWriter writer, System.Text.Json.JsonElement value, JsonSerializer serializer) => writer.WriteRawValue(value.GetRawText());
+
+    public override System.Text.Json.JsonElement ReadJson(JsonReader reader, Type objectType, System.Text.Json.JsonElement existingValue, bool hasExistingValue, JsonSerializer serializer) => throw new NotSupportedException();
 }
