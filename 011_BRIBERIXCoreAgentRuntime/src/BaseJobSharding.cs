@@ -146,8 +146,8 @@ public abstract class BaseJobSharding : BaseJob
     protected abstract Task ExecuteTraditionalJobAsync();
 
     /// <summary>
-    /// Context for one run of the fragments. The job's parameters go into SharedData as bool or int
-    /// when they read as one ("false", "8080"), else as text; "shouldStop" holds ShouldStop.
+    /// Context for one run of the fragments. The job's parameters go into SharedData as text, which
+    /// GetSharedData reads as the type asked for; "shouldStop" holds ShouldStop.
     /// </summary>
     protected virtual FragmentContext CreateFragmentContext()
     {
@@ -164,8 +164,7 @@ public abstract class BaseJobSharding : BaseJob
 
         foreach (var (key, value) in Parameters ?? new())
         {
-            context.SetSharedData<object>(key, bool.TryParse(value, out var flag) ? flag
-                : int.TryParse(value, out var number) ? number : value);
+            context.SetSharedData(key, value);
         }
         context.SetSharedData("shouldStop", ShouldStop);
 

@@ -72,10 +72,17 @@ namespace BRIBERIX.Core.Agent.Runtime.JobFragments
         {
             // Returns defaultValue when the key is missing, the stored value is null, or it is not
             // a T. The is check does no numeric conversion, so an int stored and read as long
-            // gives the default.
+            // gives the default. Text (a job parameter) is read as the T asked for when it parses
+            // as one, so "8080" reads as an int and "false" as a bool.
             if (SharedData.TryGetValue(key, out var value) && value is T typedValue)
             {
                 return typedValue;
+            }
+            if (value is string text && typeof(IConvertible).IsAssignableFrom(Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)))
+            {
+                try { return (T)Convert.ChangeType(text, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
+                catch (FormatException) { }
+                catch (OverflowException) { }
             }
             return defaultValue;
         }
