@@ -74,6 +74,18 @@ public class FragmentChainTests
     }
 
     [Fact]
+    public async Task UrlAlert_MailsTheFailedCheckGiven()
+    {
+        using var smtp = new Smtp();
+        var results = await Run("ErrorDetectionFragment,EmailAlertFragment", new(smtp.Parameters("web@site.example"))
+        {
+            ["url_check_result"] = """{"url":"http://127.0.0.1:9/","status":"error","error_message":"Connection refused","response_time_ms":3.5}"""
+        });
+        Assert.Equal(true, (bool?)results["error_detection"]["OutputData"]!["error_analysis"]!["has_error"]);
+        Assert.Contains("http://127.0.0.1:9/", Assert.Single(smtp.Mails));
+    }
+
+    [Fact]
     public async Task ComplianceThenBilling_BillsTheRecordsGiven()
     {
         var results = await Run("ComplianceAnalysisFragment,BillingProcessingFragment", new()

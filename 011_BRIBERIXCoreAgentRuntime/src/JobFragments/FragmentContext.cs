@@ -73,7 +73,7 @@ namespace BRIBERIX.Core.Agent.Runtime.JobFragments
             // Returns defaultValue when the key is missing, the stored value is null, or it is not
             // a T. The is check does no numeric conversion, so an int stored and read as long
             // gives the default. Text (a job parameter) is read as the T asked for when it parses
-            // as one, so "8080" reads as an int and "false" as a bool.
+            // as one, so "8080" reads as an int, "false" as a bool and JSON as a dictionary.
             if (SharedData.TryGetValue(key, out var value) && value is T typedValue)
             {
                 return typedValue;
@@ -83,6 +83,11 @@ namespace BRIBERIX.Core.Agent.Runtime.JobFragments
                 try { return (T)Convert.ChangeType(text, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
                 catch (OverflowException) { }
+            }
+            else if (value is string json && json.TrimStart().StartsWith('{'))
+            {
+                try { return JsonConvert.DeserializeObject<T>(json); }
+                catch (JsonException) { }
             }
             return defaultValue;
         }
