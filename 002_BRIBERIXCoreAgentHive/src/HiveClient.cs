@@ -160,7 +160,7 @@ namespace BRIBERIX.Core.Agent.Hive
                     QueenName = queenInfo?.QueenName,
                     QueenLastUpdated = queenInfo?.ElectedAt,
                     HealthStatus = CalculateHiveHealth(hiveAgents),
-                    AverageCpuUsage = hiveAgents.Where(a => a.IsOnline).Select(a => a.CpuUsagePercent).DefaultIfEmpty(0.0).Average(),
+                    AverageCpuUsage = hiveAgents.Where(a => a.IsOnline).Select(a => a.CpuUsagePercent).DefaultIfEmpty(0f).Average(),
                     AverageMemoryUsage = CalculateAverageMemoryUsage(hiveAgents),
                     TotalAvailableMemoryMB = hiveAgents.Sum(a => a.AvailableMemoryMB),
                     LastUpdated = DateTime.UtcNow,

@@ -217,7 +217,6 @@ public class JobManager
                 case nameof(DirectCommandType.GetLocalHiveCache):
                     await RunCommandAsync(new GetLocalHiveCacheCommand(caller, request.GetValueOrDefault("AgentHash", _agentHash), _cacheService));
                     break;
-                case "GetHiveStatus":
                 case nameof(DirectCommandType.GetHiveStatusCommand):
                     await RunCommandAsync(new GetHiveStatusCommand(caller, _agentHash, _cacheService));
                     break;

@@ -1,8 +1,4 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text;
 using BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments;
 using BRIBERIX.Core.Agent.Runtime.Commands;
 using BRIBERIX.Core.Agent.Runtime.JobFragments;
@@ -13,45 +9,6 @@ using BRIBERIX.Core.Helper.Http;
 using Microsoft.Extensions.Configuration;
 
 /// <summary>
-/// A program built beside the tests, run as `dotnet NAME.dll …` with its output kept; Dispose kills it.
-/// </summary>
-public sealed class Proc : IDisposable
-{
-    private readonly Process _process;
-    private readonly StringBuilder _output = new();
-
-    public Proc(string dll, Dictionary<string, string> environment, params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
-        foreach (var arg in args.Prepend(Path.Combine(AppContext.BaseDirectory, dll))) start.ArgumentList.Add(arg);
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-    }
-
-    /// <summary>The output lines that hold every part.</summary>
-    public List<string> Lines(params string[] parts) { lock (_output) return _output.ToString().Split('\n').Where(l => parts.All(l.Contains)).ToList(); }
-
-    public bool WaitFor(params string[] parts)
-    {
-        for (var i = 0; i < 300 && Lines(parts).Count == 0; i++) Thread.Sleep(200);
-        return Lines(parts).Count > 0;
-    }
-
-    public int WaitForExit()
-    {
-        if (!_process.WaitForExit(90000)) _process.Kill(true);
-        _process.WaitForExit();
-        return _process.ExitCode;
-    }
-
-    public void Dispose() { try { _process.Kill(true); _process.WaitForExit(); } catch (InvalidOperationException) { } }
-}
-
-/// <summary>
 /// The portal stand-in on a free loopback port, seeded with two agents of one site: agent A runs
 /// TenantConfigurationExampleJob and AgentDataSenderExampleJob (to B), agent B runs
 /// AgentDataReceiverExampleJob. Each agent is its own process with its own hash and cache folder.
@@ -59,14 +16,18 @@ public sealed class Proc : IDisposable
 public sealed class Site : IDisposable
 {
     public const string Key = "local-test-key";
-    public static readonly string Address = $"http://127.0.0.1:{FreePort()}";
+    public static readonly string Address = $"http://127.0.0.1:{Proc.FreePort()}";
     public readonly string A = $"agent-a-{Environment.ProcessId}", B = $"agent-b-{Environment.ProcessId}";
     public readonly string Folder = Directory.CreateTempSubdirectory("agent-tests").FullName;
     public readonly Proc Portal, AgentA, AgentB;
 
-    /// <summary>ApiHelper reads the portal's address once per process, so it is set before any test.</summary>
+    /// <summary>ApiHelper reads the portal's address and key once per process, so they are set before any test.</summary>
     [ModuleInitializer]
-    public static void SetPortal() => Environment.SetEnvironmentVariable("BRIBERIX_ApiBaseAddress", Address);
+    public static void SetPortal()
+    {
+        Environment.SetEnvironmentVariable("BRIBERIX_ApiBaseAddress", Address);
+        Environment.SetEnvironmentVariable("BRIBERIX_AdminApiKey", Key);
+    }
 
     public Site()
     {
@@ -87,7 +48,7 @@ public sealed class Site : IDisposable
           "TenantConfigurations": [{ "Id": 1, "Company": 1, "Site": 1, "Key": "timeout_seconds", "Value": "45", "IsActive": true }]
         }
         """);
-        Portal = new Proc("PortalStandIn.dll", new(), "--urls", Address, "--seed", seed);
+        Portal = new Proc(null, "PortalStandIn.dll", new(), "--urls", Address, "--seed", seed);
         Assert.True(Portal.WaitFor("listening on"));
         AgentA = Agent(A);
         AgentB = Agent(B);
@@ -95,20 +56,13 @@ public sealed class Site : IDisposable
     }
 
     /// <summary>An agent process under this hash, pointed at the stand-in by environment settings.</summary>
-    public Proc Agent(string hash, params string[] args) => new("BRIBERIX.Core.Agent.Jobs.dll", new()
+    public Proc Agent(string hash, params string[] args) => new(null, "BRIBERIX.Core.Agent.Jobs.dll", new()
     {
         ["BRIBERIX_ApiBaseAddress"] = Address,
         ["BRIBERIX_LoggingServerAddress"] = Address,
         ["BRIBERIX_AgentHash"] = hash,
         ["BRIBERIX_CacheSettings__Directory"] = Path.Combine(Folder, hash)
     }, args);
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public void Dispose()
     {
@@ -177,11 +131,15 @@ public class AgentTests(Site site) : IClassFixture<Site>
     {
         var hash = $"agent-c-{Environment.ProcessId}";
         using (var agent = site.Agent(hash, "--job", "BRIBERIX.Core.Agent.Jobs.GENERAL.TenantConfigurationExampleJob", "verbose=false", "--ticks", "2"))
-            Assert.Equal(0, agent.WaitForExit());
+        {
+            agent.WaitForExit();
+            Assert.Equal(0, agent.ExitCode);
+        }
         Assert.True(site.Portal.WaitFor($"OnJobCompleted to {hash}"));
         Assert.Equal(2, site.Portal.Lines($"OnJobStart to {hash}").Count);
 
         using var unknown = site.Agent($"agent-d-{Environment.ProcessId}", "--job", "No.Such.Job");
-        Assert.Equal(1, unknown.WaitForExit());
+        unknown.WaitForExit();
+        Assert.Equal(1, unknown.ExitCode);
     }
 }

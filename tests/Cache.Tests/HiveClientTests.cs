@@ -11,7 +11,8 @@ public class HiveClientTests
     {
         const string me = "agentAAAA1111", peer = "agentBBBB2222", other = "agentCCCC3333", cachedOnly = "agentDDDD4444";
         var now = DateTime.UtcNow.ToString("s");
-        var cache = new MemoryCacheService();
+        // A file cache gives the queen's values back as JsonElement, as the agent's own cache does.
+        using var cache = new FileCacheService(Directory.CreateTempSubdirectory("hive-tests").FullName);
         cache.Set("udp_discovered_agents", new Dictionary<string, Dictionary<string, string>>
         {
             [me] = new() { ["ipAddress"] = "10.20.1.5", ["name"] = "Scale-1", ["lastSeen"] = now },
@@ -33,6 +34,7 @@ public class HiveClientTests
         Assert.Equal(HiveHealthStatus.Degraded, current.HealthStatus);
 
         Assert.True(await hive.IsCurrentAgentQueenAsync());
+        Assert.Equal(2, (await hive.GetQueenElectionInfoAsync())!.HiveSizeAtElection);
         Assert.Equal("Scale-1", (await hive.GetCurrentQueenAsync())!.Name);
         Assert.Equal(new[] { me, peer }, (await hive.GetCurrentHiveAgentsAsync()).Select(a => a.AgentHash).Order());
         Assert.False((await hive.GetAgentInfoAsync(cachedOnly))!.IsOnline);

@@ -1,10 +1,8 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using BRIBERIX.Core.Agent.WebServer;
 using BRIBERIX.Core.Helper.Configuration;
 using BRIBERIX.Core.Helper.Logging;
-using BRIBERIX.Core.Network.Udp;
 
 namespace Foundation.Tests;
 
@@ -70,33 +68,6 @@ public class FoundationTests
         await host.StopAsync();
     }
 
-    /// <summary>
-    /// The client broadcasts on every interface, so sender and receiver run in two network
-    /// namespaces joined by a veth pair that this test makes and removes.
-    /// </summary>
-    [Fact]
-    public void UdpBroadcastReachesTheListenerOnTheOtherEnd()
-    {
-        var id = Environment.ProcessId;
-        string nsA = $"bfA{id}", nsB = $"bfB{id}", peer = $"{Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet"} {typeof(UdpPeer).Assembly.Location}";
-        try
-        {
-            Run($"ip netns add {nsA}", $"ip netns add {nsB}", $"ip link add bfa{id} type veth peer name bfb{id}",
-                $"ip link set bfa{id} netns {nsA}", $"ip link set bfb{id} netns {nsB}",
-                $"ip -n {nsA} addr add 10.213.0.1/24 dev bfa{id}", $"ip -n {nsB} addr add 10.213.0.2/24 dev bfb{id}",
-                $"ip -n {nsA} link set bfa{id} up", $"ip -n {nsB} link set bfb{id} up");
-            using var receiver = Start($"ip netns exec {nsB} {peer} udp-receive 45454");
-            Assert.Equal("listening", receiver.StandardOutput.ReadLine());
-            Run($"ip netns exec {nsA} {peer} udp-send 45454 hello-{id}");
-            Assert.True(receiver.WaitForExit(20000));
-            Assert.Equal($"hello-{id}", receiver.StandardOutput.ReadLine());
-        }
-        finally
-        {
-            foreach (var ns in new[] { nsA, nsB }) Start($"ip netns del {ns}").WaitForExit();
-        }
-    }
-
     private static int FreeTcpPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -104,45 +75,5 @@ public class FoundationTests
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    private static Process Start(string commandLine)
-    {
-        var parts = commandLine.Split(' ');
-        return Process.Start(new ProcessStartInfo(parts[0], parts[1..]) { RedirectStandardOutput = true })!;
-    }
-
-    private static void Run(params string[] commandLines)
-    {
-        foreach (var commandLine in commandLines)
-        {
-            using var process = Start(commandLine);
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, commandLine);
-        }
-    }
-}
-
-/// <summary>
-/// Console mode of this assembly for the UDP test: "udp-receive port" prints "listening", then the
-/// first message received; "udp-send port text" sends the text once.
-/// </summary>
-public static class UdpPeer
-{
-    public static int Main(string[] args)
-    {
-        var client = new BRIBERIXUdpClient(int.Parse(args[1]));
-        if (args[0] == "udp-send")
-        {
-            client.SendMessage(args[2]);
-            return 0;
-        }
-        var received = new TaskCompletionSource<string>();
-        client.OnMessageReceived += message => received.TrySetResult(message);
-        client.StartListening();
-        Console.WriteLine("listening");
-        if (!received.Task.Wait(20000)) return 1;
-        Console.WriteLine(received.Task.Result);
-        return 0;
     }
 }

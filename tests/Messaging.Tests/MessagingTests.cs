@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 
 /// <summary>
 /// Two network namespaces joined by a veth pair (10.N.0.1 and 10.N.0.2, made inside the
@@ -48,53 +47,15 @@ sealed class NetnsPair : IDisposable
     }
 }
 
-/// <summary>
-/// A Program.cs side run inside a namespace, with its output collected.
-/// </summary>
-sealed class Side : IDisposable
-{
-    readonly Process _process;
-    readonly StringBuilder _output = new();
-
-    public Side(string ns, params string[] args)
-    {
-        var psi = new ProcessStartInfo("ip") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { "netns", "exec", ns, Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", typeof(Side).Assembly.Location }.Concat(args))
-            psi.ArgumentList.Add(a);
-        _process = Process.Start(psi)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-    }
-
-    public string Output { get { lock (_output) return _output.ToString(); } }
-
-    public bool WaitFor(string text, int ms = 20000) => SpinWait.SpinUntil(() => Output.Contains(text), ms);
-
-    public string WaitForExit(int ms = 40000)
-    {
-        if (!_process.WaitForExit(ms)) _process.Kill(true);
-        _process.WaitForExit();
-        return Output;
-    }
-
-    public void Dispose()
-    {
-        if (!_process.HasExited) _process.Kill(true);
-        _process.WaitForExit();
-    }
-}
-
 public class MessagingTests
 {
     [Fact]
     public void WebSocketClients_FindServerByUdp_AndExchangeBroadcastAndRoutedMessages()
     {
         using var net = new NetnsPair(71);
-        using var server = new Side(net.A, "ws-server", net.IpA, "58790");
+        using var server = new Proc(net.A, "Messaging.Tests.dll", new(), "ws-server", net.IpA, "58790");
         Assert.True(server.WaitFor("READY"), server.Output);
-        using var clients = new Side(net.B, "ws-client", "58790");
+        using var clients = new Proc(net.B, "Messaging.Tests.dll", new(), "ws-client", "58790");
         var output = clients.WaitForExit();
 
         Assert.Contains($"DISCOVERED {net.IpA}", output);
@@ -110,8 +71,8 @@ public class MessagingTests
     public void NetworkDiscovery_ExchangesStatusUpdates_BetweenNamespaces()
     {
         using var net = new NetnsPair(72);
-        using var a = new Side(net.A, "nd", "agent-a", "status-of-a");
-        using var b = new Side(net.B, "nd", "agent-b", "status-of-b");
+        using var a = new Proc(net.A, "Messaging.Tests.dll", new(), "nd", "agent-a", "status-of-a");
+        using var b = new Proc(net.B, "Messaging.Tests.dll", new(), "nd", "agent-b", "status-of-b");
 
         Assert.Contains("STATUS agent-b status-of-b", a.WaitForExit());
         Assert.Contains("STATUS agent-a status-of-a", b.WaitForExit());

@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using BRIBERIX.Core.Agent.GlobalRegistry;
-using BRIBERIX.Core.Agent.Hive;
 using BRIBERIX.Core.Agent.Hive.Local;
 using BRIBERIX.Core.Cache;
 using BRIBERIX.Core.Device.Subscription;
@@ -14,46 +10,6 @@ using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Models.GlobalRegistry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-
-/// <summary>
-/// A program built beside the tests, run as `[ip netns exec NS] dotnet NAME.dll …` with its output
-/// kept; Dispose kills it.
-/// </summary>
-public sealed class Proc : IDisposable
-{
-    private readonly Process _process;
-    private readonly StringBuilder _output = new();
-
-    public Proc(string? ns, string dll, Dictionary<string, string> environment, params string[] args)
-    {
-        var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-        var start = new ProcessStartInfo(ns == null ? dotnet : "ip") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
-        var prefix = ns == null ? [] : new[] { "netns", "exec", ns, dotnet };
-        foreach (var arg in prefix.Append(Path.Combine(AppContext.BaseDirectory, dll)).Concat(args)) start.ArgumentList.Add(arg);
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-    }
-
-    public string Output { get { lock (_output) return _output.ToString(); } }
-
-    /// <summary>The output lines that hold every part.</summary>
-    public List<string> Lines(params string[] parts) => Output.Split('\n').Where(l => parts.All(l.Contains)).ToList();
-
-    public bool WaitFor(params string[] parts) => SpinWait.SpinUntil(() => Lines(parts).Count > 0, 60000);
-
-    public string WaitForExit()
-    {
-        if (!_process.WaitForExit(90000)) _process.Kill(true);
-        _process.WaitForExit();
-        return Output;
-    }
-
-    public void Dispose() { try { _process.Kill(true); _process.WaitForExit(); } catch (InvalidOperationException) { } }
-}
 
 /// <summary>
 /// An agent played by a hub client: it answers every direct message as the runtime's commands do
@@ -93,7 +49,7 @@ public sealed class Answerer : IAsyncDisposable
 public sealed class Site : IAsyncLifetime
 {
     public const string Key = "local-test-key";
-    public static readonly string Address = $"http://127.0.0.1:{FreePort()}";
+    public static readonly string Address = $"http://127.0.0.1:{Proc.FreePort()}";
     public static readonly string Id = Environment.ProcessId.ToString();
     public readonly string Queen = $"queen-q-{Id}", Worker = $"worker-w-{Id}", Device = $"device-d-{Id}";
     public readonly string Folder = Directory.CreateTempSubdirectory("network-tests").FullName;
@@ -136,13 +92,6 @@ public sealed class Site : IAsyncLifetime
         ["BRIBERIX_AgentHash"] = hash,
         ["BRIBERIX_CacheSettings__Directory"] = Path.Combine(Folder, hash)
     });
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public async Task DisposeAsync()
     {
@@ -286,18 +235,6 @@ public class NetworkTests(Site site) : IClassFixture<Site>
         Assert.Equal(site.Queen, (string?)((JObject)cache.QueenBeeData!)["current_queen"]);
         var hive = Assert.Single(await local.GetAllLocalHivesAsync());
         Assert.Equal(site.Queen, hive.QueenHash);
-    }
-
-    [Fact]
-    public async Task HiveClient_ReadsTheQueenFromTheAgentsFileCache()
-    {
-        using var hive = new HiveClient(site.QueenCache, new HiveClientConfig { AgentHash = site.Queen, EnableAutoRefresh = false });
-        var election = await hive.GetQueenElectionInfoAsync();
-        Assert.Equal(site.Queen, election!.QueenHash);
-        Assert.True(election.AmIQueen);
-        Assert.Equal(2, election.HiveSizeAtElection);
-        Assert.True(await hive.IsCurrentAgentQueenAsync());
-        Assert.Equal([site.Queen], await hive.GetAllQueenHashesAsync());
     }
 
     [Fact]

@@ -17,11 +17,12 @@ public static class Program
                 using (var udp = new BRIBERIXUdpClient(int.Parse(args[1])))
                 {
                     // The client hears its own broadcasts, so it stands for the agents of the LAN.
-                    udp.OnMessageReceived += m => Console.WriteLine($"UDP {m}");
+                    var heard = false;
+                    udp.OnMessageReceived += m => { Console.WriteLine($"UDP {m}"); heard |= m.Contains("NotifyAgent"); };
                     udp.StartListening();
                     AgentCommunicationHelper.Initialize(udp);
                     Console.WriteLine($"NOTIFIED {await AgentCommunicationHelper.NotifyAgentAsync(args[2], args[3], "Alert", "disk full", 3000)}");
-                    await Task.Delay(2000);
+                    SpinWait.SpinUntil(() => heard, 5000);
                 }
                 return 0;
 

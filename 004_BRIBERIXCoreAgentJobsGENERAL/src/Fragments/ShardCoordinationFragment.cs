@@ -37,8 +37,9 @@ public class ShardCoordinationFragment : IJobFragment
             
             // Extract configuration from shared data
             var agentHash = context.GetSharedData<string>("original_agent_hash")?? "";
-            // shard_count is an int and enable_consensus a bool, as the job's parameters become
-            // shared data. A missing count falls back to 3, a missing flag disables consensus.
+            // shard_count is read as an int and enable_consensus as a bool, as the jobs write them
+            // and as a parameter's text reads. A missing count falls back to 3, a missing flag
+            // disables consensus.
             // A negative count makes Enumerable.Range throw during discovery, which ends the
             // fragment with Success = false. A count of zero discovers nothing and also fails.
             var shardCount = context.GetSharedData<int>("shard_count", 3);
