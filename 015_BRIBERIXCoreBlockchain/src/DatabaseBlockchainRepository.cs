@@ -116,6 +116,8 @@ namespace BRIBERIX.Core.Blockchain
                 // The Weight column is decimal(18,2), so the block is hashed with the weight as it is
                 // read back: two places, rounded as SQL Server rounds.
                 scaleData.Weight = decimal.Round(scaleData.Weight, 2, MidpointRounding.AwayFromZero) + 0.00m;
+                // The MeasurementTime column keeps no kind, so the time is hashed as read back: Unspecified.
+                scaleData.MeasurementTime = DateTime.SpecifyKind(scaleData.MeasurementTime, DateTimeKind.Unspecified);
                 // The block links to the last block in list order, which is insertion order here.
                 // Verification links by timestamp order instead.
                 var block = new ScaleBlock

@@ -42,6 +42,11 @@ public class JobManager
     private readonly CancellationTokenSource _stop = new();
 
     /// <summary>
+    /// The agent's one SSH tunnel, started and stopped by the StartSshTunnel / StopSshTunnel direct messages.
+    /// </summary>
+    private readonly SshRunner _sshRunner = new();
+
+    /// <summary>
     /// The agent hash is the setting "AgentHash" when given, else the machine's hash.
     /// </summary>
     public JobManager(IConfigurationRoot configuration)
@@ -192,8 +197,10 @@ public class JobManager
     /// Answers one direct message, a JSON object of strings with DirectCommandType and Caller (the
     /// agent to answer): a realtime command of 011 answers by itself; data, requests and
     /// notifications go to AgentCommunicationEventManager; a fragment runs through
-    /// FragmentExecutionEngine. Unknown types and failures are answered with success false; a
-    /// message without type or caller is logged and dropped.
+    /// FragmentExecutionEngine; StartSshTunnel (UserName, SshPassword, ForwardedPort) and
+    /// StopSshTunnel start and stop the agent's SshRunner, which logs its own failures. Unknown
+    /// types and failures are answered with success false; a message without type or caller is
+    /// logged and dropped.
     /// </summary>
     public async Task DispatchAsync(string message)
     {
@@ -263,7 +270,19 @@ public class JobManager
                     });
                     Reply(caller, new Dictionary<string, object?> { ["status"] = "success" });
                     break;
-                case nameof(DirectCommandType.BaseDirectCommand) when request.GetValueOrDefault("Method") == "ExecuteFragment":
+                case nameof(DirectCommandType.StartSshTunnel):
+                    _sshRunner.UserName = request.GetValueOrDefault("UserName", "");
+                    _sshRunner.SshPassword = request.GetValueOrDefault("SshPassword", "");
+                    _sshRunner.ForwardedPort = request.GetValueOrDefault("ForwardedPort", "");
+                    _sshRunner.RunSsh = true;
+                    _sshRunner.StartSsh();
+                    Reply(caller, new Dictionary<string, object?> { ["status"] = "success" });
+                    break;
+                case nameof(DirectCommandType.StopSshTunnel):
+                    _sshRunner.StopSsh();
+                    Reply(caller, new Dictionary<string, object?> { ["status"] = "success" });
+                    break;
+                case nameof(DirectCommandType.BaseDirectCommand) when request.ContainsKey("FragmentData"):
                     await ExecuteFragmentAsync(caller, request);
                     break;
                 default:
@@ -302,8 +321,9 @@ public class JobManager
     }
 
     /// <summary>
-    /// Rebuilds a fragment sent by FragmentDistributionHelper (FragmentData with type names,
-    /// ContextData), runs it here and sends its FragmentResult back to the caller.
+    /// Rebuilds a fragment sent by FragmentDistributionHelper or by a fragment handing itself on
+    /// (FragmentData with type names, ContextData), runs it here and sends its FragmentResult back
+    /// to the caller.
     /// </summary>
     private async Task ExecuteFragmentAsync(string caller, Dictionary<string, string> request)
     {

@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
 using BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments;
 using BRIBERIX.Core.Agent.Runtime.Commands;
 using BRIBERIX.Core.Agent.Runtime.JobFragments;
@@ -106,12 +109,42 @@ public class AgentTests(Site site) : IClassFixture<Site>
     }
 
     [Fact]
-    public async Task FragmentSentToTheOtherAgent_RunsThereAndItsResultComesBack()
+    public async Task FragmentSentToTheOtherAgent_RunsThereWithItsSharedData_AndItsResultComesBack()
     {
         var fragment = new DataProcessingFragment();
-        Assert.True(await FragmentDistributionHelper.SendFragmentToAgentAsync(fragment, new FragmentContext { JobId = 5, ShardGroupId = "group-5" },
-            site.B, site.A, new MemoryCacheService(), new ConfigurationBuilder().Build()));
-        Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.A}", fragment.FragmentId, "\"Success\":true", $"\"ExecutingAgentHash\":\"{site.B}\""));
+        var context = new FragmentContext { JobId = 5, ShardGroupId = "group-5", SharedData = { ["shard_count"] = 0 } };
+        Assert.True(await FragmentDistributionHelper.SendFragmentToAgentAsync(fragment, context, site.B, site.A, new MemoryCacheService(), new ConfigurationBuilder().Build()));
+        Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.A}", fragment.FragmentId, "\"processed_items\":0", $"\"ExecutingAgentHash\":\"{site.B}\""));
+    }
+
+    [Fact]
+    public async Task AlertFragment_HandedToAnOnlineAgent_MailsFromThere()
+    {
+        var port = Proc.FreePort();
+        var mail = Path.Combine(site.Folder, "mail");
+        using var smtp = Process.Start("/usr/bin/python3", ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", mail]);
+        SpinWait.SpinUntil(() => { try { using var client = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 10000);
+        var cache = new MemoryCacheService();
+        cache.Set("udp_discovered_agents", new List<string> { site.B }, TimeSpan.FromMinutes(5));
+        cache.Set($"agent_info_{site.B}", new { AgentHash = site.B }, TimeSpan.FromMinutes(5));
+        var local = $"agent-d-{Environment.ProcessId}";
+        var context = new FragmentContext { AgentHash = local, CacheService = cache, ShardGroupId = "alert", SharedData =
+        {
+            ["original_agent_hash"] = local, ["smtp_server"] = "127.0.0.1", ["smtp_port"] = port.ToString(), ["smtp_password"] = "secret", ["smtp_enable_ssl"] = "false",
+            ["error_analysis"] = new Dictionary<string, object> { ["should_send_alert"] = true, ["email_to_send_to"] = "web@site.example", ["url"] = "http://127.0.0.1:9/",
+                ["error_summary"] = "HTTP 500 error", ["error_severity"] = "critical", ["response_time_ms"] = 812 }
+        } };
+        try
+        {
+            var result = await new EmailAlertFragment().ExecuteAsync(context);
+            Assert.Equal(site.B, result.OutputData["remote_agent"]);
+            Assert.True(site.AgentB.WaitFor($"Direct message BaseDirectCommand from {site.B}"));
+            Assert.True(SpinWait.SpinUntil(() => Directory.Exists(Path.Combine(mail, "new")) && Directory.GetFiles(Path.Combine(mail, "new")).Length > 0, 60000));
+            var sent = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(mail, "new"))));
+            Assert.Contains("Subject: URL Monitor Alert - CRITICAL - http://127.0.0.1:9/", sent);
+            Assert.Contains("Response Time: 812ms", Encoding.UTF8.GetString(Convert.FromBase64String(sent[(sent.IndexOf("\n\n") + 2)..])));
+        }
+        finally { smtp?.Kill(); }
     }
 
     [Fact]

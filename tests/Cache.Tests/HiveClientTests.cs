@@ -20,7 +20,7 @@ public class HiveClientTests
             [other] = new() { ["ipAddress"] = "192.168.1.9", ["lastSeen"] = now },
         }, TimeSpan.FromMinutes(5));
         cache.Set("queen_bee_data", new Dictionary<string, object> { ["current_queen"] = me, ["am_i_queen"] = true, ["hive_size"] = 2 }, TimeSpan.FromMinutes(5));
-        cache.Set($"agent_info_{cachedOnly}", new { name = "x" }, TimeSpan.FromMinutes(5));
+        cache.Set($"agent_info_{cachedOnly}", new { hive_id = "hive-b" }, TimeSpan.FromMinutes(5));
 
         // Two overloads take (string, optional...): a second argument picks one.
         using var provider = new ServiceCollection().AddSingleton<ICacheService>(cache)
@@ -42,5 +42,10 @@ public class HiveClientTests
 
         var stats = await hive.GetHiveStatisticsAsync();
         Assert.Equal((2, 3, 2, 2), (stats.TotalHives, stats.TotalAgents, stats.OnlineAgents, stats.HivesWithQueens));
+
+        // The 002 extension methods scan the cache's own folder and read its JsonElement values.
+        Assert.Equal(["hive-b"], await cache.GetAllHiveIdsAsync());
+        // agent_info_{cachedOnly} and queen_bee_data by pattern, then the known keys udp_discovered_agents and queen_bee_data.
+        Assert.Equal(4, await cache.ClearHiveCacheAsync());
     }
 }

@@ -22,7 +22,7 @@ public class PortalCollection : ICollectionFixture<PortalFixture> { }
 public static class Chain
 {
     public static ScaleData Reading(string scale, decimal weight) =>
-        new() { ScaleId = scale, TruckId = "T-7", Weight = weight, CompanyId = "1", SiteId = "1", MeasurementTime = new DateTime(2026, 5, 1, 8, 0, 0) };
+        new() { ScaleId = scale, TruckId = "T-7", Weight = weight, CompanyId = "1", SiteId = "1", MeasurementTime = new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc) };
 
     /// <summary>Two blocks made through ScaleBlockchain, then verified and read back by hash and by date.</summary>
     public static async Task CreateVerifyAndRead(ScaleBlockchain chain, string scale)

@@ -19,10 +19,12 @@ public class CoreDataTests(StandIns standIns)
     {
         using var ehub = new EhubContextFactory().CreateDbContext([]);
         Assert.True(ehub.Database.EnsureCreated());
-        ehub.ApplicationAudits.Add(new EhubApplicationAudit { UserName = "op", TableName = "ehub_ticket" });
+        ehub.ApplicationAudits.AddRange(new EhubApplicationAudit { UserName = "op", TableName = "ehub_ticket" }, new EhubApplicationAudit { UserName = "op2", TableName = "ehub_ticket" });
         ehub.SaveChanges();
         using var again = new EhubContextFactory().CreateDbContext([]);
-        Assert.True(again.ApplicationAudits.Single().ActionDatetime > DateTime.UtcNow.AddMinutes(-5));
+        // Two new rows of one table go in as one MERGE; each gets back its own key and database time.
+        Assert.All(ehub.ApplicationAudits.Local, a => Assert.Equivalent(a, again.ApplicationAudits.Find(a.ApplicationAuditId)));
+        Assert.All(again.ApplicationAudits, a => Assert.True(a.ActionDatetime > DateTime.UtcNow.AddMinutes(-5)));
     }
 
     [Fact]

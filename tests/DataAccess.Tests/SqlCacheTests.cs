@@ -56,6 +56,14 @@ public class SqlCacheTests
         Run(connection, "INSERT INTO Tickets (Truck, Net) VALUES ('T3', 700)");
         var sync = await factory.SynchronizeAsync(["Tickets"], bidirectional: false);
         Assert.Equal(3, sync!.TableResults["Tickets"].RecordsProcessed);
+        // With the server out of reach, a ticket goes into the copy, which numbers it on from the copied rows.
+        using (var offline = new OfflineCapableConnectionFactory(Settings.Sql(Settings.FreePort()), local).CreateConnection(1))
+        {
+            await offline.OpenAsync();
+            var insert = offline.CreateCommand();
+            insert.CommandText = "INSERT INTO Tickets (Truck, Net) VALUES ('T4', 500); SELECT Id FROM Tickets WHERE Truck = 'T4'";
+            Assert.Equal(4L, await insert.ExecuteScalarAsync());
+        }
 
         using var cache = new CacheManager(connection, Path.Combine(Settings.Dir, Guid.NewGuid().ToString("N") + ".db"), NullLogger<CacheManager>.Instance,
             new CacheConfigurationBuilder().AddTables("Tickets").PreferCacheWhenOnline().Build());

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using BRIBERIX.Core.Agent.WebServer;
 using BRIBERIX.Core.Helper.Configuration;
 using BRIBERIX.Core.Helper.Logging;
+using Microsoft.Extensions.Configuration;
 
 namespace Foundation.Tests;
 
@@ -35,6 +36,9 @@ public class FoundationTests
         Assert.Equal("30", ConfigurationRootHelper.GetAppSettingValue("Api:Timeout", file));
         Assert.Equal("http://127.0.0.1:1", ConfigurationRootHelper.GetAppSettingValue("Api:Url", file));
         Assert.Equal("k", ConfigurationRootHelper.GetAppSettingValue("ApiKey", file));
+        // The environment's appsettings-dev/-prod/-local.json is missing there, so appsettings.json is read instead.
+        var builder = new ConfigurationBuilder().SetBasePath(Path.GetDirectoryName(file)!);
+        Assert.Equal("30", ConfigurationRootHelper.ConfigureEnvironmentBasedSettings(builder).Build()["Api:Timeout"]);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using BRIBERIX.Core.Agent.Runtime;
 using BRIBERIX.Core.Cache;
@@ -123,7 +124,14 @@ public sealed class Smtp : IDisposable
         ["smtp_username"] = "alerts", ["smtp_password"] = "secret", ["smtp_enable_ssl"] = "false"
     };
 
-    public string[] Mails => Directory.Exists(Path.Combine(_dir, "new")) ? Directory.GetFiles(Path.Combine(_dir, "new")).Select(File.ReadAllText).ToArray() : [];
+    /// <summary>The mails received, each body decoded (System.Net.Mail sends UTF-8 text as base64).</summary>
+    public string[] Mails => Directory.Exists(Path.Combine(_dir, "new")) ? Directory.GetFiles(Path.Combine(_dir, "new")).Select(File.ReadAllText).Select(Decoded).ToArray() : [];
+
+    public static string Decoded(string mail)
+    {
+        var split = mail.IndexOf("\n\n");
+        return mail[..split].Contains("Content-Transfer-Encoding: base64") ? mail[..split] + "\n\n" + Encoding.UTF8.GetString(Convert.FromBase64String(mail[(split + 2)..])) : mail;
+    }
 
     public void Dispose()
     {

@@ -47,6 +47,7 @@ public class FragmentChainTests
         var mail = Assert.Single(smtp.Mails);
         Assert.Contains("Subject: Agent Monitor Alert - 1 Agent Offline", mail);
         Assert.Contains("To: ops@site.example", mail);
+        Assert.Contains("Offline Duration: 30 minutes", mail);
 
         results = await Run(chain, parameters, job: job);
         Assert.Equal("No new notifications (throttled)", (string?)results["agent_offline_email_alert"]["OutputData"]!["email_result"]!["Subject"]);
@@ -79,10 +80,12 @@ public class FragmentChainTests
         using var smtp = new Smtp();
         var results = await Run("ErrorDetectionFragment,EmailAlertFragment", new(smtp.Parameters("web@site.example"))
         {
-            ["url_check_result"] = """{"url":"http://127.0.0.1:9/","status":"error","error_message":"Connection refused","response_time_ms":3.5}"""
+            ["url_check_result"] = """{"url":"http://127.0.0.1:9/","status":"success","http_status_code":404,"response_time_ms":812}"""
         });
         Assert.Equal(true, (bool?)results["error_detection"]["OutputData"]!["error_analysis"]!["has_error"]);
-        Assert.Contains("http://127.0.0.1:9/", Assert.Single(smtp.Mails));
+        var mail = Assert.Single(smtp.Mails);
+        Assert.Contains("Subject: URL Monitor Alert - WARNING - http://127.0.0.1:9/", mail);
+        Assert.Contains("Response Time: 812ms", mail);
     }
 
     [Fact]

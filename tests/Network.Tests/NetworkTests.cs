@@ -78,6 +78,7 @@ public sealed class Site : IAsyncLifetime
         }));
         QueenCache = new FileCacheService(Path.Combine(Folder, Queen));
         QueenCache.Set("queen_bee_data", new Dictionary<string, object> { ["current_queen"] = Queen, ["am_i_queen"] = true, ["hive_size"] = 2 }, TimeSpan.FromHours(1));
+        foreach (var hash in new[] { Worker, Device }) QueenCache.Set($"agent_info_{hash}", new { hive_id = "hive-1" }, TimeSpan.FromHours(1));
         Portal = new Proc(null, "PortalStandIn.dll", new(), "--urls", Address, "--seed", seed);
         Assert.True(Portal.WaitFor("listening on"));
         QueenAgent = Agent(Queen);
@@ -233,6 +234,7 @@ public class NetworkTests(Site site) : IClassFixture<Site>
         var cache = await local.GetLocalHiveCacheAsync(site.Queen);
         Assert.True(cache!.HasQueenData);
         Assert.Equal(site.Queen, (string?)((JObject)cache.QueenBeeData!)["current_queen"]);
+        Assert.Equal(2L, cache.Statistics["agent_info_count"]);
         var hive = Assert.Single(await local.GetAllLocalHivesAsync());
         Assert.Equal(site.Queen, hive.QueenHash);
     }

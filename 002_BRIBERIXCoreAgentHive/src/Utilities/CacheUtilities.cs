@@ -36,7 +36,7 @@ public static class CacheUtilities
             {
                 // The hashes come from UDP discovery, the agent_info_ keys and the current queen,
                 // so an entry may be missing; a null value is skipped.
-                var agentInfo = cacheService.Get<dynamic?>($"agent_info_{agentHash}");
+                var agentInfo = cacheService.Get<object?>($"agent_info_{agentHash}");
                 if (agentInfo != null)
                 {
                     try
@@ -150,9 +150,9 @@ public static class CacheUtilities
         try
         {
             // For FileCacheService, we need to access the cache directory (most efficient local approach)
-            if (cacheService is FileCacheService)
+            if (cacheService is FileCacheService fileCache)
             {
-                var cacheDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRIBERIX.Core.Agent", "cache");
+                var cacheDir = fileCache.GetCacheDirectoryStats().CacheDirectory;
                 if (System.IO.Directory.Exists(cacheDir))
                 {
                     // A pattern such as "agent_info_*" becomes "agent_info_*.cache", so only files
@@ -243,7 +243,7 @@ public static class CacheUtilities
         {
             // A key counts as existing only when its value is not null. Any exception reads as
             // "does not exist".
-            var value = cacheService.Get<dynamic?>(key);
+            var value = cacheService.Get<object?>(key);
             return value != null;
         }
         catch
@@ -360,6 +360,11 @@ public static class CacheUtilities
                 {
                     return value?.ToString() ?? null;
                 }
+            }
+            // The file and SQLite caches give the value back as a JsonElement.
+            else if (obj is System.Text.Json.JsonElement element)
+            {
+                return element.TryGetProperty(propertyName, out var value) ? value.ToString() : null;
             }
             else if (obj != null)
             {

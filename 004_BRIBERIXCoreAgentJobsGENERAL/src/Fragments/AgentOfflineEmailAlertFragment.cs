@@ -405,9 +405,9 @@ Offline Agents (New Alert): {offlineAgents.Count}{throttlingInfo}
             foreach (var agent in offlineAgents.OrderBy(a => a.LastStart))
             {
                 // Offline duration is measured from LastStart, not from a last-seen time. For
-                // example, LastStart 09:00 and now 10:30 gives "90 minutes (1.5 hours)". The
-                // subtraction assumes LastStart is UTC.
-                var offlineDuration = now - agent.LastStart;
+                // example, LastStart 09:00 and now 10:30 gives "90 minutes (1.5 hours)". LastStart
+                // is Central time, as AgentStatusCheckFragment reads it, so now is taken in CST.
+                var offlineDuration = TimeZoneInfo.ConvertTimeFromUtc(now, TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time")) - agent.LastStart;
                 var agentName = agent.Name ?? "Unknown";
                 // The hash is cut to at most 8 characters so shorter hashes still render.
                 var shortHash = agent.Hash.Substring(0, Math.Min(8, agent.Hash.Length)) + "...";
@@ -417,7 +417,7 @@ Offline Agents (New Alert): {offlineAgents.Count}{throttlingInfo}
 🔴 {agentName}
    Hash: {shortHash}
    IP Address: {ipAddress}
-   Last Start: {agent.LastStart:yyyy-MM-dd HH:mm:ss} UTC
+   Last Start: {agent.LastStart:yyyy-MM-dd HH:mm:ss} CST
    Offline Duration: {offlineDuration.TotalMinutes:F0} minutes ({offlineDuration.TotalHours:F1} hours)
 ";
             }

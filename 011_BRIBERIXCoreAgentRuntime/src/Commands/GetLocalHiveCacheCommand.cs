@@ -88,12 +88,12 @@ public class GetLocalHiveCacheCommand : BaseRealtimeCommand
             var additionalAgentData = new Dictionary<string, object>();
             
             // We'll try to scan for other agent info cache entries
-            if (_cacheService is FileCacheService)
+            if (_cacheService is FileCacheService fileCache)
             {
                 try
                 {
                     // Get all cache files in the cache directory
-                    var cacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRIBERIX.Core.Cache");
+                    var cacheDir = fileCache.GetCacheDirectoryStats().CacheDirectory;
                     if (Directory.Exists(cacheDir))
                     {
                         var cacheFiles = Directory.GetFiles(cacheDir, "agent_info_*.cache");

@@ -70,26 +70,39 @@ namespace BRIBERIX.Core.Agent.Runtime.JobFragments
         /// </summary>
         public T? GetSharedData<T>(string key, T? defaultValue = default)
         {
-            // Returns defaultValue when the key is missing, the stored value is null, or it is not
-            // a T. The is check does no numeric conversion, so an int stored and read as long
-            // gives the default. Text (a job parameter) is read as the T asked for when it parses
-            // as one, so "8080" reads as an int, "false" as a bool and JSON as a dictionary.
+            // Returns defaultValue when the key is missing, the stored value is null, or it can't
+            // be read as a T. Any convertible value is read as the T asked for, so a long (a whole
+            // number back from JSON) reads as an int, text (a job parameter) "8080" as an int and
+            // "false" as a bool. A dictionary (also a JSON object read as one) gives its whole
+            // numbers that fit as ints, as the fragments that set such dictionaries store them.
             if (SharedData.TryGetValue(key, out var value) && value is T typedValue)
             {
-                return typedValue;
+                return WithIntegers(typedValue);
             }
-            if (value is string text && typeof(IConvertible).IsAssignableFrom(Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)))
+            if (value is IConvertible convertible && typeof(IConvertible).IsAssignableFrom(Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)))
             {
-                try { return (T)Convert.ChangeType(text, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
+                try { return (T)Convert.ChangeType(convertible, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
                 catch (OverflowException) { }
+                catch (InvalidCastException) { }
             }
             else if (value is string json && json.TrimStart().StartsWith('{'))
             {
-                try { return JsonConvert.DeserializeObject<T>(json); }
+                try { return WithIntegers(JsonConvert.DeserializeObject<T>(json)); }
                 catch (JsonException) { }
             }
             return defaultValue;
+        }
+
+        /// <summary>
+        /// Gives a dictionary's whole numbers that fit (long when read back from JSON) as ints.
+        /// </summary>
+        private static T? WithIntegers<T>(T? value)
+        {
+            if (value is Dictionary<string, object> dictionary)
+                foreach (var entry in dictionary.Where(e => e.Value is long number && number is >= int.MinValue and <= int.MaxValue).ToList())
+                    dictionary[entry.Key] = (int)(long)entry.Value;
+            return value;
         }
 
         /// <summary>

@@ -261,7 +261,8 @@ namespace BRIBERIX.Core.Cache.Sql;
                         DATA_TYPE, 
                         CHARACTER_MAXIMUM_LENGTH, 
                         IS_NULLABLE,
-                        COLUMN_DEFAULT
+                        COLUMN_DEFAULT,
+                        COLUMNPROPERTY(OBJECT_ID(QUOTENAME(TABLE_SCHEMA) + '.' + QUOTENAME(TABLE_NAME)), COLUMN_NAME, 'IsIdentity') AS IS_IDENTITY
                     FROM INFORMATION_SCHEMA.COLUMNS 
                     WHERE TABLE_NAME = @tableName 
                     ORDER BY ORDINAL_POSITION", sqlConnection);
@@ -280,7 +281,9 @@ namespace BRIBERIX.Core.Cache.Sql;
                     var sqliteType = ConvertSqlServerTypeToSQLite(dataType);
                     var nullableText = isNullable ? "" : " NOT NULL";
                     
-                    columns.Add($"{QuoteSQLiteIdentifier(columnName)} {sqliteType}{nullableText}");
+                    // The server's IDENTITY column becomes SQLite's INTEGER PRIMARY KEY, so a row
+                    // inserted offline without it is numbered by SQLite.
+                    columns.Add($"{QuoteSQLiteIdentifier(columnName)} {(reader["IS_IDENTITY"] is 1 ? "INTEGER PRIMARY KEY" : sqliteType + nullableText)}");
                 }
                 
                 // No rows means the server has no such table or it is not visible; creation is

@@ -29,8 +29,8 @@ public class ConfigurationRootHelper
         {
             try
             {
-                // The explicit file is added as required, and it is the only file considered on
-                // this path. The environment-based files are skipped.
+                // The explicit file is added as required, and the environment-based files are
+                // skipped; only if it is missing is appsettings.json read instead (below).
                 configurationBuilder.AddJsonFile(explicitFileName);
                 LoggingHelper<ConfigurationRootHelper>.LogInformation($"Loading {explicitFileName} (explicitly specified)");
                 settingsLoaded = true;
@@ -70,6 +70,15 @@ public class ConfigurationRootHelper
             {
                 LoggingHelper<ConfigurationRootHelper>.LogError($"Failed to load environment-specific configuration: {ex.Message}");
             }
+        }
+
+        // AddJsonFile only records the file and Build opens it, so a chosen file that is missing is
+        // taken out again here and counts as not loaded.
+        if (settingsLoaded && configurationBuilder.Sources[^1] is FileConfigurationSource chosen
+            && !(chosen.FileProvider ?? configurationBuilder.GetFileProvider()).GetFileInfo(chosen.Path!).Exists)
+        {
+            configurationBuilder.Sources.Remove(chosen);
+            settingsLoaded = false;
         }
 
         // Fallback to base appsettings.json if no environment-specific file was loaded

@@ -1,9 +1,10 @@
 // Stands in for Microsoft SQL Server: one client session's T-SQL, run on a SQLite file. A small
 // interpreter takes the batch apart (IF/ELSE, BEGIN…END, DECLARE, SET, EXEC, RETURN, CREATE
-// PROCEDURE, SELECT @var = …), turns each statement into SQLite's dialect ([dbo].[X], TOP n,
-// IDENTITY, N'…', string +, CAST types, OUTPUT INSERTED.x, GETDATE() …), answers catalog lookups (sys.*,
-// INFORMATION_SCHEMA.*) from SQLite's own catalog and maps maintenance commands to SQLite's own
-// work (ANALYZE, REINDEX, VACUUM, PRAGMA integrity_check).
+// PROCEDURE, SELECT @var = …, MERGE … USING (VALUES …) … INSERT), turns each statement into
+// SQLite's dialect ([dbo].[X], TOP n, IDENTITY, N'…', string +, CAST types, OUTPUT INSERTED.x,
+// GETDATE() …), answers catalog lookups (sys.*, INFORMATION_SCHEMA.*) from SQLite's own catalog
+// and maps maintenance commands to SQLite's own work (ANALYZE, REINDEX, VACUUM, PRAGMA
+// integrity_check).
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 
@@ -243,7 +244,8 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
             if (k.Kind != K.Word || depth > 0) continue;
             if (k.Is("CASE")) { cases++; continue; }
             if (k.Is("END") && cases > 0) { cases--; continue; }
-            if (i == from || cases > 0 || !Starters.Contains(k.Text)) continue;
+            // MERGE ends only at its ';', which T-SQL requires; its INSERT is part of it.
+            if (i == from || cases > 0 || first == "MERGE" || !Starters.Contains(k.Text)) continue;
             if (k.Is("SELECT") && (first == "INSERT" || t[i - 1].Is("UNION") || t[i - 1].Is("ALL") || t[i - 1].Is("EXCEPT") || t[i - 1].Is("INTERSECT"))) continue;
             if ((k.Is("SET") && first == "UPDATE") || ((k.Is("DROP") || k.Is("SET")) && first == "ALTER")) continue;
             return i;
@@ -354,6 +356,7 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
                 Sqlite("REINDEX " + Emit(isIndex ? new List<Tok> { t[2] with { Kind = K.Quoted } } : Translate(t.GetRange(on + 1, (action < 0 ? t.Count : action) - on - 1))));
                 return true;
             case "SELECT" when AssignmentStart(t) > 0: AssignSelect(t); return true;
+            case "MERGE": Merge(t); return true;
             default:
                 var rs = RunSql(t, out long count);
                 if (rs != null) _out.Add(rs);
@@ -435,6 +438,50 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
                         : current is double || value is double ? Convert.ToDouble(current) + Convert.ToDouble(value) : (object)(Convert.ToInt64(current) + Convert.ToInt64(value));
                 Assign(targets[i].Name, value);
             }
+    }
+
+    // MERGE target USING (VALUES (…), …) AS alias (columns) ON condition WHEN NOT MATCHED THEN
+    // INSERT (…) VALUES (…) [OUTPUT …], EF Core's multi-row insert: each source row runs as an
+    // INSERT … SELECT with its values in place of alias.column, skipped where a target row meets the
+    // condition; the OUTPUT rows come back as one result set, in source order.
+    private void Merge(List<Tok> t)
+    {
+        var unsupported = new TSqlException(102, "Incorrect syntax near 'MERGE': the stand-in runs MERGE … USING (VALUES …) … WHEN NOT MATCHED THEN INSERT … only.");
+        int at = t[1].Is("INTO") ? 2 : 1, usingAt = t.FindIndex(x => x.Is("USING"));
+        if (usingAt < 0 || usingAt + 2 >= t.Count || !t[usingAt + 2].Is("VALUES")) throw unsupported;
+        int close = Match(t, usingAt + 1), aliasAt = t[close + 1].Is("AS") ? close + 2 : close + 1, onAt = Match(t, aliasAt + 1) + 1;
+        int when = t.FindIndex(onAt, x => x.Is("WHEN")), insertAt = t.FindIndex(onAt, x => x.Is("INSERT"));
+        if (when < 0 || !t[when + 1].Is("NOT") || insertAt < 0 || !t[insertAt - 1].Is("THEN") || t.FindIndex(insertAt, x => x.Is("WHEN")) >= 0) throw unsupported;
+        int valuesAt = Match(t, insertAt + 1) + 1, outputAt = t.FindIndex(valuesAt, x => x.Is("OUTPUT"));
+        var names = SplitTopLevel(t, aliasAt + 2, onAt - 1, ",").Select(c => c[0].Text).ToList();
+        ResultSet? all = null;
+        long total = 0;
+        foreach (var row in SplitTopLevel(t, usingAt + 3, close, ","))
+        {
+            var values = SplitTopLevel(row, 1, row.Count - 1, ",");
+            // t[from..to) with alias.column replaced by the row's value; in OUTPUT a bare alias.column keeps its name.
+            List<Tok> Bind(int from, int to, bool named)
+            {
+                var o = new List<Tok>();
+                for (int i = from; i < to; i++)
+                {
+                    int k = i + 2 < to && t[i].Is(t[aliasAt].Text) && t[i + 1].IsOp(".") ? names.FindIndex(n => t[i + 2].Is(n)) : -1;
+                    if (k < 0) { o.Add(t[i]); continue; }
+                    o.Add(new Tok(K.Op, "(")); o.AddRange(values[k]); o.Add(new Tok(K.Op, ")"));
+                    if (named && (i + 3 == to || t[i + 3].IsOp(","))) { o.Add(new Tok(K.Word, "AS")); o.Add(new Tok(K.Quoted, names[k])); }
+                    i += 2;
+                }
+                return o;
+            }
+            var insert = Tokenize("INSERT INTO").Concat(t.GetRange(at, NameEnd(t, at) - at)).Concat(t.GetRange(insertAt + 1, valuesAt - insertAt - 1))
+                .Concat(outputAt < 0 ? new() : Bind(outputAt, t.Count, true)).Concat(Tokenize("SELECT")).Concat(Bind(valuesAt + 2, Match(t, valuesAt + 1), false))
+                .Concat(Tokenize("WHERE NOT EXISTS (SELECT 1 FROM")).Concat(t.GetRange(at, usingAt - at)).Concat(Tokenize("WHERE")).Concat(Bind(onAt + 1, when, false)).Concat(Tokenize(")")).ToList();
+            var rs = RunSql(insert, out long count);
+            total += count;
+            if (all == null) all = rs; else all.Rows.AddRange(rs!.Rows);
+        }
+        if (all != null) _out.Add(all);
+        else if (!_noCount) _out.Add(total);
     }
 
     // The index after a dotted name (a, a.b, [a].[b].[c]) that starts at `at`.
