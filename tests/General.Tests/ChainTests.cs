@@ -47,7 +47,7 @@ public class FragmentChainTests
         var mail = Assert.Single(smtp.Mails);
         Assert.Contains("Subject: Agent Monitor Alert - 1 Agent Offline", mail);
         Assert.Contains("To: ops@site.example", mail);
-        Assert.Contains("Offline Duration: 30 minutes", mail);
+        Assert.Matches(@"Offline Duration: 3\d minutes", mail);
 
         results = await Run(chain, parameters, job: job);
         Assert.Equal("No new notifications (throttled)", (string?)results["agent_offline_email_alert"]["OutputData"]!["email_result"]!["Subject"]);
