@@ -1,7 +1,4 @@
-using System.Diagnostics;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text;
 using BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments;
 using BRIBERIX.Core.Agent.Runtime.Commands;
 using BRIBERIX.Core.Agent.Runtime.JobFragments;
@@ -9,6 +6,7 @@ using BRIBERIX.Core.Cache;
 using BRIBERIX.Core.Device.Subscription;
 using BRIBERIX.Core.Helper.Agent;
 using BRIBERIX.Core.Helper.Http;
+using General.Tests;
 using Microsoft.Extensions.Configuration;
 
 /// <summary>
@@ -120,31 +118,23 @@ public class AgentTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task AlertFragment_HandedToAnOnlineAgent_MailsFromThere()
     {
-        var port = Proc.FreePort();
-        var mail = Path.Combine(site.Folder, "mail");
-        using var smtp = Process.Start("/usr/bin/python3", ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", mail]);
-        SpinWait.SpinUntil(() => { try { using var client = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 10000);
+        using var smtp = new Smtp();
         var cache = new MemoryCacheService();
         cache.Set("udp_discovered_agents", new List<string> { site.B }, TimeSpan.FromMinutes(5));
         cache.Set($"agent_info_{site.B}", new { AgentHash = site.B }, TimeSpan.FromMinutes(5));
         var local = $"agent-d-{Environment.ProcessId}";
-        var context = new FragmentContext { AgentHash = local, CacheService = cache, ShardGroupId = "alert", SharedData =
-        {
-            ["original_agent_hash"] = local, ["smtp_server"] = "127.0.0.1", ["smtp_port"] = port.ToString(), ["smtp_password"] = "secret", ["smtp_enable_ssl"] = "false",
-            ["error_analysis"] = new Dictionary<string, object> { ["should_send_alert"] = true, ["email_to_send_to"] = "web@site.example", ["url"] = "http://127.0.0.1:9/",
-                ["error_summary"] = "HTTP 500 error", ["error_severity"] = "critical", ["response_time_ms"] = 812 }
-        } };
-        try
-        {
-            var result = await new EmailAlertFragment().ExecuteAsync(context);
-            Assert.Equal(site.B, result.OutputData["remote_agent"]);
-            Assert.True(site.AgentB.WaitFor($"Direct message BaseDirectCommand from {site.B}"));
-            Assert.True(SpinWait.SpinUntil(() => Directory.Exists(Path.Combine(mail, "new")) && Directory.GetFiles(Path.Combine(mail, "new")).Length > 0, 60000));
-            var sent = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(mail, "new"))));
-            Assert.Contains("Subject: URL Monitor Alert - CRITICAL - http://127.0.0.1:9/", sent);
-            Assert.Contains("Response Time: 812ms", Encoding.UTF8.GetString(Convert.FromBase64String(sent[(sent.IndexOf("\n\n") + 2)..])));
-        }
-        finally { smtp?.Kill(); }
+        var context = new FragmentContext { AgentHash = local, CacheService = cache, ShardGroupId = "alert", SharedData = smtp.Parameters("web@site.example").ToDictionary(p => p.Key, p => (object)p.Value) };
+        context.SharedData["original_agent_hash"] = local;
+        context.SharedData["error_analysis"] = new Dictionary<string, object> { ["should_send_alert"] = true, ["email_to_send_to"] = "web@site.example", ["url"] = "http://127.0.0.1:9/",
+            ["error_summary"] = "HTTP 500 error", ["error_severity"] = "critical", ["response_time_ms"] = 812 };
+
+        var result = await new EmailAlertFragment().ExecuteAsync(context);
+        Assert.Equal(site.B, result.OutputData["remote_agent"]);
+        Assert.True(site.AgentB.WaitFor($"Direct message BaseDirectCommand from {site.B}"));
+        Assert.True(SpinWait.SpinUntil(() => smtp.Mails.Length > 0, 60000));
+        var mail = Assert.Single(smtp.Mails);
+        Assert.Contains("Subject: URL Monitor Alert - CRITICAL - http://127.0.0.1:9/", mail);
+        Assert.Contains("Response Time: 812ms", mail);
     }
 
     [Fact]

@@ -6,17 +6,18 @@ using BRIBERIX.Core.Device.Subscription;
 /// <summary>
 /// StartSshTunnel / StopSshTunnel reach the agent's SshRunner, which connects to
 /// remote.tunnelhost.example and binds 203.0.113.10 there. So it all runs in a network namespace of
-/// its own: /etc/netns/NS/hosts names 10.91.0.1 (veth with the default route) as the tunnel host,
-/// 203.0.113.10 is on its lo, and OpenSSH's sshd, the portal stand-in, the agent and the hub client
-/// (this program's "ssh" mode) run in it. The namespace, hosts file, user and processes are removed
-/// afterwards.
+/// its own (Netns): /etc/netns/NS/hosts names 10.91.0.1 (veth with the default route) as the tunnel
+/// host, 203.0.113.10 is on its lo, and OpenSSH's sshd, the portal stand-in, the agent and the hub
+/// client (this program's "ssh" mode) run in it. The namespace, hosts file, user and processes are
+/// removed afterwards.
 /// </summary>
 public class SshTunnelTests
 {
     [Fact]
     public void StartSshTunnel_ForwardsRemotePort5900ToForwardedPort_StopSshTunnelEndsIt()
     {
-        var ns = $"ssh{Environment.ProcessId}";
+        using var net = new Netns(91);
+        var ns = net.Name;
         var user = $"tunnel{Environment.ProcessId}";
         var folder = Directory.CreateTempSubdirectory("ssh-tunnel").FullName;
         var portal = "http://127.0.0.1:5080";
@@ -24,10 +25,7 @@ public class SshTunnelTests
         Proc? standIn = null, agent = null;
         try
         {
-            Assert.Equal("", Run("ip", $"netns add {ns}"));
-            foreach (var args in new[] { "link set lo up", "link add v0 type veth peer name v1", "addr add 10.91.0.1/24 dev v0",
-                "link set v1 up", "link set v0 up", "route add default dev v0", "addr add 203.0.113.10/32 dev lo" })
-                Assert.Equal("", Run("ip", $"-n {ns} {args}"));
+            Assert.Equal("", Run("ip", $"-n {ns} addr add 203.0.113.10/32 dev lo"));
             Directory.CreateDirectory($"/etc/netns/{ns}");
             File.WriteAllText($"/etc/netns/{ns}/hosts", "127.0.0.1 localhost\n10.91.0.1 remote.tunnelhost.example\n");
             Assert.Equal("", Run("useradd", $"-m -s /bin/sh {user}"));
@@ -61,7 +59,6 @@ public class SshTunnelTests
             standIn?.Dispose();
             if (sshd != null) { sshd.Kill(true); sshd.WaitForExit(); }
             Run("userdel", $"-r {user}");
-            Run("ip", $"netns del {ns}");
             if (Directory.Exists($"/etc/netns/{ns}")) Directory.Delete($"/etc/netns/{ns}", true);
             Directory.Delete(folder, true);
         }

@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using BRIBERIX.Core.Agent.Runtime;
 using BRIBERIX.Core.Cache;
@@ -28,7 +25,7 @@ public static class Agent
 
     static Agent()
     {
-        var port = FreePort();
+        var port = Proc.FreePort();
         Environment.SetEnvironmentVariable("BRIBERIX_ApiBaseAddress", $"http://127.0.0.1:{port}");
         LoggingHelper.UseAsyncDispatch = false;
         LoggingHelper.AddBaseLogger(new Recorder());
@@ -39,7 +36,7 @@ public static class Agent
         Portal = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "PortalStandIn.dll"), "--urls", $"http://127.0.0.1:{port}", "--seed", seed]) { RedirectStandardOutput = true })!;
         Portal.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Portal.Kill(true);
-        WaitForPort(port);
+        Proc.WaitForPort(port);
     }
 
     /// <summary>
@@ -78,64 +75,10 @@ public static class Agent
         for (var i = 0; i < seconds * 10 && !done(); i++) await Task.Delay(100);
     }
 
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    public static void WaitForPort(int port)
-    {
-        for (var i = 0; i < 300; i++, Thread.Sleep(100))
-        {
-            try { using var client = new TcpClient("127.0.0.1", port); return; } catch (SocketException) { }
-        }
-        throw new TimeoutException($"nothing listens on {port}");
-    }
-
     private class Recorder : BaseLogger
     {
         public override void LogInformation(string message) => Lines.Enqueue(message);
         public override void LogWarning(string message) => Lines.Enqueue(message);
         public override void LogError(string message) => Lines.Enqueue(message);
-    }
-}
-
-/// <summary>
-/// Debian's aiosmtpd on a free loopback port, keeping what arrives in a Maildir.
-/// </summary>
-public sealed class Smtp : IDisposable
-{
-    private readonly Process _server;
-    private readonly string _dir = Path.Combine(Directory.CreateTempSubdirectory("general-smtp").FullName, "mail");
-    public int Port { get; } = Agent.FreePort();
-
-    public Smtp()
-    {
-        _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{Port}", "-c", "aiosmtpd.handlers.Mailbox", _dir]))!;
-        Agent.WaitForPort(Port);
-    }
-
-    /// <summary>The job parameters that send the alert mails here.</summary>
-    public Dictionary<string, string> Parameters(string to) => new()
-    {
-        ["email_to_send_alert_to"] = to, ["smtp_server"] = "127.0.0.1", ["smtp_port"] = Port.ToString(),
-        ["smtp_username"] = "alerts", ["smtp_password"] = "secret", ["smtp_enable_ssl"] = "false"
-    };
-
-    /// <summary>The mails received, each body decoded (System.Net.Mail sends UTF-8 text as base64).</summary>
-    public string[] Mails => Directory.Exists(Path.Combine(_dir, "new")) ? Directory.GetFiles(Path.Combine(_dir, "new")).Select(File.ReadAllText).Select(Decoded).ToArray() : [];
-
-    public static string Decoded(string mail)
-    {
-        var split = mail.IndexOf("\n\n");
-        return mail[..split].Contains("Content-Transfer-Encoding: base64") ? mail[..split] + "\n\n" + Encoding.UTF8.GetString(Convert.FromBase64String(mail[(split + 2)..])) : mail;
-    }
-
-    public void Dispose()
-    {
-        _server.Kill();
-        _server.WaitForExit();
     }
 }

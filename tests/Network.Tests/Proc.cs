@@ -50,5 +50,15 @@ public sealed class Proc : IDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
+    /// <summary>Waits until something listens on the loopback port.</summary>
+    public static void WaitForPort(int port)
+    {
+        for (var i = 0; i < 300; i++, Thread.Sleep(100))
+        {
+            try { using var client = new TcpClient("127.0.0.1", port); return; } catch (SocketException) { }
+        }
+        throw new TimeoutException($"nothing listens on {port}");
+    }
+
     public void Dispose() { try { _process.Kill(true); _process.WaitForExit(); } catch (InvalidOperationException) { } }
 }
