@@ -330,7 +330,8 @@ public class WebSocketClient
 
         try
         {
-            if (_clientWebSocket != null && _clientWebSocket.State == WebSocketState.Open)
+            // A close the server began is answered too, so the socket ends Closed and the reconnect builds a new one.
+            if (_clientWebSocket != null && (_clientWebSocket.State == WebSocketState.Open || _clientWebSocket.State == WebSocketState.CloseReceived))
             {
                 await _clientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Server disconnected", CancellationToken.None);
             }

@@ -22,7 +22,10 @@ public class FragmentChainTests
         job ??= Agent.Job<TestAgentVerificationJob>(agentHash, parameters);
         job.CallerHash = caller;
         await job.Tick();
-        await Agent.Until(() => received.Count >= (results ?? fragments.Split(',').Length + 1), 10);
+        var expected = results ?? fragments.Split(',', StringSplitOptions.RemoveEmptyEntries).Length + 1;
+        await Agent.Until(() => received.Count >= expected, 10);
+        // A chain brings all its results; a run given its count waits as long for them and may get fewer.
+        Assert.True(results != null || received.Count >= expected, $"{received.Count} of {expected} results");
         return received.Select(r => JsonNode.Parse(r)!).ToDictionary(r => ((string)r["FragmentId"]!)[..((string)r["FragmentId"]!).LastIndexOf('_')]);
     }
 
@@ -120,6 +123,8 @@ public class FragmentChainTests
         });
         Assert.True(Success(results["db_connection_verify"]), (string?)results["db_connection_verify"]["ErrorMessage"]);
         Assert.True(Success(results["db_maintenance_exec"]), (string?)results["db_maintenance_exec"]["ErrorMessage"]);
+        Assert.Equal("[\"Update Statistics\",\"Rebuild Fragmented Indexes (0 indexes)\",\"Database Integrity Check\"]",
+            results["db_maintenance_exec"]["OutputData"]!["maintenance_result"]!["operations"]!.ToJsonString());
     }
 
     [Fact]
@@ -138,6 +143,6 @@ public class FragmentChainTests
     public async Task HardwareSpecificTest_RunsOnlyOnScaleAgents()
     {
         Assert.True(Success((await Run("HardwareSpecificTestFragment", new(), "SCALE_agent-0001"))["hardware_specific_test"]));
-        Assert.DoesNotContain("hardware_specific_test", (await Run("HardwareSpecificTestFragment", new(), "agent-office-0001", results: 1)).Keys);
+        Assert.DoesNotContain("hardware_specific_test", (await Run("HardwareSpecificTestFragment", new(), "agent-office-0001", results: 2)).Keys);
     }
 }

@@ -25,6 +25,6 @@ public class NetnsTests
 
         Assert.Contains("CONNECTED True", output);
         Assert.Contains("RECONNECTED True", output);
-        Assert.Contains("after restart", output);
+        Assert.Contains(output.Split('\n'), l => l.StartsWith("GOT ") && l.Contains("after restart"));
     }
 }

@@ -32,13 +32,17 @@ public static class Program
                 _ = server.StartAsync();
                 var client = new WebSocketClient(uri);
                 var got = false;
-                client.OnMessageReceived += m => { got |= m.Contains("after restart"); Console.WriteLine($"GOT {m}"); };
+                client.OnMessageReceived += m => { Console.WriteLine($"GOT {m}"); got |= m.Contains("after restart"); };
                 await client.ConnectAsync();
                 Console.WriteLine($"CONNECTED {client.IsConnected}");
                 await server.StopAsync();
                 await Task.Delay(int.Parse(args[2]));
                 server = new WebSocketServer(int.Parse(args[1]));
                 _ = server.StartAsync();
+                SpinWait.SpinUntil(() => client.IsConnected, 30000);
+                // The server now closes the connection cleanly, as its stale-connection cleanup does.
+                await server.CleanupStaleConnectionsAsync(0);
+                SpinWait.SpinUntil(() => !client.IsConnected, 5000);
                 Console.WriteLine($"RECONNECTED {SpinWait.SpinUntil(() => client.IsConnected, 30000)}");
                 var other = new WebSocketClient(uri);
                 await other.ConnectAsync();
