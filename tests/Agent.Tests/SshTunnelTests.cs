@@ -25,12 +25,12 @@ public class SshTunnelTests
         Proc? standIn = null, agent = null;
         try
         {
-            Assert.Equal("", Run("ip", $"-n {ns} addr add 203.0.113.10/32 dev lo"));
+            Netns.Run("ip", $"-n {ns} addr add 203.0.113.10/32 dev lo");
             Directory.CreateDirectory($"/etc/netns/{ns}");
             File.WriteAllText($"/etc/netns/{ns}/hosts", "127.0.0.1 localhost\n10.91.0.1 remote.tunnelhost.example\n");
-            Assert.Equal("", Run("useradd", $"-m -s /bin/sh {user}"));
-            Assert.Equal("", Run("chpasswd", "", $"{user}:pass-{ns}\n"));
-            Assert.Equal("", Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {folder}/host_key"));
+            Netns.Run("useradd", $"-m -s /bin/sh {user}");
+            Netns.Run("chpasswd", "", $"{user}:pass-{ns}\n");
+            Netns.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {folder}/host_key");
             File.WriteAllText($"{folder}/sshd_config", $"ListenAddress 10.91.0.1\nHostKey {folder}/host_key\nPidFile none\nUsePAM no\n" +
                 $"PasswordAuthentication yes\nGatewayPorts clientspecified\nAllowUsers {user}\n");
             Directory.CreateDirectory("/run/sshd");
@@ -58,21 +58,10 @@ public class SshTunnelTests
             agent?.Dispose();
             standIn?.Dispose();
             if (sshd != null) { sshd.Kill(true); sshd.WaitForExit(); }
-            Run("userdel", $"-r {user}");
+            try { Netns.Run("userdel", $"-r {user}"); } catch (InvalidOperationException) { }
             if (Directory.Exists($"/etc/netns/{ns}")) Directory.Delete($"/etc/netns/{ns}", true);
             Directory.Delete(folder, true);
         }
-    }
-
-    /// <summary>Runs a program to its end; its error output when it fails, else "".</summary>
-    static string Run(string file, string args, string input = "")
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardError = true })!;
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode == 0 ? "" : $"{file} {args}: {error}";
     }
 }
 

@@ -12,23 +12,26 @@ sealed class Netns : IDisposable
     public Netns(int n)
     {
         Name = $"net{n}p{Environment.ProcessId}";
-        Ip($"netns add {Name}");
+        Run("ip", $"netns add {Name}");
         try
         {
             foreach (var args in new[] { $"-n {Name} link set lo up", $"-n {Name} link add v0 type veth peer name v1",
                 $"-n {Name} addr add 10.{n}.0.1/24 brd + dev v0", $"-n {Name} link set v1 up", $"-n {Name} link set v0 up", $"-n {Name} route add default dev v0" })
-                Ip(args);
+                Run("ip", args);
         }
         catch { Dispose(); throw; }
     }
 
-    static void Ip(string args)
+    /// <summary>Runs a program to its end with the input given; throws with its error output when it fails.</summary>
+    public static void Run(string file, string args, string input = "")
     {
-        using var p = Process.Start(new ProcessStartInfo("ip", args) { RedirectStandardError = true })!;
+        using var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardError = true })!;
+        p.StandardInput.Write(input);
+        p.StandardInput.Close();
         var err = p.StandardError.ReadToEnd();
         p.WaitForExit();
-        if (p.ExitCode != 0) throw new InvalidOperationException($"ip {args}: {err}");
+        if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {args}: {err}");
     }
 
-    public void Dispose() { try { Ip($"netns del {Name}"); } catch (InvalidOperationException) { } }
+    public void Dispose() { try { Run("ip", $"netns del {Name}"); } catch (InvalidOperationException) { } }
 }
