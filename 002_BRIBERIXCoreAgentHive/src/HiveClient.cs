@@ -148,6 +148,10 @@ namespace BRIBERIX.Core.Agent.Hive
 
                 // Get queen election info
                 var queenInfo = await GetQueenElectionInfoAsync(cancellationToken);
+                if (queenInfo != null && !hiveAgents.Any(a => a.AgentHash == queenInfo.QueenHash))
+                {
+                    queenInfo = null;
+                }
                 
                 var hiveInfo = new HiveInfo
                 {

@@ -41,7 +41,7 @@ public class HiveClientTests
         Assert.Equal(4, (await hive.GetAllKnownAgentHashesAsync()).Count);
 
         var stats = await hive.GetHiveStatisticsAsync();
-        Assert.Equal((2, 3, 2, 2), (stats.TotalHives, stats.TotalAgents, stats.OnlineAgents, stats.HivesWithQueens));
+        Assert.Equal((2, 3, 2, 1), (stats.TotalHives, stats.TotalAgents, stats.OnlineAgents, stats.HivesWithQueens));
 
         // The 002 extension methods scan the cache's own folder and read its JsonElement values.
         Assert.Equal(["hive-b"], await cache.GetAllHiveIdsAsync());
