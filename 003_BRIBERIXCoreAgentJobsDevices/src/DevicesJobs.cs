@@ -286,9 +286,9 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
         {
             await SendCommandAndWaitForResponse("#01");
             var response = await GetCommandResponse("#527");
-            var rfStatusParts = response.Split(' ');
-            // This takes the first space-separated token that starts with "F". If the response has
-            // no such token, the check fails without logging a frequency.
+            var rfStatusParts = response.Split(' ', '\r', '\n');
+            // This takes the first token, split at spaces and line breaks, that starts with "F". If
+            // the response has no such token, the check fails without logging a frequency.
             var freqPart = rfStatusParts.FirstOrDefault(p => p.StartsWith("F"));
             if (freqPart != null)
             {
@@ -317,9 +317,10 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
 
         private async Task<string> GetCommandResponse(string command)
         {
-            // SendCommandAndWaitForResponse already consumes whatever arrived up to its first
-            // marker match. The text gathered below is only what comes in afterwards.
-            await SendCommandAndWaitForResponse(command);
+            // The command is written here directly, so its reply is left in the buffer and is
+            // gathered below.
+            var bytesToSend = Encoding.ASCII.GetBytes(command + "\0");
+            _serialPort.Write(bytesToSend, 0, bytesToSend.Length);
             var responseBuilder = new StringBuilder();
             var startTime = DateTime.UtcNow;
 
@@ -741,6 +742,10 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
                     serialPort.Open();
 
                     serialPort.Write("STATUS\r\n");
+                    while (serialPort.BytesToRead == 0 && stopwatch.ElapsedMilliseconds < serialPort.ReadTimeout)
+                    {
+                        await Task.Delay(50);
+                    }
                     var response = serialPort.ReadExisting();
                     serialPort.Close();
 
@@ -791,6 +796,11 @@ namespace BRIBERIX.Core.Agent.Jobs.Devices
                             serialPort.Open();
 
                             serialPort.Write($"PING_{i}\r\n");
+                            var pingStart = DateTime.UtcNow;
+                            while (serialPort.BytesToRead == 0 && (DateTime.UtcNow - pingStart).TotalMilliseconds < serialPort.ReadTimeout)
+                            {
+                                await Task.Delay(50);
+                            }
                             var response = serialPort.ReadExisting();
                             serialPort.Close();
 
