@@ -43,13 +43,13 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
             try
             {
                 // Get configuration parameters
-                var dataTypesParam = this.Parameters?.GetValueOrDefault("data_types", "example_data");
+                var dataTypesParam = this.Parameters?.GetValueOrDefault("data_types", "example_data") ?? "example_data";
                 // Entries are only trimmed, never filtered, so a value like "a,,b" yields an empty
                 // type that is subscribed and counted like any other.
                 _subscribedDataTypes = dataTypesParam.Split(',').Select(t => t.Trim()).ToList();
                 // bool.Parse throws on anything other than true or false in any casing; the outer
                 // catch then logs it and the tick ends without subscribing.
-                _logReceivedData = bool.Parse(this.Parameters?.GetValueOrDefault("log_received_data", "true"));
+                _logReceivedData = bool.Parse(this.Parameters?.GetValueOrDefault("log_received_data", "true") ?? "true");
 
                 // Setup event subscriptions (only once)
                 if (!_subscriptionsSetup)

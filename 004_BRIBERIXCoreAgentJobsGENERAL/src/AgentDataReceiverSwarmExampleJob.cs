@@ -128,15 +128,14 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
             try
             {                
                 // Parse parameters
-                var dataTypesParam = Parameters?.GetValueOrDefault("data_types", "swarm_data");
-                // With no Parameters, dataTypesParam is null and Split throws. The outer catch
-                // logs the error and EndTick still runs. Entries are trimmed, so "a, b" gives "a"
-                // and "b".
+                var dataTypesParam = Parameters?.GetValueOrDefault("data_types", "swarm_data") ?? "swarm_data";
+                // With no Parameters, the default "swarm_data" is used. Entries are trimmed, so
+                // "a, b" gives "a" and "b".
                 _subscribedDataTypes = dataTypesParam.Split(',').Select(t => t.Trim()).ToList();
                 // bool.Parse accepts only "true" or "false" (case-insensitive). Any other value
                 // throws, and the whole tick is skipped.
-                _logReceivedData = bool.Parse(Parameters?.GetValueOrDefault("log_received_data", "true"));
-                UseSwarmCoordination = bool.Parse(Parameters?.GetValueOrDefault("use_swarm", "true"));
+                _logReceivedData = bool.Parse(Parameters?.GetValueOrDefault("log_received_data", "true") ?? "true");
+                UseSwarmCoordination = bool.Parse(Parameters?.GetValueOrDefault("use_swarm", "true") ?? "true");
                 
                 // Setup subscriptions (only once)
                 if (!_subscriptionsSetup)

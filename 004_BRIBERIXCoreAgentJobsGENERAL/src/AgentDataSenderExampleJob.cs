@@ -46,7 +46,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
                 _dataType = Parameters?.GetValueOrDefault("data_type", "example_data");
                 // int.Parse throws on a missing or non-numeric value. The catch logs it and the
                 // tick sends nothing.
-                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30"));
+                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30") ?? "30");
 
                 // Check if we have a target agent
                 if (string.IsNullOrEmpty(_targetAgentHash))

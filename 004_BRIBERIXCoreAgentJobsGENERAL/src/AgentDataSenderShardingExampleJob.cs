@@ -163,7 +163,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
                 // A non-numeric interval makes int.Parse throw, and the catch below turns that
                 // into a logged error with no send. An interval of 0 or less means the job sends
                 // on every tick.
-                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30"));
+                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30") ?? "30");
 
                 if (string.IsNullOrEmpty(_targetAgentHash))
                 {

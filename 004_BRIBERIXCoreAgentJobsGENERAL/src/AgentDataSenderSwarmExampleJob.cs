@@ -105,7 +105,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
             try
             {
                 // Check if swarm coordination is enabled
-                UseSwarmCoordination = bool.Parse(Parameters?.GetValueOrDefault("use_swarm", "true"));
+                UseSwarmCoordination = bool.Parse(Parameters?.GetValueOrDefault("use_swarm", "true") ?? "true");
 
                 // Initialize sharding
                 InitializeSharding();
@@ -147,7 +147,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
                 _dataType = Parameters?.GetValueOrDefault("data_type", "swarm_data");
                 // A non-numeric interval throws and is logged by the catch below. An interval of 0
                 // or less sends on every tick.
-                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30"));
+                _sendIntervalSeconds = int.Parse(Parameters?.GetValueOrDefault("send_interval_seconds", "30") ?? "30");
 
                 if (string.IsNullOrEmpty(_targetAgentHash))
                 {
