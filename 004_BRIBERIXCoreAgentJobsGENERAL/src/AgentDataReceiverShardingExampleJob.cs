@@ -120,18 +120,18 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL
             try
             {
                 // Parse parameters
-                var dataTypesParam = Parameters?.GetValueOrDefault("data_types", "sharded_data");
+                var dataTypesParam = Parameters?.GetValueOrDefault("data_types", "sharded_data") ?? "sharded_data";
                 // Parameters are re-parsed on every Tick. Subscriptions still come from the first
                 // Tick's list, but Dispose unsubscribes using whatever list the latest Tick left.
                 // Empty entries are kept: "a,,b" yields "a", "" and "b". If Parameters is null,
-                // Split is called on null, and the outer catch logs it before EndTick runs.
+                // the default "sharded_data" is used.
                 _subscribedDataTypes = dataTypesParam.Split(',')
                     .Select(t => t.Trim())
                     .ToList();
 
                 // bool.Parse accepts only "true" or "false", ignoring case and surrounding
                 // whitespace. Any other value throws into the outer catch and ends this Tick.
-                _logReceivedData = bool.Parse(Parameters?.GetValueOrDefault("log_received_data", "true"));
+                _logReceivedData = bool.Parse(Parameters?.GetValueOrDefault("log_received_data", "true") ?? "true");
 
                 // Setup event subscriptions (only once)
                 if (!_subscriptionsSetup)
