@@ -122,6 +122,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
                     // Unsubscribes using the current _subscribedDataTypes; this is the same list
                     // that was subscribed only if it was not replaced in between.
                     CleanupEventSubscriptions();
+                    _subscriptionsSetup = false;
                 }
             }
 
