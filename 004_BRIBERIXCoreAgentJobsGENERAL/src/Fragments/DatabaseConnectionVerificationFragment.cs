@@ -206,7 +206,7 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
                                 d.state_desc,
                                 d.recovery_model_desc,
                                 d.collation_name,
-                                CAST(DATABASEPROPERTYEX(d.name, 'Size') AS BIGINT) * 8 / 1024 AS size_mb
+                                (SELECT SUM(CAST(mf.size AS BIGINT)) FROM sys.master_files mf WHERE mf.database_id = d.database_id) * 8 / 1024 AS size_mb
                             FROM sys.databases d 
                             WHERE d.name = @databaseName";
                     command.Parameters.AddWithValue("@databaseName", databaseName);

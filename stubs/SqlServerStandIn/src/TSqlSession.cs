@@ -103,6 +103,8 @@ CREATE TEMP VIEW ""sys.dm_db_index_physical_stats"" AS
   FROM ""sys.indexes"" i;
 CREATE TEMP VIEW ""sys.databases"" AS SELECT DB_NAME(id) AS name, id AS database_id, 0 AS state, 'ONLINE' AS state_desc,
   DATABASEPROPERTYEX(DB_NAME(id), 'Recovery') AS recovery_model_desc, 'SQL_Latin1_General_CP1_CI_AS' AS collation_name FROM (SELECT 1 AS id UNION ALL SELECT 5);
+CREATE TEMP VIEW ""sys.database_files"" AS SELECT 1 AS file_id, 'ROWS' AS type_desc, (SELECT page_count FROM pragma_page_count) * (SELECT page_size FROM pragma_page_size) / 8192 AS size;
+CREATE TEMP VIEW ""sys.master_files"" AS SELECT d.database_id, f.file_id, f.type_desc, f.size FROM ""sys.databases"" d, ""sys.database_files"" f;
 CREATE TEMP VIEW ""INFORMATION_SCHEMA.TABLES"" AS SELECT DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME,
   CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE
   FROM main.sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite^_%' ESCAPE '^' AND name NOT LIKE '^_^_tsql%' ESCAPE '^';
@@ -713,6 +715,8 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
             var f = item[0];
             string w = Word(f);
             if (w is "CAST" or "TRY_CAST" && item.Count > 1) return string.Concat(CastType(item, 1).Select(x => x.Text));
+            if (w == "SUM" && item.Count > 2) return Hint(item.GetRange(2, Match(item, 1) - 2));
+            if (f.IsOp("(") && item.Count > 1 && item[1].Is("SELECT")) return Hints(item.GetRange(1, Match(item, 0) - 1))?.FirstOrDefault();
             if (w == "CONVERT" && item.Count > 2) return string.Concat(SplitTopLevel(item, 2, Match(item, 1), ",")[0].Select(x => x.Text));
             if (w == "CASE" && item.FindIndex(x => x.Is("THEN")) is var then && then > 0 && then + 1 < item.Count) return Hint(item.Skip(then + 1).ToList());
             if (f.Kind == K.Var && item.Count <= 3 && _vars.TryGetValue(f.Text.TrimStart('@'), out var v)) return v.Type;
@@ -1021,7 +1025,6 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
             if (Id(name) == null) return null;
             return property?.ToUpperInvariant() switch
             {
-                "SIZE" => CatalogValue("SELECT (SELECT page_count FROM pragma_page_count) * (SELECT page_size FROM pragma_page_size) / 8192"),
                 "STATUS" => "ONLINE",
                 "RECOVERY" => (CatalogValue("PRAGMA journal_mode") as string) == "wal" ? "FULL" : "SIMPLE",
                 "COLLATION" => "SQL_Latin1_General_CP1_CI_AS",
