@@ -335,12 +335,12 @@ namespace BRIBERIX.Core.Agent.Jobs.GENERAL.Fragments
                 // 6. Get Final Statistics
                 using (var command = connection.CreateCommand())
                 {
-                    // DATABASEPROPERTYEX 'Size' is counted in 8 KB pages; example: 128000 pages *
+                    // sys.database_files 'size' is counted in 8 KB pages; example: 128000 pages *
                     // 8 / 1024 = 1000 MB. The counts come from the current database after
                     // ChangeDatabase.
                     command.CommandText = @"
                         SELECT 
-                            CAST(DATABASEPROPERTYEX(@databaseName, 'Size') AS BIGINT) * 8 / 1024 AS size_mb,
+                            (SELECT SUM(CAST(size AS BIGINT)) FROM sys.database_files) * 8 / 1024 AS size_mb,
                             (SELECT COUNT(*) FROM sys.tables) AS table_count,
                             (SELECT COUNT(*) FROM sys.indexes WHERE index_id > 0) AS index_count";
                     command.Parameters.AddWithValue("@databaseName", databaseName);
