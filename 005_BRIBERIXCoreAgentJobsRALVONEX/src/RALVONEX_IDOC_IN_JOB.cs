@@ -109,9 +109,9 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                                     InsertToOrderTable(m.IDOC, connection);
                                 }
                             }
-                            // This runs after the insert even when the insert failed, because
-                            // InsertToOrderTable swallows its own exceptions. A file therefore
-                            // lands in PROCESSED whether or not a row was written.
+                            // This runs after the insert succeeds. InsertToOrderTable rethrows
+                            // its exceptions, so a failed insert sends the file to ERROR
+                            // through the catch below instead.
                             MoveProcessedFile(file);
                         }
                     }
@@ -173,13 +173,12 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                     // A missing net weight falls back to the string "25", and so does a missing
                     // UNTTO below.
                     command.Parameters.AddWithValue("@VOLUMELIMIT", iDOC?.E1EDL20.E1EDL24?.NTGEW ?? "25");
-                    // E1EDL24 is dereferenced without ?., so a file with no E1EDL24 throws here.
-                    // The empty catch below swallows that, and no row is written.
-                    command.Parameters.AddWithValue("@tolerance", iDOC?.E1EDL20.E1EDL24.E1EDL26?.UNTTO ?? "25");
+                    // A file with no E1EDL24 falls back to the defaults here as well.
+                    command.Parameters.AddWithValue("@tolerance", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UNTTO ?? "25");
                     command.Parameters.AddWithValue("@documentid", iDOC?.EDIDC40?.DOCNUM ?? "NO DOC NO");
                     command.Parameters.AddWithValue("@locationid", iDOC?.E1EDL20?.VSTEL ?? "NO LOC");
                     command.Parameters.AddWithValue("@docrefno", string.Empty);
-                    command.Parameters.AddWithValue("@LOWLIMIT", iDOC?.E1EDL20.E1EDL24.E1EDL26?.UEBTO ?? "NO LOW");
+                    command.Parameters.AddWithValue("@LOWLIMIT", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UEBTO ?? "NO LOW");
                     command.Parameters.AddWithValue("@DATEIN", string.Empty);
                     command.Parameters.AddWithValue("@DATEOUT", string.Empty);
                     command.Parameters.AddWithValue("@COMPLETEDDATE", string.Empty);
@@ -194,8 +193,10 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                     command.ExecuteNonQuery();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LoggingHelper.LogError(ex.Message);
+                throw;
             }
         }
 

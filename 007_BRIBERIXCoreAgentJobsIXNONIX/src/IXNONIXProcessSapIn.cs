@@ -218,7 +218,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                             command.Parameters.AddWithValue("@ORDERNO", z?.IDOC.E1EDL20.VBELN);
                             command.Parameters.AddWithValue(
                                 "@ORDERID",
-                                z?.IDOC.E1EDL20.E1EDL24.POSNR ?? string.Empty
+                                z?.IDOC.E1EDL20.E1EDL24?.POSNR ?? string.Empty
                             );
                             command.Parameters.AddWithValue("@BADGEID", "0");
                             command.Parameters.AddWithValue("@PLANT", string.Empty);

@@ -179,9 +179,8 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     command.Parameters.AddWithValue("@RECIDTYPE", GetParameter("SQL_RECIDTYPE", "0"));
 
                     command.Parameters.AddWithValue("@ORDERNO", idoc?.E1EDL20.VBELN);
-                    // The ?? only guards a null POSNR value; a missing E1EDL24 element throws
-                    // NullReferenceException first.
-                    command.Parameters.AddWithValue("@ORDERID", idoc?.E1EDL20.E1EDL24.POSNR ?? string.Empty);
+                    // A missing E1EDL24 element falls back to the defaults, as a null POSNR does.
+                    command.Parameters.AddWithValue("@ORDERID", idoc?.E1EDL20.E1EDL24?.POSNR ?? string.Empty);
                     command.Parameters.AddWithValue("@BADGEID", GetParameter("SQL_BADGEID", "0"));
 
                     command.Parameters.AddWithValue("@PLANT", GetParameter("SQL_PLANT", "0"));
@@ -205,8 +204,8 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     command.Parameters.AddWithValue("@CARARV", string.Empty);
 
                     // Parameters from E1EDL24 element for material
-                    command.Parameters.AddWithValue("@MATCODE", idoc?.E1EDL20.E1EDL24.MATNR ?? string.Empty);
-                    command.Parameters.AddWithValue("@MATDESC", idoc?.E1EDL20.E1EDL24.ARKTX ?? string.Empty);
+                    command.Parameters.AddWithValue("@MATCODE", idoc?.E1EDL20.E1EDL24?.MATNR ?? string.Empty);
+                    command.Parameters.AddWithValue("@MATDESC", idoc?.E1EDL20.E1EDL24?.ARKTX ?? string.Empty);
 
                     // Customer details
                     command.Parameters.AddWithValue("@CUSTNAME", customer.NAME1 ?? "NO NAME");
@@ -215,7 +214,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     command.Parameters.AddWithValue("@CUSTPO", customer.POSTLCOD1 ?? "NO POSTAL");
 
                     // Quantity
-                    command.Parameters.AddWithValue("@LOADAMT", idoc?.E1EDL20.E1EDL24.LFIMG ?? "0"); // Ensure zero if null
+                    command.Parameters.AddWithValue("@LOADAMT", idoc?.E1EDL20.E1EDL24?.LFIMG ?? "0"); // Ensure zero if null
 
                     // Other fixed parameters
                     command.Parameters.AddWithValue("@MAXWGT", GetParameter("SQL_MAXWGT", "0"));
