@@ -91,9 +91,8 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                                 using var connection = new SqlConnection(connectionString);
                                 InsertToOrderTable(iDOC, connection);
                             }
-                            // A file reaches PROCESSED even if Deserialize returned null or the
-                            // insert failed, because InsertToOrderTable swallows its own
-                            // exceptions; only a parse or read error sends it to ERROR.
+                            // A file reaches PROCESSED even if Deserialize returned null; a parse,
+                            // read or insert error sends it to ERROR.
                             MoveProcessedFile(file);
                         }
                     }
@@ -139,7 +138,7 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                     command.Parameters.AddWithValue("@TRACTOR", string.Empty);
                     command.Parameters.AddWithValue("@ACTIVE", "1");
                     // E1EDL20 is dereferenced without ?. here, so a file missing E1EDL20 throws at
-                    // this line; the exception is swallowed and no row is inserted.
+                    // this line; the exception is logged and rethrown and no row is inserted.
                     command.Parameters.AddWithValue("@TRMATER", iDOC?.E1EDL20.E1EDL24?.ARKTX ?? "NO NAME");
                     command.Parameters.AddWithValue("@CARIDNO", string.Empty);
                     command.Parameters.AddWithValue("@MATIDNO", string.Empty);
@@ -166,8 +165,10 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                     command.ExecuteNonQuery();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LoggingHelper.LogError(ex.Message);
+                throw;
             }
         }
 
