@@ -184,11 +184,12 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     return false;
                 }
 
-                // One connection covers all rows of the file. There is no transaction, so a
-                // failure partway leaves the rows already inserted.
+                // One connection covers all rows of the file. They are written in one transaction,
+                // so a failure partway leaves none of the file's rows inserted.
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
                     connection.Open();
+                    using SqlTransaction transaction = connection.BeginTransaction();
 
                     string insertDataQuery =
                         @"
@@ -209,7 +210,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                     foreach (var partner in z.IDOC.E1EDL20.E1ADRM1)
                     {
                         // A new command per partner keeps each row's parameter set separate.
-                        using (SqlCommand command = new SqlCommand(insertDataQuery, connection))
+                        using (SqlCommand command = new SqlCommand(insertDataQuery, connection, transaction))
                         {
                             command.Parameters.AddWithValue("@RECIDNO", "0");
                             command.Parameters.AddWithValue("@RECIDTYPE", string.Empty);
@@ -252,6 +253,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                             command.ExecuteNonQuery();
                         }
                     }
+                    transaction.Commit();
                 }
             }
 
