@@ -86,13 +86,12 @@ public abstract class BaseSwarmJob : BaseJobSharding
     }
 
     /// <summary>
-    /// Generates a unique swarm ID
+    /// Generates the swarm ID, the same on every agent running this job
     /// </summary>
     protected virtual string GenerateSwarmId()
     {
-        // The new GUID makes every call return a different ID, even for the same job name and
-        // JobId.
-        return $"swarm_{Name}_{JobId}_{Guid.NewGuid():N}";
+        // Agents running the same job name and JobId get the same ID, so they join one swarm.
+        return $"swarm_{Name}_{JobId}";
     }
 
     /// <summary>
@@ -288,6 +287,11 @@ public abstract class BaseSwarmJob : BaseJobSharding
             // Two-minute lifetime against a 10 s send interval. A member is judged dead only after
             // about 12 missed beats, once its entry has expired.
             CacheService.Set(key, heartbeat, TimeSpan.FromMinutes(2));
+
+            if (Role == SwarmRole.Leader)
+            {
+                CacheService.Set($"swarm_leader_{SwarmId}", AgentHash, TimeSpan.FromMinutes(10));
+            }
         }
         catch (Exception ex)
         {
@@ -337,8 +341,7 @@ public abstract class BaseSwarmJob : BaseJobSharding
                 var leaderKey = $"swarm_leader_{SwarmId}";
                 var currentLeader = CacheService.Get<string>(leaderKey);
                 
-                // Re-election runs only if a removed member matches the cached leader. If the
-                // leader key has expired, no re-election happens.
+                // Re-election runs only if a removed member matches the cached leader.
                 if (unhealthyMembers.Contains(currentLeader ?? ""))
                 {
                     LoggingHelper<BaseSwarmJob>.LogWarning($"Leader is unhealthy, re-electing...");
