@@ -166,9 +166,9 @@ namespace BRIBERIX.Core.Agent.Runtime.Commands
                     // Check for explicit consumer capabilities
                     if (agent.ParametersDictionary.TryGetValue("consumer_capabilities", out var capabilities))
                     {
-                        // This is a substring test on the raw string. For example,
-                        // "temperature,humidity" also matches a request for "temp".
-                        if (!string.IsNullOrEmpty(capabilities) && capabilities.Contains(dataType))
+                        // The raw string is a comma-separated list and an entry must match exactly.
+                        // For example, "temperature,humidity" does not match a request for "temp".
+                        if (!string.IsNullOrEmpty(capabilities) && Array.Exists(capabilities.Split(','), c => c.Trim() == dataType))
                         {
                             return true;
                         }
@@ -177,7 +177,7 @@ namespace BRIBERIX.Core.Agent.Runtime.Commands
                     // Check for generic consumer data types
                     if (agent.ParametersDictionary.TryGetValue("consumer_data_types", out var dataTypes))
                     {
-                        if (!string.IsNullOrEmpty(dataTypes) && dataTypes.Contains(dataType))
+                        if (!string.IsNullOrEmpty(dataTypes) && Array.Exists(dataTypes.Split(','), c => c.Trim() == dataType))
                         {
                             return true;
                         }
@@ -187,7 +187,7 @@ namespace BRIBERIX.Core.Agent.Runtime.Commands
                 // Check for consumer jobs
                 var consumerJobsKey = $"agent:{_agentHash}:consumer_jobs";
                 var consumerJobs = _cacheService.Get<List<string>>(consumerJobsKey);
-                // Here an element must match exactly, unlike the substring tests above.
+                // Here too an element must match exactly.
                 if (consumerJobs != null && consumerJobs.Contains(dataType))
                 {
                     return true;
