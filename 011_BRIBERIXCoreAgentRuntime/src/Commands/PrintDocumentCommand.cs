@@ -191,7 +191,7 @@ public class PrintDocumentCommand : BaseRealtimeCommand
                             float pageHeight = e.PageBounds.Height;
 
                             // Split content into lines and print
-                            var lines = content.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                            var lines = content.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
                             var linesPrinted = yPos;
 
                             for (; nextLine < lines.Length; nextLine++)
