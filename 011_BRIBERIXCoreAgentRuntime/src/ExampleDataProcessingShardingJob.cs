@@ -16,6 +16,7 @@ namespace BRIBERIX.Core.Agent.Runtime
         private readonly ConcurrentDictionary<string, ProcessingResult> _fragmentResults = new();
         private readonly object _progressLock = new();
         private int _totalDataChunks = 0;
+        private int _totalDataItems = 0;
         private int _processedChunks = 0;
 
         public ExampleDataProcessingShardingJob(
@@ -310,6 +311,7 @@ namespace BRIBERIX.Core.Agent.Runtime
                 // Ceiling division by 100 for the progress estimate: 1000 items give 10 chunks,
                 // 1001 give 11, and 0 gives 0.
                 _totalDataChunks = (data.Count + 99) / 100; // Estimate chunks for progress tracking
+                _totalDataItems = data.Count;
                 LoggingHelper<ExampleDataProcessingShardingJob>.LogInformation($"Collected {data.Count} data items in {_totalDataChunks} chunks");
             }
             catch (Exception ex)
@@ -531,9 +533,9 @@ namespace BRIBERIX.Core.Agent.Runtime
                 {
                     TotalDataChunks = _totalDataChunks,
                     ProcessedChunks = _processedChunks,
-                    ProcessingProgress = _totalDataChunks > 0 ? (_processedChunks * 100.0 / _totalDataChunks) : 0,
+                    ProcessingProgress = _totalDataItems > 0 ? (_processedChunks * 100.0 / _totalDataItems) : 0,
                     FragmentsCompleted = _fragmentResults.Count,
-                    IsComplete = _processedChunks >= _totalDataChunks
+                    IsComplete = _processedChunks >= _totalDataItems
                 }
             };
         }
