@@ -142,6 +142,9 @@ namespace BRIBERIX.Core.Agent.Runtime
         /// </summary>
         private async Task ExecuteScaleReadingCycleAsync()
         {
+            // Each cycle summarises only the readings it takes itself
+            _scaleReadings.Clear();
+
             if (UseSwarmCoordination && SwarmController != null)
             {
                 // Execute with swarm coordination
