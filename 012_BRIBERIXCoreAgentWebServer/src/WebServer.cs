@@ -200,6 +200,8 @@ namespace BRIBERIX.Core.Agent.WebServer
             }
             catch (Exception)
             {
+                host.Dispose();
+                throw;
             }
 
             return host;
