@@ -93,7 +93,7 @@ namespace BRIBERIX.Core.Blockchain
                 }
                 
                 // A null return means the reading was buffered and has no block hash yet. If
-                // saving the buffer fails, that exception reaches the caller instead.
+                // loading or saving the buffer fails, that exception reaches the caller instead.
                 return null;
             }
         }
@@ -302,9 +302,9 @@ namespace BRIBERIX.Core.Blockchain
             catch (IOException ex)
             {
                 LoggingHelper<ScaleBlockchain>.LogError($"Error reading offline buffer: {ex.Message}", true);
-                // An unreadable file is treated as empty. The next BufferOfflineData then saves
-                // only the new reading over it, and the earlier readings are lost.
-                return new List<ScaleData>();
+                // An unreadable file is passed on to the caller rather than treated as empty, so
+                // the earlier readings are not overwritten.
+                throw;
             }
         }
         
