@@ -318,15 +318,16 @@ namespace BRIBERIX.Core.Cache
         /// </summary>
         private bool IsProcessBasedIdentifier(string callerIdentifier, HashSet<int> runningProcessIds)
         {
-            // Only the count of the set is checked, never whether it holds a particular id, so any
-            // non-empty set makes every identifier count as process-based.
+            // Caller identifiers are hashes (FileCacheService.GenerateCallerIdentifier) and carry
+            // no process id, so no file can be tied to a running process; every other caller's
+            // file keeps the longer timeout.
             try
             {
                 // If we can't find any running processes, don't treat it as process-based
                 if (runningProcessIds.Count == 0)
                     return false; // Fail safe - don't clean up
 
-                return true;
+                return false;
             }
             catch
             {

@@ -176,6 +176,20 @@ public class IDocJobTests
     }
 
     [Fact]
+    public async Task FailedInsert_FilesTheDeliveryInError()
+    {
+        // No ORDERS table, so each importer's insert fails.
+        using var site = new Site();
+        var inbox = site.Drop("in", "80001234.xml", Delvry03("80001234"));
+        await site.Tick<RALVONEX_IDOC_IN_JOB>(new() { ["InFilePath"] = inbox, ["ConnectionString"] = site.ConnectionString });
+        site.Drop("in", "d1.xml", $"""<IDOC BEGIN="1">{Control}{Delivery("80009999")}</IDOC>""");
+        await site.Tick<WELRITIX_IDOC_IN_JOB>(new() { ["InFilePath"] = inbox, ["ConnectionString"] = site.ConnectionString });
+
+        Assert.Equal(2, site.Files("in/ERROR").Length);
+        Assert.Empty(site.Files("in/PROCESSED"));
+    }
+
+    [Fact]
     public async Task IxnonixSapIn_Ori_InsertsOrderWithBillingCustomerAndSqlValues()
     {
         using var site = new Site(HazOrders);
