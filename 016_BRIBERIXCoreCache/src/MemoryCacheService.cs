@@ -6,7 +6,7 @@ public class MemoryCacheService : ICacheService
 {
     private readonly MemoryCache _cache;
     /// <summary>
-    /// A plain List with no locking; Contains is a linear scan. Keys stay in the list after their
+    /// A plain List guarded by locking on itself; Contains is a linear scan. Keys stay in the list after their
     /// entries expire.
     /// </summary>
     private readonly List<string> _cachedKeys;
@@ -28,9 +28,12 @@ public class MemoryCacheService : ICacheService
     public void Set<T>(string key, T value, TimeSpan expiration)
     {
         _cache.Set(key, value, expiration);
-        if (!_cachedKeys.Contains(key))
+        lock (_cachedKeys)
         {
-            _cachedKeys.Add(key);
+            if (!_cachedKeys.Contains(key))
+            {
+                _cachedKeys.Add(key);
+            }
         }
     }
     public string Get(string key)
@@ -47,9 +50,12 @@ public class MemoryCacheService : ICacheService
     public void Set(string key, string value, TimeSpan expiration)
     {
         _cache.Set(key, value, expiration);
-        if (!_cachedKeys.Contains(key))
+        lock (_cachedKeys)
         {
-            _cachedKeys.Add(key);
+            if (!_cachedKeys.Contains(key))
+            {
+                _cachedKeys.Add(key);
+            }
         }
     }
     public async Task SetAsync<T>(string key, T value, TimeSpan expiration)
@@ -59,7 +65,10 @@ public class MemoryCacheService : ICacheService
     public void Invalidate(string key)
     {
         _cache.Remove(key);
-        _cachedKeys.Remove(key);
+        lock (_cachedKeys)
+        {
+            _cachedKeys.Remove(key);
+        }
     }
 
     public List<string> GetCachedQueries()
