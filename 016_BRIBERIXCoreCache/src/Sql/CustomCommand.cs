@@ -44,7 +44,7 @@ namespace BRIBERIX.Core.Cache.Sql
 
                 // Handle INTEGER PRIMARY KEY AUTOINCREMENT (if any legacy queries still use this format)
                 translatedSql = Regex.Replace(translatedSql,
-                    @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY",
+                    @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY(\s+AUTOINCREMENT)?",
                     "$1 INT IDENTITY(1,1) PRIMARY KEY",
                     RegexOptions.IgnoreCase);
 
@@ -63,6 +63,55 @@ namespace BRIBERIX.Core.Cache.Sql
                 _logger?.LogWarning(ex, "Failed to translate SQL to SQL Server format: {Sql}", sql);
                 return sql;
             }
+        }
+
+        /// <summary>
+        /// Moves each SELECT TOP n into a LIMIT n at the end of that SELECT: before a closing
+        /// parenthesis, a semicolon or a compound operator. A compound member is wrapped in a
+        /// subquery so the LIMIT stays with it.
+        /// </summary>
+        internal static string ApplyTopAsLimit(string sql)
+        {
+            var topPattern = new Regex(@"SELECT\s+TOP\s+(\d+)", RegexOptions.IgnoreCase);
+            var compoundPattern = new Regex(@"\G\b(UNION|INTERSECT|EXCEPT)\b", RegexOptions.IgnoreCase);
+            var match = topPattern.Match(sql);
+            while (match.Success)
+            {
+                var start = match.Index;
+                var end = start + match.Length;
+                var depth = 0;
+                var compound = Regex.IsMatch(sql.Substring(0, start), @"\b(UNION(\s+ALL)?|INTERSECT|EXCEPT)\s*$", RegexOptions.IgnoreCase);
+                var inQuote = false;
+                while (end < sql.Length)
+                {
+                    var c = sql[end];
+                    if (c == '\'')
+                        inQuote = !inQuote;
+                    else if (!inQuote)
+                    {
+                        if (depth == 0 && (c == ')' || c == ';'))
+                            break;
+                        if (depth == 0 && compoundPattern.IsMatch(sql, end))
+                        {
+                            compound = true;
+                            break;
+                        }
+                        if (c == '(') depth++;
+                        else if (c == ')') depth--;
+                    }
+                    end++;
+                }
+                var bodyEnd = end;
+                while (bodyEnd > start && char.IsWhiteSpace(sql[bodyEnd - 1]))
+                    bodyEnd--;
+                // The captured group holds only digits, so the LIMIT never carries anything but a number.
+                var body = "SELECT" + sql.Substring(start + match.Length, bodyEnd - start - match.Length) + " LIMIT " + match.Groups[1].Value;
+                if (compound)
+                    body = "SELECT * FROM (" + body + ")";
+                sql = sql.Substring(0, start) + body + sql.Substring(bodyEnd);
+                match = topPattern.Match(sql, start);
+            }
+            return sql;
         }
 
         /// <summary>
@@ -91,24 +140,9 @@ namespace BRIBERIX.Core.Cache.Sql
                     RegexOptions.IgnoreCase);
 
                 // Handle SELECT TOP N -> SELECT ... LIMIT N
-                translatedSql = Regex.Replace(translatedSql,
-                    @"SELECT\s+TOP\s+(\d+)",
-                    "SELECT",
-                    RegexOptions.IgnoreCase);
-
-                // Add LIMIT if TOP was found
-                var topMatch = Regex.Match(sql, @"SELECT\s+TOP\s+(\d+)", RegexOptions.IgnoreCase);
-                // TOP is searched for in the original text, but LIMIT is added at the very end of
-                // the rewritten text. For example, "SELECT TOP 5 Name FROM dbo.Users" becomes
-                // "SELECT Name FROM Users LIMIT 5". Only the first TOP supplies a limit, while
-                // every TOP is removed.
-                if (topMatch.Success)
-                {
-                    // The captured group holds only digits, so the appended LIMIT never carries
-                    // anything but a number.
-                    var topValue = topMatch.Groups[1].Value;
-                    translatedSql += $" LIMIT {topValue}";
-                }
+                // Each TOP is removed and its LIMIT is placed at the end of its own SELECT. For
+                // example, "SELECT TOP 5 Name FROM dbo.Users" becomes "SELECT Name FROM Users LIMIT 5".
+                translatedSql = ApplyTopAsLimit(translatedSql);
 
                 // Handle ISNULL -> IFNULL
                 translatedSql = Regex.Replace(translatedSql,
