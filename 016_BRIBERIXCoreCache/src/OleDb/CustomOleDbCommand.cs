@@ -1,6 +1,7 @@
 using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
+using BRIBERIX.Core.Cache.Sql;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
 
@@ -60,7 +61,7 @@ public class CustomOleDbCommand : DbCommand
             // Translate auto increment (OLEDB uses IDENTITY)
             translatedSql = Regex.Replace(
                 translatedSql,
-                @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY",
+                @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY(\s+AUTOINCREMENT)?",
                 "$1 INT IDENTITY(1,1) PRIMARY KEY",
                 RegexOptions.IgnoreCase);
 
@@ -98,22 +99,8 @@ public class CustomOleDbCommand : DbCommand
             translatedSql = Regex.Replace(translatedSql, @"\[dbo\]\.", "", RegexOptions.IgnoreCase);
             translatedSql = Regex.Replace(translatedSql, @"dbo\.", "", RegexOptions.IgnoreCase);
 
-            // Translate TOP clause (SQL Server specific)
-            translatedSql = Regex.Replace(
-                translatedSql, 
-                @"SELECT\s+TOP\s+(\d+)", 
-                "SELECT",
-                RegexOptions.IgnoreCase);
-            
-            // Add LIMIT for queries that had TOP clause
-            var topMatch = Regex.Match(sql, @"SELECT\s+TOP\s+(\d+)", RegexOptions.IgnoreCase);
-            if (topMatch.Success)
-            {
-                var limit = topMatch.Groups[1].Value;
-                // The limit comes from the original sql, not the partly translated text, so the
-                // step above removing TOP does not hide it.
-                translatedSql = translatedSql + " LIMIT " + limit;
-            }
+            // Translate TOP clause (SQL Server specific) into a LIMIT at the end of its own query
+            translatedSql = CustomCommand.ApplyTopAsLimit(translatedSql);
 
             // Translate ISNULL to IFNULL (SQLite equivalent)
             translatedSql = Regex.Replace(
@@ -210,7 +197,7 @@ public class CustomOleDbCommand : DbCommand
             translatedSql = Regex.Replace(translatedSql, @"\bTINYINT\b", "INTEGER", RegexOptions.IgnoreCase);
             
             // DATETIME2 -> TEXT (SQLite stores dates as text)
-            translatedSql = Regex.Replace(translatedSql, @"\bDATETIME2?\b", "TEXT", RegexOptions.IgnoreCase);
+            translatedSql = Regex.Replace(translatedSql, @"\bDATETIME2?\b(?!\s*\(\s*')", "TEXT", RegexOptions.IgnoreCase);
             // SMALLDATETIME -> TEXT
             translatedSql = Regex.Replace(translatedSql, @"\bSMALLDATETIME\b", "TEXT", RegexOptions.IgnoreCase);
             // UNIQUEIDENTIFIER -> TEXT (UUIDs as text in SQLite)
