@@ -39,7 +39,7 @@ public class CustomOleDbConnection : DbConnection
         // Check connectivity immediately to ensure connection is pre-configured
         CheckConnectivity();
         // The mode is fixed here by a blocking open; if the server is unreachable, constructing
-        // the connection takes as long as the provider's connect timeout.
+        // the connection takes up to the connectivity timeout.
         InitializeConnection();
     }
 
@@ -61,12 +61,15 @@ public class CustomOleDbConnection : DbConnection
         try
         {
             // Actually open the connection since OLEDB uses lazy connection
-            using var testConnection = new OleDbConnection(_oleDbConnString);
-            // Offline is declared only when Open throws; any exception, including a bad connection
-            // string, counts as offline.
-            testConnection.Open();
-            testConnection.Close();
-            _isOffline = false;
+            var openTask = Task.Run(() =>
+            {
+                using var testConnection = new OleDbConnection(_oleDbConnString);
+                // Offline is declared when Open throws or does not finish within the connectivity
+                // timeout; any exception, including a bad connection string, counts as offline.
+                testConnection.Open();
+                testConnection.Close();
+            });
+            _isOffline = !openTask.Wait(TimeSpan.FromSeconds(_connectivityTimeoutSeconds));
         }
         catch (Exception)
         {
@@ -124,11 +127,15 @@ public class CustomOleDbConnection : DbConnection
         try
         {
             // This only reports reachability; it never changes _isOffline or the underlying
-            // connection.
-            using var testConn = new OleDbConnection(_oleDbConnString);
-            await testConn.OpenAsync();
-            // Close the connection since we're just testing
-            await testConn.CloseAsync();
+            // connection. An open that does not finish within the connectivity timeout counts
+            // as unreachable.
+            await Task.Run(() =>
+            {
+                using var testConn = new OleDbConnection(_oleDbConnString);
+                testConn.Open();
+                // Close the connection since we're just testing
+                testConn.Close();
+            }).WaitAsync(TimeSpan.FromSeconds(_connectivityTimeoutSeconds));
             return true;
         }
         catch
