@@ -300,14 +300,14 @@ namespace BRIBERIX.Core.Cache.OleDb
 
             var insertSql = $@"
                 INSERT INTO [{tableName}] ([{string.Join("], [", columnNames)}]) 
-                VALUES ({string.Join(", ", columnNames.Select(c => $"@{c}"))})";
+                VALUES ({string.Join(", ", columnNames.Select((c, i) => $"@p{i}"))})";
 
             using var insertCommand = new SqliteCommand(insertSql, connection, transaction);
             
             // Add parameters
-            foreach (var columnName in columnNames)
+            for (int i = 0; i < columnNames.Count; i++)
             {
-                insertCommand.Parameters.Add($"@{columnName}", SqliteType.Text);
+                insertCommand.Parameters.Add($"@p{i}", SqliteType.Text);
             }
 
             var recordCount = 0;
@@ -316,7 +316,7 @@ namespace BRIBERIX.Core.Cache.OleDb
                 for (int i = 0; i < columnNames.Count; i++)
                 {
                     var value = reader.IsDBNull(i) ? DBNull.Value : reader.GetValue(i);
-                    insertCommand.Parameters[$"@{columnNames[i]}"].Value = value;
+                    insertCommand.Parameters[i].Value = value;
                 }
                 insertCommand.ExecuteNonQuery();
                 recordCount++;
@@ -417,7 +417,13 @@ namespace BRIBERIX.Core.Cache.OleDb
         {
             // A due time of zero runs the first refresh immediately on construction, then every
             // RefreshInterval (1 hour by default).
-            _refreshTimer = new Timer(async _ => await RefreshAllCachesAsync(), 
+            _refreshTimer = new Timer(async _ =>
+                {
+                    // A failed refresh must not end the process; the next scheduled run tries
+                    // again.
+                    try { await RefreshAllCachesAsync(); }
+                    catch { }
+                }, 
                 null, TimeSpan.Zero, _config.RefreshInterval);
         }
 

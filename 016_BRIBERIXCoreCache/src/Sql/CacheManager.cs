@@ -474,20 +474,20 @@ namespace BRIBERIX.Core.Cache.Sql
                 columnNames.Add(reader.GetName(i));
             }
 
-            // Parameter names are "@" followed by the column name, so the column list and the
-            // parameter list line up by position.
+            // Parameters are named by position, @p0 to @pN-1, so a column name with a space or
+            // punctuation still gives a valid parameter name.
             string insertSql = $@"
                 INSERT INTO [{tableName}] ([{string.Join("], [", columnNames)}]) 
-                VALUES ({string.Join(", ", columnNames.Select(c => "@" + c))})";
+                VALUES ({string.Join(", ", columnNames.Select((c, i) => $"@p{i}"))})";
 
             using var insertCommand = new SqliteCommand(insertSql, connection, transaction);
 
             // Create parameters collection
-            foreach (var columnName in columnNames)
+            for (int i = 0; i < columnNames.Count; i++)
             {
                 // Each parameter is created once and reused for every row. Only its value changes
                 // per row.
-                insertCommand.Parameters.Add("@" + columnName, SqliteType.Text);
+                insertCommand.Parameters.Add($"@p{i}", SqliteType.Text);
             }
 
             int recordCount = 0;
@@ -496,7 +496,7 @@ namespace BRIBERIX.Core.Cache.Sql
                 for (int i = 0; i < columnNames.Count; i++)
                 {
                     object? value = reader.IsDBNull(i) ? DBNull.Value : reader.GetValue(i);
-                    insertCommand.Parameters["@" + columnNames[i]].Value = value;
+                    insertCommand.Parameters[i].Value = value;
                 }
 
                 insertCommand.ExecuteNonQuery();
