@@ -148,10 +148,7 @@ namespace BRIBERIX.Core.Cache.OleDb
                     return result;
                 }
 
-                // Clear SQLite table
-                await ClearSQLiteTableAsync(tableName);
-
-                // Insert into SQLite
+                // Clear and insert into SQLite in one transaction
                 result.RecordsProcessed = await InsertDataIntoSQLiteAsync(tableName, data);
                 result.IsSuccess = true;
             }
@@ -180,10 +177,7 @@ namespace BRIBERIX.Core.Cache.OleDb
                     return result;
                 }
 
-                // Clear OleDb table
-                await ClearOleDbTableAsync(tableName);
-
-                // Insert into OleDb
+                // Clear and insert into OleDb in one transaction
                 result.RecordsProcessed = await InsertDataIntoOleDbAsync(tableName, data);
                 result.IsSuccess = true;
             }
@@ -360,8 +354,8 @@ namespace BRIBERIX.Core.Cache.OleDb
         }
 
         /// <summary>
-        /// All rows go in one transaction, so the table is either fully loaded or left as it was
-        /// after the earlier clear.
+        /// The clear and all rows go in one transaction, so the table is either fully loaded or
+        /// left as it was before.
         /// </summary>
         private async Task<int> InsertDataIntoSQLiteAsync(string tableName, System.Data.DataTable data)
         {
@@ -375,6 +369,10 @@ namespace BRIBERIX.Core.Cache.OleDb
 
             try
             {
+                // Clear SQLite table
+                var clearCommand = new SqliteCommand($"DELETE FROM {QuoteSqliteIdentifier(tableName)}", connection, transaction);
+                await clearCommand.ExecuteNonQueryAsync();
+
                 // Build insert query
                 var columnNames = string.Join(", ", data.Columns.Cast<System.Data.DataColumn>().Select(c => QuoteSqliteIdentifier(c.ColumnName)));
                 // Parameters are named by position, e.g. three columns give @p0, @p1, @p2, which
@@ -388,8 +386,8 @@ namespace BRIBERIX.Core.Cache.OleDb
                     
                     for (int i = 0; i < data.Columns.Count; i++)
                     {
-                        // DBNull is changed to null before binding.
-                        var value = row[i] == DBNull.Value ? null : row[i];
+                        // DBNull is bound as DBNull.
+                        var value = row[i] == DBNull.Value ? DBNull.Value : row[i];
                         command.Parameters.AddWithValue($"@p{i}", value);
                     }
 
@@ -420,6 +418,10 @@ namespace BRIBERIX.Core.Cache.OleDb
 
             try
             {
+                // Clear OleDb table
+                var clearCommand = new OleDbCommand($"DELETE FROM {QuoteOleDbIdentifier(tableName)}", connection, transaction);
+                await clearCommand.ExecuteNonQueryAsync();
+
                 // Build insert query
                 var columnNames = string.Join(", ", data.Columns.Cast<System.Data.DataColumn>().Select(c => QuoteOleDbIdentifier(c.ColumnName)));
                 var parameterNames = string.Join(", ", data.Columns.Cast<System.Data.DataColumn>().Select((c, i) => $"@p{i}"));
