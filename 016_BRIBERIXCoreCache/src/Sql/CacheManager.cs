@@ -344,7 +344,7 @@ namespace BRIBERIX.Core.Cache.Sql
                     await RefreshCacheForTableInternal(tableConfig);
                     return; // Success
                 }
-                catch (SqliteException ex) when (ex.Message.Contains("database is locked") && attempt < maxRetries - 1)
+                catch (InvalidOperationException ex) when (ex.InnerException is SqliteException sqliteEx && sqliteEx.Message.Contains("database is locked") && attempt < maxRetries - 1)
                 {
                     _logger.LogWarning("SQLite database locked on attempt {Attempt}, retrying in {Delay}ms",
                         attempt + 1, 100 * (attempt + 1));
@@ -628,7 +628,17 @@ namespace BRIBERIX.Core.Cache.Sql
         {
             // A due time of zero starts the first full refresh right away, then repeats every
             // RefreshInterval.
-            _refreshTimer = new Timer(async _ => await RefreshAllCachesAsync(),
+            _refreshTimer = new Timer(async _ =>
+            {
+                try
+                {
+                    await RefreshAllCachesAsync();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Automatic cache refresh failed");
+                }
+            },
                 null, TimeSpan.Zero, _config.RefreshInterval);
 
             _logger.LogInformation("Auto-refresh started with interval: {Interval}", _config.RefreshInterval);
