@@ -47,8 +47,8 @@ namespace BRIBERIX.Core.Cache.OleDb
                 return default(T);
             
             // Convert.ChangeType bridges provider types, e.g. an Int64 or decimal COUNT into int;
-            // it throws if the value does not fit T.
-            return (T)Convert.ChangeType(result, typeof(T));
+            // it throws if the value does not fit T. A nullable T converts to its underlying type.
+            return (T)Convert.ChangeType(result, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 
         // Helper method for non-query operations with cache clearing

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace BRIBERIX.Core.Cache.Sql
@@ -36,8 +38,9 @@ namespace BRIBERIX.Core.Cache.Sql
                 if (!_cacheManagers.ContainsKey(key))
                 {
                     // The SQLite cache lives under the system temp folder, named after the
-                    // database, e.g. "Sales" becomes "Sales_cache.db".
-                    var sqlitePath = Path.Combine(Path.GetTempPath(), "BRIBERIX.Cache", connection.Database + "_cache.db");
+                    // database and a hash of the server's name, which leaves out the credentials.
+                    var serverHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(new SqlConnectionStringBuilder(azureConnectionString).DataSource)));
+                    var sqlitePath = Path.Combine(Path.GetTempPath(), "BRIBERIX.Cache", connection.Database + "_" + serverHash + "_cache.db");
                     _cacheManagers[key] = new CacheManager(azureConnectionString, sqlitePath, logger, config);
                 }
 
@@ -101,8 +104,8 @@ namespace BRIBERIX.Core.Cache.Sql
                 var value = dataTable.Rows[0][0];
                 if (value == DBNull.Value) return default(T);
                 // Convert.ChangeType throws for types that are not IConvertible-compatible with
-                // the stored value, and for nullable T.
-                return (T)Convert.ChangeType(value, typeof(T));
+                // the stored value; nullable T converts to its underlying type.
+                return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
             }
 
             return default(T);
