@@ -170,10 +170,7 @@ namespace BRIBERIX.Core.Cache.Sql
                 // First, ensure target table exists with proper schema
                 await EnsureTableExistsAsync(targetConnectionString, tableName, sourceData, isTargetAzure);
                 
-                // Clear existing data
-                await ClearTableAsync(targetConnectionString, tableName, isTargetAzure);
-
-                // Insert new data
+                // Clear existing data and insert new data in one transaction
                 return await InsertDataAsync(targetConnectionString, tableName, sourceData, isTargetAzure);
             }
             catch (Exception ex)
@@ -285,9 +282,8 @@ namespace BRIBERIX.Core.Cache.Sql
 
         private async Task ClearTableAsync(string connectionString, string tableName, bool isAzure)
         {
-            // The delete and the following inserts run on separate connections with no
-            // transaction, so a failure partway through leaves the target empty or only partly
-            // filled.
+            // This delete runs on its own connection with no transaction; the sync path deletes
+            // inside the insert transaction instead.
             var deleteSql = isAzure ? $"DELETE FROM {QuoteSqlServerIdentifier(tableName)}" : $"DELETE FROM {QuoteSqliteIdentifier(tableName)}";
 
             if (isAzure)
@@ -316,6 +312,8 @@ namespace BRIBERIX.Core.Cache.Sql
             {
                 using var connection = new SqlConnection(connectionString);
                 await connection.OpenAsync();
+                using var transaction = connection.BeginTransaction();
+                await new SqlCommand($"DELETE FROM {QuoteSqlServerIdentifier(tableName)}", connection, transaction).ExecuteNonQueryAsync();
 
                 foreach (DataRow row in data.Rows)
                 {
@@ -323,7 +321,7 @@ namespace BRIBERIX.Core.Cache.Sql
                     var parameters = string.Join(", ", data.Columns.Cast<DataColumn>().Select((c, i) => $"@param{i}"));
                     var insertSql = $"INSERT INTO {QuoteSqlServerIdentifier(tableName)} ({columns}) VALUES ({parameters})";
 
-                    var command = new SqlCommand(insertSql, connection);
+                    var command = new SqlCommand(insertSql, connection, transaction);
 
                     for (int i = 0; i < data.Columns.Count; i++)
                     {
@@ -335,11 +333,15 @@ namespace BRIBERIX.Core.Cache.Sql
                     await command.ExecuteNonQueryAsync();
                     recordsInserted++;
                 }
+
+                transaction.Commit();
             }
             else
             {
                 using var connection = new SqliteConnection(connectionString);
                 await connection.OpenAsync();
+                using var transaction = connection.BeginTransaction();
+                await new SqliteCommand($"DELETE FROM {QuoteSqliteIdentifier(tableName)}", connection, transaction).ExecuteNonQueryAsync();
 
                 foreach (DataRow row in data.Rows)
                 {
@@ -347,7 +349,7 @@ namespace BRIBERIX.Core.Cache.Sql
                     var parameters = string.Join(", ", data.Columns.Cast<DataColumn>().Select((c, i) => $"@param{i}"));
                     var insertSql = $"INSERT INTO {QuoteSqliteIdentifier(tableName)} ({columns}) VALUES ({parameters})";
 
-                    var command = new SqliteCommand(insertSql, connection);
+                    var command = new SqliteCommand(insertSql, connection, transaction);
 
                     for (int i = 0; i < data.Columns.Count; i++)
                     {
@@ -357,6 +359,8 @@ namespace BRIBERIX.Core.Cache.Sql
                     await command.ExecuteNonQueryAsync();
                     recordsInserted++;
                 }
+
+                transaction.Commit();
             }
 
             return recordsInserted;
