@@ -56,6 +56,9 @@ public class SqlCacheTests
         Run(connection, "INSERT INTO Tickets (Truck, Net) VALUES ('T3', 700)");
         var sync = await factory.SynchronizeAsync(["Tickets"], bidirectional: false);
         Assert.Equal(3, sync!.TableResults["Tickets"].RecordsProcessed);
+        // A download the copy can't take (it has no Axle column) leaves the copy's rows as they were.
+        Run(connection, "ALTER TABLE Tickets ADD Axle INT");
+        Assert.False((await factory.SynchronizeAsync(["Tickets"], bidirectional: false))!.TableResults["Tickets"].IsSuccess);
         // With the server out of reach, a ticket goes into the copy, which numbers it on from the copied rows.
         using (var offline = new OfflineCapableConnectionFactory(Settings.Sql(Settings.FreePort()), local).CreateConnection(1))
         {

@@ -160,8 +160,7 @@ namespace BRIBERIX.Core.Cache.Sql;
                     return result;
                 }
                 
-                // Clear existing data in SQLite
-                await ClearSQLiteTableAsync(tableName);
+                // Existing data in SQLite is cleared inside the insert transaction below
                 
                 // Insert data into SQLite
                 result.RecordsProcessed = await InsertDataIntoSQLiteAsync(tableName, data);
@@ -194,8 +193,7 @@ namespace BRIBERIX.Core.Cache.Sql;
                     return result;
                 }
                 
-                // Clear existing data in SQL Server
-                await ClearSqlServerTableAsync(tableName);
+                // Existing data in SQL Server is cleared inside the insert transaction below
                 
                 // Insert data into SQL Server
                 result.RecordsProcessed = await InsertDataIntoSqlServerAsync(tableName, data);
@@ -375,6 +373,9 @@ namespace BRIBERIX.Core.Cache.Sql;
             using var transaction = await connection.BeginTransactionAsync();
             try
             {
+                var clearCommand = new SqliteCommand($"DELETE FROM {QuoteSQLiteIdentifier(tableName)}", connection, (SqliteTransaction)transaction);
+                await clearCommand.ExecuteNonQueryAsync();
+
                 var columnNames = string.Join(", ", data.Columns.Cast<DataColumn>().Select(c => QuoteSQLiteIdentifier(c.ColumnName)));
                 // Parameters are positional, @p0 to @pN-1, matching column order in the DataTable;
                 // the destination must have a column with each source column name.
@@ -420,6 +421,9 @@ namespace BRIBERIX.Core.Cache.Sql;
             using var transaction = await connection.BeginTransactionAsync();
             try
             {
+                var clearCommand = new SqlCommand($"DELETE FROM {QuoteSqlServerIdentifier(tableName)}", connection, (SqlTransaction)transaction);
+                await clearCommand.ExecuteNonQueryAsync();
+
                 var columnNames = string.Join(", ", data.Columns.Cast<DataColumn>().Select(c => QuoteSqlServerIdentifier(c.ColumnName)));
                 var parameterNames = string.Join(", ", data.Columns.Cast<DataColumn>().Select((c, i) => $"@p{i}"));
                 var insertSql = $"INSERT INTO {QuoteSqlServerIdentifier(tableName)} ({columnNames}) VALUES ({parameterNames})";
