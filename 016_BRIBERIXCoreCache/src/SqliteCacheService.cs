@@ -23,6 +23,7 @@ namespace BRIBERIX.Core.Cache
         public SqliteCacheService()
         {
             _localDbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRIBERIX.Core.Cache\\cache.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(_localDbPath)!);
             _localConnectionString = $"Data Source={_localDbPath};";
             InitializeLocalDatabase();
         }
@@ -36,6 +37,8 @@ namespace BRIBERIX.Core.Cache
             _localDbPath = string.IsNullOrEmpty(databaseFilePath)
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRIBERIX.Core.Cache\\cache.db")
                 : databaseFilePath;
+            if (string.IsNullOrEmpty(databaseFilePath))
+                Directory.CreateDirectory(Path.GetDirectoryName(_localDbPath)!);
             _localConnectionString = $"Data Source={_localDbPath};";
             InitializeLocalDatabase();
         }
