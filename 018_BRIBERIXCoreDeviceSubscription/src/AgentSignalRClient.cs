@@ -879,8 +879,8 @@ namespace BRIBERIX.Core.Device.Subscription
                     try
                     {
                         // Remove drops every handler for each method name, including any pending
-                        // SendCommandAsync subscription. The handlers are not registered again, so
-                        // a later restart raises no events.
+                        // SendCommandAsync subscription. The permanent handlers are registered
+                        // again right after, so a later restart still raises events.
                         _hubConnection.Remove(SubscriptionMessageEnum.ReceiveMessage);
                         _hubConnection.Remove(SubscriptionMessageEnum.ReceiveScaleReading);
                         _hubConnection.Remove(SubscriptionMessageEnum.ReceiveDirectMessage);
@@ -888,6 +888,7 @@ namespace BRIBERIX.Core.Device.Subscription
                         _hubConnection.Remove(SubscriptionMessageEnum.BroadcastTableChange);
                         _hubConnection.Remove(SubscriptionMessageEnum.ReceivePortalMessage);
                         _hubConnection.Remove(SubscriptionMessageEnum.SendResultToCaller);
+                        RegisterMessageHandlers();
                     }
                     catch (Exception ex)
                     {
