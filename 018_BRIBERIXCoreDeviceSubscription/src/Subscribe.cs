@@ -37,6 +37,7 @@ public class Subscribe : IDisposable
     private AgentConfigurationModel _agentConfiguration = null!; // Initialized in SubscriptToDevice
     private AgentInfoExt? _agentInfo = null;
     private string _targetAgentHash = null!; // Initialized in SubscriptToDevice
+    private volatile bool _stopRequested;
     
     // Public properties for easy access to device info
     public string DeviceName => _agentConfiguration.Name ?? "Unknown Device";
@@ -129,7 +130,7 @@ public class Subscribe : IDisposable
                     
                     // If the connection was restarted elsewhere meanwhile, the attempt is skipped
                     // yet still counts toward the limit.
-                    if (_hubConnection.State == HubConnectionState.Disconnected)
+                    if (!_stopRequested && _hubConnection.State == HubConnectionState.Disconnected)
                     {
                         BRIBERIX.Core.Helper.Logging.LoggingHelper<Subscribe>.LogInformation($"Attempting auto-reconnect {retryCount}/{maxRetries} for agent {agentHash}");
                         await _hubConnection.StartAsync();
@@ -212,6 +213,7 @@ public class Subscribe : IDisposable
     /// </summary>
     public async Task StartAsync()
     {
+        _stopRequested = false;
         const int maxRetries = 3;
         int retryCount = 0;
 
@@ -275,6 +277,7 @@ public class Subscribe : IDisposable
             
             // Add timeout to prevent hanging on connection stop
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            _stopRequested = true;
             await _hubConnection.StopAsync(cts.Token);
             
             BRIBERIX.Core.Helper.Logging.LoggingHelper<Subscribe>.LogInformation($"SignalR connection stopped successfully for agent {_targetAgentHash}");
@@ -311,8 +314,9 @@ public class Subscribe : IDisposable
 
     public void Dispose()
     {
-        // Blocks until disposal completes; the Closed handler's reconnect loop is not cancelled by
-        // this.
+        // Blocks until disposal completes; the Closed handler's reconnect loop makes no further
+        // start attempts after this.
+        _stopRequested = true;
         _hubConnection.DisposeAsync().GetAwaiter().GetResult();
     }
 }
