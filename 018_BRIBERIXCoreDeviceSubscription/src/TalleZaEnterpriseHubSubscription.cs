@@ -74,6 +74,9 @@ namespace BRIBERIX.Core.Device.Subscription
                 .WithUrl(ApiHelper.BaseAddress + $"/agentHub?apiKey={customerApiKey}")
                 .Build();
 
+            // Set up device data handler
+            SetupDeviceDataHandler();
+
             LoggingHelper<TalleZaEnterpriseHubSubscription>.LogInformation(
                 $"Initialized TalleZa Enterprise Hub Subscription for customer: {customerIdentifier}");
         }
@@ -94,14 +97,11 @@ namespace BRIBERIX.Core.Device.Subscription
 
                     await _hubConnection.StartAsync();
                     // Registration follows immediately after the connection starts. The data
-                    // handler is attached only after registration succeeds.
+                    // handler is attached once, when the connection is built.
                     await _hubConnection.InvokeAsync("RegisterAgent", _customerIdentifier);
 
                     LoggingHelper<TalleZaEnterpriseHubSubscription>.LogInformation(
                         $"Successfully registered customer {_customerIdentifier} with hub");
-
-                    // Set up device data handler
-                    SetupDeviceDataHandler();
                 }
                 catch (Exception ex)
                 {
@@ -343,7 +343,7 @@ namespace BRIBERIX.Core.Device.Subscription
             // The reply handler is registered before the command is sent, so a fast reply is not
             // missed. Only replies whose sender hash equals deviceHash, ignoring case, can
             // complete this call.
-            _hubConnection.On<string, string>(SubscriptionMessageEnum.SendResultToCaller, (agentHashMessageFrom, message) =>
+            var replyHandler = _hubConnection.On<string, string>(SubscriptionMessageEnum.SendResultToCaller, (agentHashMessageFrom, message) =>
             {
                 if (agentHashMessageFrom.Equals(deviceHash, StringComparison.OrdinalIgnoreCase))
                 {
@@ -399,7 +399,7 @@ namespace BRIBERIX.Core.Device.Subscription
             }
             finally
             {
-                _hubConnection.Remove("ReceiveDirectMessage");
+                replyHandler.Dispose();
             }
         }
 
