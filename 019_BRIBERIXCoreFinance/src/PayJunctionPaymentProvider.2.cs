@@ -86,13 +86,25 @@ namespace BRIBERIX.Core.Finance
         {
             try
             {
-                // Use existing PayJunction API method to search for transaction
-                var transactions = await GetPayJunctionTransactionsAsync();
-                // This loads the full list returned by the /transactions endpoint and searches it
-                // in memory. A transaction missing from that response is reported as not found
-                // (null), the same result as any error. Ids are compared as strings, so the
-                // caller's id must match the processor's id text exactly.
-                var transaction = transactions.Results?.FirstOrDefault(t => t.TransactionId?.ToString() == transactionId);
+                // Request the single transaction from the /transactions/{id} endpoint
+                string transactionJson = null;
+                await Execute(async (a) =>
+                {
+                    var transResponse = await a.GetAsync($"{APIURL}/transactions/{transactionId}").ConfigureAwait(false);
+                    if (transResponse.IsSuccessStatusCode)
+                    {
+                        transactionJson = await transResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    }
+                }).ConfigureAwait(false);
+
+                // A transaction that is not returned is reported as not found (null), the same
+                // result as any error.
+                if (string.IsNullOrEmpty(transactionJson))
+                {
+                    return null;
+                }
+
+                var transaction = JsonConvert.DeserializeObject<TransactionResult>(transactionJson);
 
                 if (transaction == null)
                 {

@@ -1,7 +1,7 @@
 // Stands in for PayJunction's REST API (a billing service) as PayJunctionPaymentProvider calls it:
 // Basic auth, asked for with a WWW-Authenticate challenge, plus the X-PJ-Application-Key header;
 // form-encoded bodies; /test, /transactions (sale, hold, capture, void, refund, amount change,
-// receipt), /customers and their /vaults, /webhooks, and the account's /terminals and
+// lookup, receipt), /customers and their /vaults, /webhooks, and the account's /terminals and
 // /smartterminals (settings Terminals and SmartTerminals: "id:nickname,..."). State is in memory.
 using System.Globalization;
 using System.Text;
@@ -117,6 +117,15 @@ public static class PayJunctionStandIn
         });
 
         api.MapGet("/transactions", () => { lock (gate) return Results.Json(new { results = transactions.Select(Record).ToList() }); });
+
+        api.MapGet("/transactions/{id:int}", (int id) =>
+        {
+            lock (gate)
+            {
+                var t = transactions.Find(x => x.Id == id);
+                return t == null ? Error(404, "Transaction not found") : Results.Json(Record(t));
+            }
+        });
 
         api.MapGet("/transactions/{id:int}/receipts/latest/thermal", (int id) =>
         {
