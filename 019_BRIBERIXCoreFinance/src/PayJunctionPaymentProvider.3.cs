@@ -32,7 +32,7 @@ namespace BRIBERIX.Core.Finance
 
                 var requestParams = new List<KeyValuePair<string, string>>()
                 {
-                    new KeyValuePair<string, string>("amountBase", newAmount.ToString("F2")),
+                    new KeyValuePair<string, string>("amountBase", newAmount.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)),
                     new KeyValuePair<string, string>("transactionId", transactionId),
                     new KeyValuePair<string, string>("invoiceNumber", invoiceNumber)
                 };
