@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
@@ -98,13 +99,13 @@ namespace BRIBERIX.Core.Finance
             try
             {
                 // The amount is formatted to two decimal places, so 12.345 is sent as "12.35" and
-                // 5 as "5.00". F2 uses the current culture, so a culture with a comma decimal
-                // separator would send "5,00".
+                // 5 as "5.00". The invariant culture is used, so the decimal separator is always
+                // a period whatever the current culture.
                 var requestParams = new List<KeyValuePair<string, string>>()
                 {
                     new KeyValuePair<string, string>("action", "CHARGE"),
                     new KeyValuePair<string, string>("vaultId", vaultId),
-                    new KeyValuePair<string, string>("amountBase", amount.ToString("F2"))
+                    new KeyValuePair<string, string>("amountBase", amount.ToString("F2", CultureInfo.InvariantCulture))
                 };
                 
                 // An empty invoice number is treated the same as null, and the field is left out
