@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Configuration;
@@ -23,7 +24,7 @@ namespace BRIBERIX.Core.Finance
                     // The amount is sent as "F2", two decimal places; 12.5m becomes "12.50" and
                     // 12.345m becomes "12.35". When no amount is given, only action=refund is
                     // posted, which asks the processor for a refund with no amount of its own.
-                    requestParams.Add(new("amountBase", amount.Value.ToString("F2")));
+                    requestParams.Add(new("amountBase", amount.Value.ToString("F2", CultureInfo.InvariantCulture)));
                 }
 
                 var content = FormatRequestParameters(requestParams);
@@ -112,7 +113,7 @@ namespace BRIBERIX.Core.Finance
                 }
 
                 // A missing or unparseable AmountBase gives an Amount of 0 instead of an error.
-                decimal.TryParse(transaction.AmountBase, out decimal amount);
+                decimal.TryParse(transaction.AmountBase, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount);
                 
                 return new PaymentTransaction
                 {
@@ -158,7 +159,7 @@ namespace BRIBERIX.Core.Finance
                         // The mapping here must stay in step with GetTransactionAsync. Both build
                         // PaymentTransaction the same way, so a field changed in one should change
                         // in the other.
-                        decimal.TryParse(transaction.AmountBase, out decimal amount);
+                        decimal.TryParse(transaction.AmountBase, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount);
                         
                         transactions.Add(new PaymentTransaction
                         {
@@ -306,7 +307,7 @@ namespace BRIBERIX.Core.Finance
                 var requestParams = new List<KeyValuePair<string, string>>
                                     {
                                         new("terminalId", requestChargeRecordModel.TerminalId),
-                                        new("amountBase", requestChargeRecordModel.Amount.ToString()),
+                                        new("amountBase", requestChargeRecordModel.Amount.ToString(CultureInfo.InvariantCulture)),
                                         new("invoiceNumber", requestChargeRecordModel.InvoiceNumber ?? string.Empty),
                                         new("callbackUrl", requestChargeRecordModel.CallbackUrl ?? string.Empty),
                                     };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -17,11 +18,11 @@ namespace BRIBERIX.Core.Finance
             try
             {
                 // The tip, tax, shipping and discount fields are always sent as zero, so the
-                // amount authorized is amountBase alone; "F2" formats with the current culture,
+                // amount authorized is amountBase alone; "F2" formats with the invariant culture,
                 // e.g. 12.5 becomes "12.50".
                 var requestParams = new List<KeyValuePair<string, string>>
                 {
-                    new KeyValuePair<string, string>("amountBase", request.Amount.ToString("F2")),
+                    new KeyValuePair<string, string>("amountBase", request.Amount.ToString("F2", CultureInfo.InvariantCulture)),
                     new KeyValuePair<string, string>("amountTax", "0.00"),
                     new KeyValuePair<string, string>("amountTip", "0.00"),
                     new KeyValuePair<string, string>("amountShipping", "0.00"),
