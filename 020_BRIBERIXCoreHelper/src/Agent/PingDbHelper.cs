@@ -155,13 +155,17 @@ public class PingDbHelper : IPing
         }
         else
         {
-            // Update existing unregistered device
+            // Update existing device; registered agents keep their name and flags
+            var isRegistered = existing.CompanyId > 0 && existing.SiteId > 0;
             existing.LastStart = DateTime.Now;
-            existing.Name = request.Name + " (UNREGISTERED)";
+            if (!isRegistered)
+                existing.Name = request.Name + " (UNREGISTERED)";
             existing.Version = request.Version ?? "Unknown";
-            existing.SetParameter("UnregisteredDevice", "true");
+            if (!isRegistered)
+                existing.SetParameter("UnregisteredDevice", "true");
             existing.SetParameter("LastSeenDate", DateTime.Now.ToString("o"));
-            existing.SetParameter("NeedsReview", "true");
+            if (!isRegistered)
+                existing.SetParameter("NeedsReview", "true");
             existing.SetParameter("lastPing", now.ToString("o"));
         }
 

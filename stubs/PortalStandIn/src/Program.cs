@@ -72,9 +72,11 @@ IResult Ping(JsonObject ping, bool leaving, bool unregistered) => Str(ping, "Has
 {
     var agent = state.Agent(hash);
     agent[leaving ? "LastEnd" : "LastStart"] = DateTime.UtcNow;
-    agent["Name"] = unregistered ? name + " (UNREGISTERED)" : name;
+    // An agent already registered to a company and site keeps its name and flags.
+    var registered = Int(agent, "CompanyId") > 0 && Int(agent, "SiteId") > 0;
+    if (!(unregistered && registered)) agent["Name"] = unregistered ? name + " (UNREGISTERED)" : name;
     agent["Version"] = Str(ping, "Version");
-    if (unregistered) { agent["CompanyId"] = 0; agent["SiteId"] = 0; SetAgentParameter(agent, "UnregisteredDevice", "true"); }
+    if (unregistered && !registered) { agent["CompanyId"] = 0; agent["SiteId"] = 0; SetAgentParameter(agent, "UnregisteredDevice", "true"); }
     else if (Int(ping, "CompanyId") > 0 && Int(ping, "SiteId") > 0) { agent["CompanyId"] = Int(ping, "CompanyId"); agent["SiteId"] = Int(ping, "SiteId"); }
     SetAgentParameter(agent, "lastPing", DateTime.UtcNow.ToString("o"));
 });
