@@ -402,10 +402,10 @@ public class ConfigurationRootHelper
             }
             catch (Exception ex)
             {
-                // Errors are logged here and not rethrown, so callers cannot tell that no value
-                // was written. A failure part-way leaves the original file untouched, because
-                // nothing is written before serialization succeeds.
+                // Errors are logged here and rethrown to the caller. A failure part-way leaves the
+                // original file untouched, because nothing is written before serialization succeeds.
                 LoggingHelper<ConfigurationRootHelper>.LogError(ex.Message);
+                throw;
             }
         }
 
