@@ -160,7 +160,7 @@ public class FileUploader
                                 LoggingHelper<FileUploader>.LogError($"Error uploading chunk {chunkNumber} of '{fileName}' to '{path}': {response.StatusCode} - {response.ReasonPhrase}");
                                 // Stops at the first failed chunk and doesn't retry. Chunks
                                 // already sent stay on the server under this batchId.
-                                return;
+                                throw new HttpRequestException($"Error uploading chunk {chunkNumber} of '{fileName}': {response.StatusCode} - {response.ReasonPhrase}");
                             }
 
                             chunkNumber++;
@@ -176,6 +176,7 @@ public class FileUploader
         catch (Exception ex)
         {
             LoggingHelper<FileUploader>.LogError("Error occurred during file chunk upload: " + ex.Message);
+            throw;
         }
     }
 }
