@@ -20,7 +20,7 @@ namespace BRIBERIX.Core.Helper.Http
         private static readonly ConcurrentDictionary<string, bool> ApiKeyCache = new ConcurrentDictionary<string, bool>();
 
         // Thread-safe context tracking to prevent recursive SignalR logging
-        private static readonly ThreadLocal<bool> _isInSignalRContext = new ThreadLocal<bool>(() => false);
+        private static readonly AsyncLocal<bool> _isInSignalRContext = new AsyncLocal<bool>();
 
         // SSL Certificate validation bypass for development/testing
         private static bool BypassSslCertificateValidation = false;
@@ -367,9 +367,13 @@ namespace BRIBERIX.Core.Helper.Http
             SafeLog("API key not in cache, checking with server");
             bool isActive = await IsApiKeyActiveAsync(apiKey).ConfigureAwait(false);
 
-            // Cache the result (indefinitely)
-            ApiKeyCache.TryAdd(apiKey, isActive);
-            SafeLog($"API key cached with result: {isActive}");
+            // Cache an active result (indefinitely); a false result may come from a failed
+            // request, so it is checked with the server again next time
+            if (isActive)
+            {
+                ApiKeyCache.TryAdd(apiKey, isActive);
+                SafeLog($"API key cached with result: {isActive}");
+            }
 
             return isActive;
         }
@@ -427,8 +431,8 @@ namespace BRIBERIX.Core.Helper.Http
                 // Get all active API keys from server
                 var activeApiKeys = await GetAllActiveApiKeysAsync().ConfigureAwait(false);
 
-                // An empty or failed fetch returns 0 before the Clear. Existing entries, including
-                // cached false results, therefore survive when the server returns nothing.
+                // An empty or failed fetch returns 0 before the Clear. Existing entries therefore
+                // survive when the server returns nothing.
                 if (activeApiKeys == null || !activeApiKeys.Any())
                 {
                     SafeLog("No active API keys found to cache");
@@ -1401,9 +1405,14 @@ namespace BRIBERIX.Core.Helper.Http
         {
             try
             {
-                // AssignAgentToJobAsync logs and swallows its own failures, so this returns true
-                // whenever that call completes, even if the server rejected the assignment.
-                await AssignAgentToJobAsync(agentHash, jobId).ConfigureAwait(false);
+                // The request is sent here because AssignAgentToJobAsync logs and swallows its own
+                // failures, so a rejected or failed assignment returns false.
+                var client = SharedClient;
+                using var httpRequest = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Post, ApiHelper.BaseAddress + "/JobManager/AddAgentToJob").ConfigureAwait(false);
+                var requestData = new AddAgentToJobRequest { AgentHash = agentHash, JobId = jobId };
+                httpRequest.Content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
+                var response = await client.SendAsync(httpRequest).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
                 return true;
             }
             catch (Exception ex)

@@ -9,8 +9,8 @@ namespace BRIBERIX.Core.Helper.Logging
     /// </summary>
     public class BRIBERIXSignalRLogger : BaseLogger
     {
-        // Thread-local flag to detect recursive logging attempts
-        private static readonly ThreadLocal<bool> _isLogging = new(() => false);
+        // Async-local flag to detect recursive logging attempts
+        private static readonly AsyncLocal<bool> _isLogging = new();
         
         /// <summary>
         /// Each read builds a new configuration from appsettings.json in the working directory, and
@@ -33,8 +33,8 @@ namespace BRIBERIX.Core.Helper.Logging
         public string AgentHash { get; }
         
         /// <summary>
-        /// The flag is thread-local and is set inside Task.Run, on a pool thread. It therefore only
-        /// catches a logging call that re-enters on that same thread before the await yields.
+        /// The flag is async-local and is set inside Task.Run, so it catches a logging call that
+        /// re-enters from the send it guards, on whatever thread that send resumes.
         /// </summary>
         private void LogInternal(string message, int level)
         {
@@ -51,8 +51,6 @@ namespace BRIBERIX.Core.Helper.Logging
             {
                 try
                 {
-                    // After an await the continuation may resume on another thread, so this reset
-                    // may clear a different thread's flag than the one it set.
                     _isLogging.Value = true;
                     await HttpHelper.SendAgentMessage(new SendAgentMessageRequest
                     {
