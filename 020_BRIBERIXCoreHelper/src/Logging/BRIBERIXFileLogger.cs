@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using BRIBERIX.Core.Helper.Agent;
@@ -94,11 +95,13 @@ namespace BRIBERIX.Core.Helper.Logging
 
                 new BRIBERIXConsoleLogger().LogInformation($"Archiving {logFiles.Length} log files to {archiveFileName}");
 
+                var archivedFiles = new HashSet<string>();
+
                 // Create a zip archive and add all existing log files to it
                 using (var archive = ZipFile.Open(archiveFilePath, ZipArchiveMode.Create))
                 {
                     // A file that fails to be added is logged and skipped. The delete loop below
-                    // still runs over it.
+                    // skips it as well, so it stays on disk.
                     foreach (var logFile in logFiles)
                     {
                         try
@@ -114,6 +117,7 @@ namespace BRIBERIX.Core.Helper.Logging
                             
                             // Add file to the archive
                             archive.CreateEntryFromFile(logFile, entryName, CompressionLevel.Optimal);
+                            archivedFiles.Add(logFile);
                             new BRIBERIXConsoleLogger().LogInformation($"Added {entryName} to archive");
                         }
                         catch (Exception fileEx)
@@ -137,6 +141,12 @@ namespace BRIBERIX.Core.Helper.Logging
                         
                         // Skip if this is already an archive file
                         if (entryName.StartsWith("archived-logs-") && entryName.EndsWith(".zip"))
+                        {
+                            continue;
+                        }
+                        
+                        // Keep files that never made it into the archive
+                        if (!archivedFiles.Contains(logFile))
                         {
                             continue;
                         }
