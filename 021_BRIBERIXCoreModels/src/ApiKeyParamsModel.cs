@@ -60,7 +60,8 @@ namespace BRIBERIX.Core.Models
         {
             if (_parametersDictionary == null)
             {
-                _parametersDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(Parameters ?? "{}");
+                _parametersDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(Parameters ?? "{}")
+                    ?? new Dictionary<string, string>();
             }
             _parametersDictionary[key] = value;
             Parameters = JsonConvert.SerializeObject(_parametersDictionary);
