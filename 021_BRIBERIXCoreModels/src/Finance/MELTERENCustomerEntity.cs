@@ -198,7 +198,7 @@ namespace BRIBERIX.Core.Models.Finance;
                 // ToString runs with the current culture, so dates and decimals are formatted
                 // according to the thread's culture settings. A null value becomes an empty
                 // string.
-                var formattedValue = value == null ? string.Empty : value.ToString();
+                var formattedValue = value == null ? string.Empty : value.ToString().Replace("\"", "\"\"");
 
                 // Each value is wrapped in double quotes. For example, a name of Acme becomes
                 // "Acme" and an empty value becomes "".
