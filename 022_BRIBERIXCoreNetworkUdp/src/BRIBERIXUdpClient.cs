@@ -300,11 +300,11 @@ namespace BRIBERIX.Core.Network.Udp
         public string GetNetworkInterfaceInfo()
         {
             var info = new List<string>();
-            // This throws if construction failed before the adapter list was set, because
-            // _activeInterfaces is then null.
-            info.Add($"Multi-NIC Status: {_activeInterfaces.Count} active interfaces discovered");
+            // If construction failed before the adapter list was set, _activeInterfaces is null
+            // and no interfaces are reported.
+            info.Add($"Multi-NIC Status: {_activeInterfaces?.Count ?? 0} active interfaces discovered");
             
-            foreach (var networkInterface in _activeInterfaces)
+            foreach (var networkInterface in _activeInterfaces ?? new List<NetworkInterface>())
             {
                 try
                 {
