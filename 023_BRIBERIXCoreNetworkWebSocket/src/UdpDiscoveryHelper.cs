@@ -61,7 +61,19 @@ public class UdpDiscoveryHelper
             while (!ShutDownRequest)
             {
                 var receiveTask = udpListener.ReceiveAsync(); // Start receiving
-                var receivedResult = await receiveTask; // Ensure we get the result
+                UdpReceiveResult receivedResult;
+                try
+                {
+                    receivedResult = await receiveTask; // Ensure we get the result
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset ||
+                                                 ex.SocketErrorCode == SocketError.ConnectionAborted ||
+                                                 ex.SocketErrorCode == SocketError.ConnectionRefused)
+                {
+                    // Client left, keep listening
+                    LoggingHelper<UdpDiscoveryHelper>.LogWarning($"Client connection dropped during discovery: {ex.Message}", false);
+                    continue;
+                }
                 var request = Encoding.UTF8.GetString(receivedResult.Buffer);
 
                 if (request == "WHO_IS_SERVER")
