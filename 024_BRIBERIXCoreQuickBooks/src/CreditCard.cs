@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -255,12 +256,16 @@ namespace BRIBERIX.Core.QuickBooks
                 // Exactly one expense line is appended per charge, and the whole amount is placed
                 // on it.
                 var ccExpense = ccAdd.ExpenseLineAddList.Append();
-                // An amount that does not parse as a double leaves the expense line without an
-                // Amount rather than failing; parsing uses the current culture, so "1,50" and
-                // "1.50" can read differently depending on the machine.
-                if (double.TryParse(amount, out double parsedAmount))
+                // An amount that does not parse as a double fails the request; parsing uses the
+                // current culture and refuses group separators, so "1,50" is not read as 150 on a
+                // machine whose decimal separator is a period.
+                if (double.TryParse(amount, NumberStyles.Float, CultureInfo.CurrentCulture, out double parsedAmount))
                 {
                     ccExpense.Amount.SetValue(parsedAmount);
+                }
+                else
+                {
+                    throw new ArgumentException("Amount is not a valid number", nameof(amount));
                 }
 
                 if (!string.IsNullOrWhiteSpace(e_class))
@@ -360,9 +365,13 @@ namespace BRIBERIX.Core.QuickBooks
                 }
 
                 var ccExpense = ccAdd.ExpenseLineAddList.Append();
-                if (double.TryParse(amount, out double parsedAmount))
+                if (double.TryParse(amount, NumberStyles.Float, CultureInfo.CurrentCulture, out double parsedAmount))
                 {
                     ccExpense.Amount.SetValue(parsedAmount);
+                }
+                else
+                {
+                    throw new ArgumentException("Amount is not a valid number", nameof(amount));
                 }
 
                 if (!string.IsNullOrWhiteSpace(e_class))
