@@ -10,7 +10,7 @@ public class DesktopManagerTests
 
     static (int Code, string Output) Run(params string[] args)
     {
-        var exe = Path.Combine(Path.GetDirectoryName(Here())!, "../../027_BRIBERIXFrameworkDesktop/bin/Debug/net48/BRIBERIX.Framework.Desktop.exe");
+        var exe = Path.Combine(Path.GetDirectoryName(Here())!, "../../BRIBERIX.Framework.Desktop/bin/Debug/net48/BRIBERIX.Framework.Desktop.exe");
         var psi = new ProcessStartInfo("xvfb-run", ["-a", "mono", exe, .. args]) { RedirectStandardOutput = true };
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();

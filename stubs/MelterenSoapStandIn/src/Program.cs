@@ -1,5 +1,5 @@
 // Stand-in for the remote Melteren "WSScaling_Unattended" ASMX service (SOAP 1.1) that TalleZa
-// (025_WELRANO) calls. It answers the eight Get… lookups as DataSet diffgrams built from the rows
+// (BRIBERIX.Core.Melteren.Api) calls. It answers the eight Get… lookups as DataSet diffgrams built from the rows
 // the data file holds for the request's company code, and ImportTickets by storing the tickets
 // under that company in the same file. Run it with:
 //   dotnet MelterenSoapStandIn.dll --data data.json --urls https://127.0.0.1:8443
