@@ -19,6 +19,8 @@ public sealed class Site : IDisposable
     public const string Key = "local-test-key";
     public static readonly string Address = $"http://127.0.0.1:{Proc.FreePort()}";
     public readonly string A = $"agent-a-{Environment.ProcessId}", B = $"agent-b-{Environment.ProcessId}";
+    /// <summary>The tests' own hub client: not agent A, whose connections also get the fragment results B sends A.</summary>
+    public readonly string Client = $"hub-client-{Environment.ProcessId}";
     public readonly string Folder = Directory.CreateTempSubdirectory("agent-tests").FullName;
     public readonly Proc Portal, AgentA, AgentB;
 
@@ -87,7 +89,7 @@ public class AgentTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task DirectCommands_SentToTheOtherAgent_AreAnswered()
     {
-        await using var client = new AgentSignalRClient(Site.Key, site.A);
+        await using var client = new AgentSignalRClient(Site.Key, site.Client);
 
         var queen = (await client.SendDirectCommandAsync(site.B, "AreYouQueen", null, 30000)).Single();
         Assert.Equal(true, queen["success"]);
@@ -140,7 +142,7 @@ public class AgentTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task Dispatch_AnswersAnUnknownCommandWithAnError_AndDropsAMalformedMessage()
     {
-        await using var client = new AgentSignalRClient(Site.Key, site.A);
+        await using var client = new AgentSignalRClient(Site.Key, site.Client);
         var unknown = (await client.SendDirectCommandAsync(site.B, "NoSuchCommand", null, 30000)).Single();
         Assert.Equal(false, unknown["success"]);
         Assert.Equal("Unknown direct command type NoSuchCommand", unknown["error"]);
