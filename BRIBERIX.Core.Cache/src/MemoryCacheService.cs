@@ -6,8 +6,8 @@ public class MemoryCacheService : ICacheService
 {
     private readonly MemoryCache _cache;
     /// <summary>
-    /// A plain List guarded by locking on itself; Contains is a linear scan. Keys stay in the list after their
-    /// entries expire.
+    /// A plain List guarded by locking on itself; Contains is a linear scan. Keys stay in the
+    /// list after their entries expire.
     /// </summary>
     private readonly List<string> _cachedKeys;
 

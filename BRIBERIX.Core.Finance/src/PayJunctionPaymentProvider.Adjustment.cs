@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -32,7 +33,7 @@ namespace BRIBERIX.Core.Finance
 
                 var requestParams = new List<KeyValuePair<string, string>>()
                 {
-                    new KeyValuePair<string, string>("amountBase", newAmount.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)),
+                    new KeyValuePair<string, string>("amountBase", newAmount.ToString("F2", CultureInfo.InvariantCulture)),
                     new KeyValuePair<string, string>("transactionId", transactionId),
                     new KeyValuePair<string, string>("invoiceNumber", invoiceNumber)
                 };

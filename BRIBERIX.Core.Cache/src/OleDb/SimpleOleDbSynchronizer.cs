@@ -335,24 +335,6 @@ namespace BRIBERIX.Core.Cache.OleDb
             };
         }
 
-        private async Task ClearSQLiteTableAsync(string tableName)
-        {
-            using var connection = new SqliteConnection(_sqliteConnectionString);
-            await connection.OpenAsync();
-
-            var command = new SqliteCommand($"DELETE FROM {QuoteSqliteIdentifier(tableName)}", connection);
-            await command.ExecuteNonQueryAsync();
-        }
-
-        private async Task ClearOleDbTableAsync(string tableName)
-        {
-            using var connection = new OleDbConnection(_oleDbConnectionString);
-            await connection.OpenAsync();
-
-            var command = new OleDbCommand($"DELETE FROM {QuoteOleDbIdentifier(tableName)}", connection);
-            await command.ExecuteNonQueryAsync();
-        }
-
         /// <summary>
         /// The clear and all rows go in one transaction, so the table is either fully loaded or
         /// left as it was before.

@@ -280,30 +280,6 @@ namespace BRIBERIX.Core.Cache.Sql
             };
         }
 
-        private async Task ClearTableAsync(string connectionString, string tableName, bool isAzure)
-        {
-            // This delete runs on its own connection with no transaction; the sync path deletes
-            // inside the insert transaction instead.
-            var deleteSql = isAzure ? $"DELETE FROM {QuoteSqlServerIdentifier(tableName)}" : $"DELETE FROM {QuoteSqliteIdentifier(tableName)}";
-
-            if (isAzure)
-            {
-                using var connection = new SqlConnection(connectionString);
-                await connection.OpenAsync();
-                
-                var command = new SqlCommand(deleteSql, connection);
-                await command.ExecuteNonQueryAsync();
-            }
-            else
-            {
-                using var connection = new SqliteConnection(connectionString);
-                await connection.OpenAsync();
-                
-                var command = new SqliteCommand(deleteSql, connection);
-                await command.ExecuteNonQueryAsync();
-            }
-        }
-
         private async Task<int> InsertDataAsync(string connectionString, string tableName, DataTable data, bool isAzure)
         {
             int recordsInserted = 0;

@@ -343,24 +343,6 @@ namespace BRIBERIX.Core.Cache.Sql;
             return $"\"{name?.Replace("\"", "\"\"")}\"";
         }
 
-        private async Task ClearSQLiteTableAsync(string tableName)
-        {
-            using var connection = new SqliteConnection(_sqliteConnectionString);
-            await connection.OpenAsync();
-            
-            var command = new SqliteCommand($"DELETE FROM {QuoteSQLiteIdentifier(tableName)}", connection);
-            await command.ExecuteNonQueryAsync();
-        }
-
-        private async Task ClearSqlServerTableAsync(string tableName)
-        {
-            using var connection = new SqlConnection(_sqlServerConnectionString);
-            await connection.OpenAsync();
-            
-            var command = new SqlCommand($"DELETE FROM {QuoteSqlServerIdentifier(tableName)}", connection);
-            await command.ExecuteNonQueryAsync();
-        }
-
         private async Task<int> InsertDataIntoSQLiteAsync(string tableName, DataTable data)
         {
             if (data.Rows.Count == 0) return 0;

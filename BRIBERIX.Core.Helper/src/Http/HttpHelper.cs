@@ -1382,6 +1382,12 @@ namespace BRIBERIX.Core.Helper.Http
         /// </summary>
         public static async Task AssignAgentToJobAsync(string agentHash, int jobId)
         {
+            // A failed assignment is logged by AssignJobToAgent and not passed on.
+            await AssignJobToAgent(agentHash, jobId).ConfigureAwait(false);
+        }
+
+        public static async Task<bool> AssignJobToAgent(string agentHash, int jobId)
+        {
             try
             {
                 var client = SharedClient;
@@ -1391,25 +1397,6 @@ namespace BRIBERIX.Core.Helper.Http
                 
                 var requestData = new AddAgentToJobRequest { AgentHash = agentHash, JobId = jobId };
                 
-                httpRequest.Content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
-                var response = await client.SendAsync(httpRequest).ConfigureAwait(false);
-                response.EnsureSuccessStatusCode();
-            }
-            catch (Exception ex)
-            {
-                LoggingHelper<HttpHelper>.LogError($"Error assigning agent to job: {ex.Message}");
-            }
-        }
-
-        public static async Task<bool> AssignJobToAgent(string agentHash, int jobId)
-        {
-            try
-            {
-                // The request is sent here because AssignAgentToJobAsync logs and swallows its own
-                // failures, so a rejected or failed assignment returns false.
-                var client = SharedClient;
-                using var httpRequest = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Post, ApiHelper.BaseAddress + "/JobManager/AddAgentToJob").ConfigureAwait(false);
-                var requestData = new AddAgentToJobRequest { AgentHash = agentHash, JobId = jobId };
                 httpRequest.Content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
                 var response = await client.SendAsync(httpRequest).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
