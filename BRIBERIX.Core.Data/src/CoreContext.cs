@@ -459,139 +459,141 @@ namespace BRIBERIX.Core.Data {
                 });
 
             // Scale n is linked to port n, and port n is linked back to scale n, so the two seeds
-            // have to change together. The DateTime.Now values are worked out each time the model
-            // is built. Scale n is set as installed n-1 days earlier and last read n-1 hours
-            // earlier. For example, scale 4 gets Now minus 3 days and Now minus 3 hours.
+            // have to change together. The dates count back from the fixed seedTime, so every build
+            // of the model seeds the same values. Scale n is set as installed n-1 days earlier and
+            // last read n-1 hours earlier. For example, scale 4 gets seedTime minus 3 days and
+            // seedTime minus 3 hours.
+            var seedTime = new DateTime(2024, 8, 14);
             modelBuilder.Entity<ScaleModel>().HasData(
                 new ScaleModel {
                     Id = 1,
                     Model = "Model1",
                     SerialNumber = "SN001",
                     Manufacturer = "Manufacturer1",
-                    InstallDateTime = DateTime.Now,
+                    InstallDateTime = seedTime,
                     CompanyId = 1,
                     SiteId = 1,
                     LaneDescription = "Lane1",
                     ComPortId = 1,
                     LastReadValue = "Value1",
-                    LastReadDateTime = DateTime.Now
+                    LastReadDateTime = seedTime
                 },
                 new ScaleModel {
                     Id = 2,
                     Model = "Model2",
                     SerialNumber = "SN002",
                     Manufacturer = "Manufacturer2",
-                    InstallDateTime = DateTime.Now.AddDays(-1),
+                    InstallDateTime = seedTime.AddDays(-1),
                     CompanyId = 1,
                     SiteId = 2,
                     LaneDescription = "Lane2",
                     ComPortId = 2,
                     LastReadValue = "Value2",
-                    LastReadDateTime = DateTime.Now.AddHours(-1)
+                    LastReadDateTime = seedTime.AddHours(-1)
                 },
                 new ScaleModel {
                     Id = 3,
                     Model = "Model3",
                     SerialNumber = "SN003",
                     Manufacturer = "Manufacturer3",
-                    InstallDateTime = DateTime.Now.AddDays(-2),
+                    InstallDateTime = seedTime.AddDays(-2),
                     CompanyId = 2,
                     SiteId = 3,
                     LaneDescription = "Lane3",
                     ComPortId = 3,
                     LastReadValue = "Value3",
-                    LastReadDateTime = DateTime.Now.AddHours(-2)
+                    LastReadDateTime = seedTime.AddHours(-2)
                 },
                 new ScaleModel {
                     Id = 4,
                     Model = "Model4",
                     SerialNumber = "SN004",
                     Manufacturer = "Manufacturer4",
-                    InstallDateTime = DateTime.Now.AddDays(-3),
+                    InstallDateTime = seedTime.AddDays(-3),
                     CompanyId = 2,
                     SiteId = 4,
                     LaneDescription = "Lane4",
                     ComPortId = 4,
                     LastReadValue = "Value4",
-                    LastReadDateTime = DateTime.Now.AddHours(-3)
+                    LastReadDateTime = seedTime.AddHours(-3)
                 },
                 new ScaleModel {
                     Id = 5,
                     Model = "Model5",
                     SerialNumber = "SN005",
                     Manufacturer = "Manufacturer5",
-                    InstallDateTime = DateTime.Now.AddDays(-4),
+                    InstallDateTime = seedTime.AddDays(-4),
                     CompanyId = 3,
                     SiteId = 5,
                     LaneDescription = "Lane5",
                     ComPortId = 5,
                     LastReadValue = "Value5",
-                    LastReadDateTime = DateTime.Now.AddHours(-4)
+                    LastReadDateTime = seedTime.AddHours(-4)
                 },
                 new ScaleModel {
                     Id = 6,
                     Model = "Model6",
                     SerialNumber = "SN006",
                     Manufacturer = "Manufacturer6",
-                    InstallDateTime = DateTime.Now.AddDays(-5),
+                    InstallDateTime = seedTime.AddDays(-5),
                     CompanyId = 3,
                     SiteId = 6,
                     LaneDescription = "Lane6",
                     ComPortId = 6,
                     LastReadValue = "Value6",
-                    LastReadDateTime = DateTime.Now.AddHours(-5)
+                    LastReadDateTime = seedTime.AddHours(-5)
                 },
                 new ScaleModel {
                     Id = 7,
                     Model = "Model7",
                     SerialNumber = "SN007",
                     Manufacturer = "Manufacturer7",
-                    InstallDateTime = DateTime.Now.AddDays(-6),
+                    InstallDateTime = seedTime.AddDays(-6),
                     CompanyId = 4,
                     SiteId = 7,
                     LaneDescription = "Lane7",
                     ComPortId = 7,
                     LastReadValue = "Value7",
-                    LastReadDateTime = DateTime.Now.AddHours(-6)
+                    LastReadDateTime = seedTime.AddHours(-6)
                 },
                 new ScaleModel {
                     Id = 8,
                     Model = "Model8",
                     SerialNumber = "SN008",
                     Manufacturer = "Manufacturer8",
-                    InstallDateTime = DateTime.Now.AddDays(-7),
+                    InstallDateTime = seedTime.AddDays(-7),
                     CompanyId = 4,
                     SiteId = 8,
                     LaneDescription = "Lane8",
                     ComPortId = 8,
                     LastReadValue = "Value8",
-                    LastReadDateTime = DateTime.Now.AddHours(-7)
+                    LastReadDateTime = seedTime.AddHours(-7)
                 },
                 new ScaleModel {
                     Id = 9,
                     Model = "Model9",
                     SerialNumber = "SN009",
                     Manufacturer = "Manufacturer9",
-                    InstallDateTime = DateTime.Now.AddDays(-8),
+                    InstallDateTime = seedTime.AddDays(-8),
                     CompanyId = 5,
                     SiteId = 9,
                     LaneDescription = "Lane9",
                     ComPortId = 9,
                     LastReadValue = "Value9",
-                    LastReadDateTime = DateTime.Now.AddHours(-8)
+                    LastReadDateTime = seedTime.AddHours(-8)
                 },
                 new ScaleModel {
                     Id = 10,
                     Model = "Model10",
                     SerialNumber = "SN010",
                     Manufacturer = "Manufacturer10",
-                    InstallDateTime = DateTime.Now.AddDays(-9),
+                    InstallDateTime = seedTime.AddDays(-9),
                     CompanyId = 5,
                     SiteId = 10,
                     LaneDescription = "Lane10",
                     ComPortId = 10,
                     LastReadValue = "Value10",
-                    LastReadDateTime = DateTime.Now.AddHours(-9)
+                    LastReadDateTime = seedTime.AddHours(-9)
                 });
 
             // Only companies 1 to 5 own the seeded ports and scales. Companies 6 to 10 have no
