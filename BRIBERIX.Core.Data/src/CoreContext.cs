@@ -182,12 +182,12 @@ namespace BRIBERIX.Core.Data {
                 entity.HasIndex(e => e.IsActive);
             });
 
-            // Seed initial data
+            // Seed initial data: a placeholder key, stored inactive so that it authenticates nothing
             modelBuilder.Entity<ApiKeyModel>().HasData(
                 new ApiKeyModel {
                     Id = 1,
                     ApiKey = "YOUR_API_KEY",
-                    IsActive = true
+                    IsActive = false
                 });
 
             // Seed initial data

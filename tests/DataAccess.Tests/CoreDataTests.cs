@@ -3,6 +3,10 @@ using BRIBERIX.Core.Helper.Agent;
 using BRIBERIX.Core.Helper.Agent.Pumps;
 using BRIBERIX.Core.Models;
 using BRIBERIX.Core.Models.Windows.Desktop;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
 
 /// <summary>
 /// 017's contexts as their factories make them from appsettings.json (DefaultConnection /
@@ -25,6 +29,17 @@ public class CoreDataTests(StandIns standIns)
         // Two new rows of one table go in as one MERGE; each gets back its own key and database time.
         Assert.All(ehub.ApplicationAudits.Local, a => Assert.Equivalent(a, again.ApplicationAudits.Find(a.ApplicationAuditId)));
         Assert.All(again.ApplicationAudits, a => Assert.True(a.ActionDatetime > DateTime.UtcNow.AddMinutes(-5)));
+    }
+
+    [Fact]
+    public void CoreContext_SeedsTheSameRowsOnEveryModelBuildAndNoActivePlaceholderKey()
+    {
+        // Each start or migration builds the model afresh; two builds must not differ, seed data included.
+        static IModel Model() { using var context = new CoreContext(new DbContextOptionsBuilder<CoreContext>().UseSqlServer(Settings.Sql(Settings.SqlPort)).EnableServiceProviderCaching(false).Options); return context.GetService<IDesignTimeModel>().Model; }
+        using var core = Core();
+        Assert.Empty(core.GetService<IMigrationsModelDiffer>().GetDifferences(Model().GetRelationalModel(), Model().GetRelationalModel()));
+        // The seeded placeholder key authenticates nothing.
+        Assert.DoesNotContain("YOUR_API_KEY", core.ApiKeys.Where(k => k.IsActive).Select(k => k.ApiKey));
     }
 
     [Fact]
