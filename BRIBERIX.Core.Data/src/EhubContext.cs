@@ -97,8 +97,8 @@ public class EhubContext : DbContext
             .Property(v => v.Active)
             .HasDefaultValue(true);
 
-        // With a database default of true on a bool, EF omits false on insert, so a new row with
-        // Active = false is stored as true unless set after insert.
+        // For a bool whose database default is true, EF Core takes true as the unset value, so it
+        // leaves only true to the default and sends Active = false on insert.
         modelBuilder.Entity<EhubMaterial>()
             .Property(m => m.Active)
             .HasDefaultValue(true);
