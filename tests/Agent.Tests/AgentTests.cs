@@ -139,6 +139,37 @@ public class AgentTests(Site site) : IClassFixture<Site>
         Assert.Contains("Response Time: 812ms", mail);
     }
 
+    /// <summary>Nothing listens on the SMTP port: agent B's run fails, so the original falls back to sending here, which fails too.</summary>
+    [Fact]
+    public async Task AlertFragments_WhoseRemoteRunFails_FallBackToSendingHere_AndReportTheFailure()
+    {
+        var cache = new MemoryCacheService();
+        cache.Set("udp_discovered_agents", new List<string> { site.B }, TimeSpan.FromMinutes(5));
+        cache.Set($"agent_info_{site.B}", new { AgentHash = site.B }, TimeSpan.FromMinutes(5));
+        var local = $"agent-e-{Environment.ProcessId}";
+        FragmentContext Context(Dictionary<string, object> errorAnalysis) => new()
+        {
+            AgentHash = local, CacheService = cache, ShardGroupId = "alert-failed", SharedData =
+            {
+                ["original_agent_hash"] = local, ["error_analysis"] = errorAnalysis, ["smtp_server"] = "127.0.0.1", ["smtp_port"] = Proc.FreePort().ToString(),
+                ["smtp_username"] = "alerts", ["smtp_password"] = "secret", ["smtp_enable_ssl"] = "false"
+            }
+        };
+
+        var url = await new EmailAlertFragment().ExecuteAsync(Context(new() { ["should_send_alert"] = true, ["email_to_send_to"] = "web@site.example", ["url"] = "http://127.0.0.1:9/",
+            ["error_summary"] = "HTTP 500 error", ["error_severity"] = "critical", ["response_time_ms"] = 812 }));
+        Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.B}", "\"Success\":false", "\"execution_mode\":\"remote\""));
+        var ip = await new IpEmailAlertFragment().ExecuteAsync(Context(new() { ["should_send_alert"] = true, ["email_to_send_to"] = "net@site.example", ["ip_address"] = "127.0.0.1",
+            ["error_summary"] = "TCP connection refused", ["error_severity"] = "critical", ["check_method"] = "tcp" }));
+
+        Assert.All([url, ip], result =>
+        {
+            Assert.False(result.Success);
+            Assert.Equal("local", result.OutputData["execution_mode"]);
+            Assert.Equal("SMTP send failed", ((EmailResult)result.OutputData["email_result"]).ErrorMessage);
+        });
+    }
+
     [Fact]
     public async Task Dispatch_AnswersAnUnknownCommandWithAnError_AndDropsAMalformedMessage()
     {

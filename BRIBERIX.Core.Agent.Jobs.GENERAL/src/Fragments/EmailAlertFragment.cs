@@ -407,7 +407,8 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
 
                     var responses = await signalRClient.SendCommandAsync(targetAgent, messageRequest, 120000);
                     
-                    if (responses != null && responses.Count > 0)
+                    // Only a remote FragmentResult with Success counts: a failed remote run falls back to local execution
+                    if (responses != null && responses.Any(r => r.GetValueOrDefault("Success") is true))
                     {
                         result.Success = true;
                         result.RemoteAgentHash = targetAgent;
@@ -415,8 +416,8 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
                     }
                     else
                     {
-                        result.ErrorMessage = "No response received from agent " + targetAgent;
-                        LoggingHelper<EmailAlertFragment>.LogWarning($"[FRAGMENT 3] ❌ No response received from remote agent {targetAgent.Substring(0, 8)}...");
+                        result.ErrorMessage = "No successful result received from agent " + targetAgent;
+                        LoggingHelper<EmailAlertFragment>.LogWarning($"[FRAGMENT 3] ❌ No successful result received from remote agent {targetAgent.Substring(0, 8)}...");
                     }
 
                     try

@@ -412,7 +412,8 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
                     // Send command and wait for response (with timeout)
                     var responses = await agent.SendCommandAsync(targetAgent, messageRequest, 120000); // 2 minute timeout
 
-                    if (responses != null && responses.Count > 0)
+                    // Only a remote FragmentResult with Success counts: a failed remote run falls back to local execution
+                    if (responses != null && responses.Any(r => r.GetValueOrDefault("Success") is true))
                     {
                         result.Success = true;
                         result.RemoteAgentHash = targetAgent;
@@ -421,9 +422,9 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
                     }
                     else
                     {
-                        // No responses received - the agent didn't receive or couldn't process the command
-                        result.ErrorMessage = $"No response received from agent {targetAgent}";
-                        LoggingHelper<IpEmailAlertFragment>.LogWarning($"[FRAGMENT 3] ❌ No response received from remote agent {targetAgent[..8]}...");
+                        // No successful result - the agent didn't answer, or its fragment failed there
+                        result.ErrorMessage = $"No successful result received from agent {targetAgent}";
+                        LoggingHelper<IpEmailAlertFragment>.LogWarning($"[FRAGMENT 3] ❌ No successful result received from remote agent {targetAgent[..8]}...");
                     }
 
                     // Clean up connection
