@@ -522,9 +522,9 @@ public class Invoice : IDisposable
             {
                 if (_cachedInvoices is null)
                 {
-                    // The list is assigned before it is filled. Other threads only reach it after
-                    // this lock is released or once the field is non-null.
-                    _cachedInvoices = [];
+                    // The list is filled before it is assigned, so a thread that finds the field
+                    // non-null without the lock only ever sees the whole list.
+                    List<object> invoices = [];
                     try
                     {
                         // The query runs on the calling thread while the lock is held. Other
@@ -532,8 +532,9 @@ public class Invoice : IDisposable
                         dynamic response = GetInvoiceDynamic();
                         foreach (var invoice in response.InvoiceRet)
                         {
-                            _cachedInvoices.Add(invoice);
+                            invoices.Add(invoice);
                         }
+                        _cachedInvoices = invoices;
                     }
                     catch (Exception ex)
                     {

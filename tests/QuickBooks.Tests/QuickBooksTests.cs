@@ -59,6 +59,27 @@ public class QuickBooksTests
     }
 
     [Fact]
+    public void InvoicesAskedForByTwoThreadsAtOnceComeBackWhole()
+    {
+        var file = CompanyFiles.New();
+        var company = XElement.Load(file);
+        for (var i = 0; i < 300; i++)
+            company.Add(new XElement("InvoiceRet", new XElement("TxnID", $"X{i}"), new XElement("TimeModified", "2026-01-01T00:00:00+00:00"),
+                new XElement("CustomerRef", new XElement("ListID", "C1")), new XElement("Subtotal", "1.00")));
+        company.Save(file);
+        using var invoice = new Invoice(file);
+        for (var round = 0; round < 5; round++)
+        {
+            invoice.ClearCache();
+            using var start = new Barrier(2);
+            int Count() { start.SignalAndWait(); return invoice.GetInvoices().Count; }
+            var other = Task.Run(Count);
+            Assert.Equal(300, Count());
+            Assert.Equal(300, other.Result);
+        }
+    }
+
+    [Fact]
     public void EstimateAddReturnsTheNewEstimatesId()
     {
         using var estimate = new Estimate(CompanyFiles.New());
