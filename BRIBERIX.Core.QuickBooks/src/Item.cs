@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using QBFC16Lib;
 
 namespace BRIBERIX.Core.QuickBooks
@@ -127,10 +128,10 @@ namespace BRIBERIX.Core.QuickBooks
 
             try
             {
-                // Only ItemServiceRet entries are read from the response, so the cache and every
-                // name lookup cover service items alone, even though the query asks for other item
-                // kinds.
-                foreach (var item in listObj.ItemServiceRet)
+                // Every item kind in the response is read (ItemServiceRet, ItemInventoryRet,
+                // ItemNonInventoryRet, ItemOtherChargeRet, …), each …Ret element as its own entry,
+                // so the cache and every name lookup cover all items the query returns.
+                foreach (var item in XElement.Parse((string)listObj.ToXmlString()).Descendants("ItemQueryRs").Elements().Select(e => new DynamicXml(e.ToString())))
                 {
                     // Nothing else can see list while this loop runs, so this lock serializes
                     // nothing; the shared state is only published under _lockObject below.
@@ -172,7 +173,7 @@ namespace BRIBERIX.Core.QuickBooks
 
             try
             {
-                foreach (var item in listObj.ItemServiceRet)
+                foreach (var item in XElement.Parse((string)listObj.ToXmlString()).Descendants("ItemQueryRs").Elements().Select(e => new DynamicXml(e.ToString())))
                 {
                     list.Add(item);
                 }

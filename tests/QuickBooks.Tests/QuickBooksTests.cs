@@ -6,7 +6,7 @@ namespace QuickBooks.Tests;
 
 /// <summary>
 /// A company file for the QBFC16Lib stand-in: its lists as …Ret elements, here two customers, a
-/// service item, a sales tax item and a price level.
+/// service item, an inventory item, a sales tax item and a price level.
 /// </summary>
 public static class CompanyFiles
 {
@@ -14,7 +14,7 @@ public static class CompanyFiles
     {
         var file = Path.Combine(Directory.CreateTempSubdirectory("qb-company").FullName, "Company.QBW");
         new XElement("QBCompany", Entry("CustomerRet", "C1", "Acme"), Entry("CustomerRet", "C2", "Birch"),
-            Entry("ItemServiceRet", "I1", "Material1"), Entry("ItemSalesTaxRet", "T1", "State Tax"),
+            Entry("ItemServiceRet", "I1", "Material1"), Entry("ItemInventoryRet", "I2", "Gravel"), Entry("ItemSalesTaxRet", "T1", "State Tax"),
             Entry("PriceLevelRet", "P1", "Wholesale")).Save(file);
         return file;
     }
@@ -128,6 +128,7 @@ public class QuickBooksTests
         using var tax = new ItemSalesTax(file);
         using var level = new PriceLevel(file);
         Assert.Equal("I1", item.GetListId("Material1"));
+        Assert.Equal("I2", item.GetListId("Gravel"));
         Assert.False(item.IsItem("Material2"));
         Assert.Equal("T1", tax.GetListId("State Tax"));
         Assert.Equal("P1", level.GetListId("Wholesale"));
