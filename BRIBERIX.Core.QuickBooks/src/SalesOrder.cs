@@ -255,10 +255,10 @@ public class SalesOrder : IDisposable
                 }
             }
 
-            // Handle custom fields
-            if (customFields?.Any() ?? false)
+            // Handle custom fields. An asset alone also comes here, so that its request is sent.
+            if ((customFields?.Any() ?? false) || !string.IsNullOrEmpty(asset))
             {
-                foreach (Tuple<string, string, string> customField in customFields)
+                foreach (Tuple<string, string, string> customField in customFields ?? [])
                 {
                     // A field with no value is skipped, so no empty custom field value is written.
                     // Item2 is never read.
@@ -280,8 +280,7 @@ public class SalesOrder : IDisposable
                     }
                 }
                 
-                // This is the only place the appended requests are sent. With an asset but no
-                // custom fields, the asset request is built but never sent.
+                // This is the only place the appended asset and custom field requests are sent.
                 response += Environment.NewLine + await Task.Run(() => _session.DoAction().ToXMLString(), cancellationToken);
             }
 
@@ -463,10 +462,10 @@ public class SalesOrder : IDisposable
                 }
             }
 
-            // Handle custom fields
-            if (customFields?.Any() ?? false)
+            // Handle custom fields. An asset alone also comes here, so that its request is sent.
+            if ((customFields?.Any() ?? false) || !string.IsNullOrEmpty(asset))
             {
-                foreach (Tuple<string, string, string> customField in customFields)
+                foreach (Tuple<string, string, string> customField in customFields ?? [])
                 {
                     if (string.IsNullOrEmpty(customField.Item3))
                         continue;
@@ -486,7 +485,7 @@ public class SalesOrder : IDisposable
                     }
                 }
                 
-                // The asset request is sent here only when at least one custom field exists.
+                // The asset and custom field requests are sent here.
                 response += Environment.NewLine + _session.DoAction().ToXMLString();
             }
 

@@ -92,7 +92,7 @@ public class QuickBooksTests
     }
 
     [Fact]
-    public void SalesOrderIsAddedOnceWithItsAssetAndCustomField()
+    public async Task SalesOrderIsAddedOnceWithItsAssetAndCustomField_AnAssetAlsoWithoutCustomFields()
     {
         using var salesOrder = new SalesOrder(CompanyFiles.New());
         var lines = Line("1", "5");
@@ -102,6 +102,11 @@ public class QuickBooksTests
         Assert.Single(orders);
         Assert.Equal("A-7", orders[0].Element("SalesOrderLineRet")!.Element("DataExtRet")!.Element("DataExtValue")!.Value);
         Assert.Equal("Red", orders[0].Element("DataExtRet")!.Element("DataExtValue")!.Value);
+
+        lines[0]["asset"] = "A-8";
+        await salesOrder.AddAsync("C1", "", lines, "PO-2", "");
+        orders = XElement.Parse(salesOrder.GetSalesOrdersXml()).Descendants("SalesOrderRet").ToList();
+        Assert.Equal("A-8", orders[1].Element("SalesOrderLineRet")!.Element("DataExtRet")!.Element("DataExtValue")!.Value);
     }
 
     [Fact]
