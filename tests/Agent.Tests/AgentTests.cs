@@ -161,6 +161,7 @@ public class AgentTests(Site site) : IClassFixture<Site>
         Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.B}", "\"Success\":false", "\"execution_mode\":\"remote\""));
         var ip = await new IpEmailAlertFragment().ExecuteAsync(Context(new() { ["should_send_alert"] = true, ["email_to_send_to"] = "net@site.example", ["ip_address"] = "127.0.0.1",
             ["error_summary"] = "TCP connection refused", ["error_severity"] = "critical", ["check_method"] = "tcp" }));
+        Assert.True(site.Portal.WaitFor($"SendResultToCaller to {site.B}", "\"Success\":false", "\"execution_mode\":\"remote\"", "ip_email_result_alert-failed"));
 
         Assert.All([url, ip], result =>
         {

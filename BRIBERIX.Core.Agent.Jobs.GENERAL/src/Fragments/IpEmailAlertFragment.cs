@@ -399,7 +399,7 @@ Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC
                         ["ParentJobId"] = ParentJobId?.ToString() ?? "",
                         ["FragmentData"] = JsonConvert.SerializeObject(this, new JsonSerializerSettings
                         {
-                            TypeNameHandling = TypeNameHandling.Auto,
+                            TypeNameHandling = TypeNameHandling.All,
                             PreserveReferencesHandling = PreserveReferencesHandling.Objects
                         }),
                         ["ContextData"] = JsonConvert.SerializeObject(context, new JsonSerializerSettings
