@@ -89,11 +89,11 @@ public class AzureBlobBlockchainRepository : IBlockchainRepository
                 Nonce = 0
             };
 
-            // The block is mined before it is added or saved, so the stored Nonce matches the
-            // stored Hash. If the save throws, the block remains in _chain anyway.
+            // The block is mined before it is saved or added, so the stored Nonce matches the
+            // stored Hash. If the save throws, the block is never added to _chain.
             block.Hash = await MineBlockAsync(block);
-            _chain.Add(block);
             await SaveBlockToLedgerAsync(block);
+            _chain.Add(block);
             
             return block.Hash;
         }

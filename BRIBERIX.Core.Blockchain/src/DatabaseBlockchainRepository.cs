@@ -128,12 +128,12 @@ namespace BRIBERIX.Core.Blockchain
                     Nonce = 0
                 };
 
-                // The hash is computed before the block is added and saved. If the save throws,
-                // the block stays in memory but is not in the database.
+                // The hash is computed before the block is saved and added. If the save throws,
+                // the block is neither in memory nor in the database.
                 block.Hash = await MineBlockAsync(block);
-                _chain.Add(block);
-
                 await SaveBlockToDatabaseAsync(block);
+
+                _chain.Add(block);
 
                 LoggingHelper<DatabaseBlockchainRepository>.LogInformation($"Created new block with hash: {block.Hash}");
                 return block.Hash;

@@ -93,6 +93,26 @@ public class AzureBlockchainTests(AzuriteFixture azurite) : IClassFixture<Azurit
         Assert.False(result.isValid);
         Assert.Equal([hash], result.invalidBlocks);
     }
+
+    [Fact]
+    public async Task FailedUpload_LeavesNoBlockToLinkTo()
+    {
+        var location = Directory.CreateTempSubdirectory("azurite-").FullName;
+        var azurite = Server.Azurite(location);
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["ConnectionStrings:AzureStorage"] = Server.AzuriteConnection(azurite.Address) }).Build();
+        var repository = new AzureBlobBlockchainRepository(configuration);
+        azurite.Dispose();
+        await Assert.ThrowsAnyAsync<Exception>(() => repository.CreateBlockAsync(Chain.Reading("S-unsaved", 300m)));
+
+        using (Server.Azurite(location, new Uri(azurite.Address).Port))
+        {
+            var hash = await repository.CreateBlockAsync(Chain.Reading("S-saved", 310m));
+            Assert.Equal("0", (await repository.GetBlockByHashAsync(hash)).PreviousHash);
+            Assert.Equal(2, (await repository.GetAllBlocksAsync()).Count());
+        }
+        Directory.Delete(location, true);
+    }
 }
 
 public class DatabaseBlockchainTests
@@ -109,5 +129,26 @@ public class DatabaseBlockchainTests
         var reloaded = new ScaleBlockchain(Path.Combine(dir, "buffer.json"), new DatabaseBlockchainRepository(configuration));
         Assert.Equal(3, (await reloaded.GetAllBlocks()).Count());
         Assert.True((await reloaded.VerifyChain()).isValid);
+    }
+
+    [Fact]
+    public async Task FailedSave_LeavesNoBlockToLinkTo()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("chaindb-").FullName, "chain.sqlite");
+        var sql = new SqlServerStandIn.TdsServer(file, "Chain");
+        var port = sql.Start();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["ConnectionStrings:DefaultConnection"] = $"Server=127.0.0.1,{port};Database=Chain;User ID=sa;Password=x;Encrypt=False" }).Build();
+        var repository = new DatabaseBlockchainRepository(configuration);
+        sql.Dispose();
+        await Assert.ThrowsAnyAsync<Exception>(() => repository.CreateBlockAsync(Chain.Reading("S-unsaved", 300m)));
+
+        using var again = new SqlServerStandIn.TdsServer(file, "Chain");
+        again.Start(port);
+        Microsoft.Data.SqlClient.SqlConnection.ClearAllPools();
+        await repository.CreateBlockAsync(Chain.Reading("S-saved", 310m));
+        var reloaded = new DatabaseBlockchainRepository(configuration);
+        Assert.Equal(2, (await reloaded.GetAllBlocksAsync()).Count());
+        Assert.True((await reloaded.VerifyChainAsync()).isValid);
     }
 }
