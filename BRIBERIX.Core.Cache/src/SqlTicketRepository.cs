@@ -61,6 +61,7 @@ namespace BRIBERIX.Core.Cache
                         @AgentIdHash NVARCHAR(1000)
                     AS
                     BEGIN
+                        SET XACT_ABORT ON;
                         DECLARE @StartSeqNum NVARCHAR(100);
                         DECLARE @EndSeqNum NVARCHAR(100);
                         DECLARE @NumericPortion BIGINT;
@@ -68,8 +69,10 @@ namespace BRIBERIX.Core.Cache
 
                         SET @BlockSize = 100;
 
+                        BEGIN TRANSACTION;
+
                         SELECT TOP 1 @StartSeqNum = StartSeqNum, @EndSeqNum = EndSeqNum
-                        FROM SequenceNumberBlocks
+                        FROM SequenceNumberBlocks WITH (UPDLOCK, HOLDLOCK)
                         WHERE AgentIdHash = @AgentIdHash AND IsUsed = 0
                         ORDER BY AssignedDate DESC;
 
@@ -78,13 +81,14 @@ namespace BRIBERIX.Core.Cache
                             UPDATE SequenceNumberBlocks
                             SET IsUsed = 1
                             WHERE AgentIdHash = @AgentIdHash AND StartSeqNum = @StartSeqNum AND EndSeqNum = @EndSeqNum;
+                            COMMIT TRANSACTION;
 
                             SELECT @StartSeqNum AS StartSeqNum, @EndSeqNum AS EndSeqNum;
                             RETURN;
                         END
 
                         SELECT TOP 1 @StartSeqNum = EndSeqNum
-                        FROM SequenceNumberBlocks
+                        FROM SequenceNumberBlocks WITH (UPDLOCK, HOLDLOCK)
                         WHERE TRY_CAST(EndSeqNum AS BIGINT) IS NOT NULL
                         ORDER BY TRY_CAST(EndSeqNum AS BIGINT) DESC;
 
@@ -108,6 +112,7 @@ namespace BRIBERIX.Core.Cache
 
                         INSERT INTO SequenceNumberBlocks (AgentIdHash, StartSeqNum, EndSeqNum, AssignedDate, IsUsed)
                         VALUES (@AgentIdHash, CAST(@NumericPortion AS NVARCHAR(100)), @EndSeqNum, GETDATE(), 1);
+                        COMMIT TRANSACTION;
 
                         SELECT CAST(@NumericPortion AS NVARCHAR(100)) AS StartSeqNum,
                                @EndSeqNum AS EndSeqNum;
@@ -131,7 +136,9 @@ namespace BRIBERIX.Core.Cache
             // The procedure first hands back an unused block already assigned to this agent and
             // marks it used; only otherwise does it append a new block of 100 after the highest
             // EndSeqNum, falling back to the highest seqnum in scalecom, or starting at 1.
-            // Example: highest end 500 gives 501..600.
+            // Example: highest end 500 gives 501..600. The procedure reads and appends in one
+            // transaction, holding an update lock on the blocks table, so two agents asking at
+            // once get consecutive blocks, never the same one.
             SequenceNumberBlock? sequenceBlock = null;
 
             using (SqlConnection connection = new SqlConnection(_connectionString))

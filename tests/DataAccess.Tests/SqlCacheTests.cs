@@ -35,6 +35,39 @@ public class SqlCacheTests
         Assert.Equal(602, manager.GetBlock().Start);
         var other = new SequenceNumberManager(new SqlTicketRepository(connection), Guid.NewGuid().ToString("N"));
         Assert.Equal(701, other.GiveAwayASequenceNumber());
+        // Agents asking at the same moment still get blocks that follow one another.
+        var repository = new SqlTicketRepository(connection);
+        var starts = new System.Collections.Concurrent.ConcurrentBag<int>();
+        Task.WaitAll(Enumerable.Range(0, 16).Select(agent => Task.Factory.StartNew(() =>
+        {
+            for (var i = 0; i < 30; i++) starts.Add(repository.RequestSequenceBlock($"agent-{agent}").Start);
+        }, TaskCreationOptions.LongRunning)).ToArray());
+        Assert.Equal(Enumerable.Range(0, 480).Select(i => 801 + 100 * i), starts.Order());
+    }
+
+    [Fact]
+    public async Task BidirectionalSync_KeepsTheRowsOfBothSides()
+    {
+        var (server, connection) = Database();
+        using var _ = server;
+        Run(connection, "CREATE TABLE Tickets (Truck NVARCHAR(20), Net INT); INSERT INTO Tickets (Truck, Net) VALUES ('T1', 1200), ('T2', 900)");
+        using var local = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(Settings.Dir, Guid.NewGuid().ToString("N") + ".db")}");
+        local.Open();
+        new Microsoft.Data.Sqlite.SqliteCommand("CREATE TABLE Tickets (Truck TEXT, Net INTEGER); INSERT INTO Tickets VALUES ('T1', 1200), ('T3', 700)", local).ExecuteNonQuery();
+
+        var result = await new DataSynchronizer(connection, local.ConnectionString).SynchronizeAsync(["Tickets"], SyncDirection.Bidirectional);
+        Assert.True(result.TableResults["Tickets"].IsSuccess);
+        using var online = new SqlConnection(connection);
+        online.Open();
+        foreach (System.Data.Common.DbConnection side in new System.Data.Common.DbConnection[] { online, local })
+        {
+            var select = side.CreateCommand();
+            select.CommandText = "SELECT Truck, Net FROM Tickets ORDER BY Truck";
+            using var reader = select.ExecuteReader();
+            var rows = new List<string>();
+            while (reader.Read()) rows.Add($"{reader.GetValue(0)}:{reader.GetValue(1)}");
+            Assert.Equal(["T1:1200", "T2:900", "T3:700"], rows);
+        }
     }
 
     [Fact]

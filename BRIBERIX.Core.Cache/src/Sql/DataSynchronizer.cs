@@ -11,7 +11,8 @@ namespace BRIBERIX.Core.Cache.Sql
 {
     /// <summary>
     /// Copies whole tables between the server and the local SQLite file by emptying the target and
-    /// reinserting every source row; there is no row matching or merging.
+    /// reinserting every source row; in bidirectional mode the source is the server rows plus the
+    /// local rows that no server row equals in every column.
     /// </summary>
     public class DataSynchronizer
     {
@@ -78,9 +79,8 @@ namespace BRIBERIX.Core.Cache.Sql
             {
                 // Get data from both databases
                 var azureData = await GetTableDataAsync(_azureConnectionString, tableName, true);
-                // Both sides are read before any write, so in bidirectional mode the copy back to
-                // the server uses the local rows as they were before the server rows replaced
-                // them.
+                // Both sides are read before any write, so in bidirectional mode the merge uses
+                // both tables as they were before either is replaced.
                 var sqliteData = await GetTableDataAsync(_sqliteConnectionString, tableName, false);
 
                 switch (direction)
@@ -91,14 +91,21 @@ namespace BRIBERIX.Core.Cache.Sql
                     case SyncDirection.SQLiteToAzure:
                         result.RecordsProcessed = await SyncDataOneWay(sqliteData, _azureConnectionString, tableName, true);
                         break;
-                    // Server to local runs first, then local to server. The first step replaces
-                    // the local rows, so the local table ends up equal to the server copy, while
-                    // the server table ends up holding the earlier local rows. RecordsProcessed is
-                    // the sum of both directions, for example 100 rows out plus 40 rows back gives
-                    // 140.
+                    // The local rows that no server row equals in every column (compared in the
+                    // server's column types) are added to the server rows, and both tables are
+                    // replaced with that union, so no row either side held is lost.
+                    // RecordsProcessed is the sum of both directions, for example 100 server rows
+                    // plus 40 local rows of which 30 are on the server gives 110 + 110 = 220.
                     case SyncDirection.Bidirectional:
-                        var azureToSqlite = await SyncDataOneWay(azureData, _sqliteConnectionString, tableName, false);
-                        var sqliteToAzure = await SyncDataOneWay(sqliteData, _azureConnectionString, tableName, true);
+                        var merged = azureData.Columns.Count > 0 ? azureData.Copy() : sqliteData.Clone();
+                        var serverRows = new HashSet<DataRow>(merged.AsEnumerable(), DataRowComparer.Default);
+                        foreach (DataRow row in sqliteData.Rows)
+                        {
+                            var added = merged.Rows.Add(row.ItemArray);
+                            if (serverRows.Contains(added)) merged.Rows.Remove(added);
+                        }
+                        var azureToSqlite = await SyncDataOneWay(merged, _sqliteConnectionString, tableName, false);
+                        var sqliteToAzure = await SyncDataOneWay(merged, _azureConnectionString, tableName, true);
                         result.RecordsProcessed = azureToSqlite + sqliteToAzure;
                         break;
                 }

@@ -899,7 +899,8 @@ CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT t.TABLE_CATALOG, t.TAB
                             returning.Add(t[i]);
                     i--;
                     continue;
-                case "WITH" when nextIs("(") && i + 2 < t.Count && t[i + 2].Is("NOLOCK"): i = Match(t, i + 1); continue;
+                // Table hints go: SQLite locks the whole file, and BEGIN TRANSACTION already takes its write lock.
+                case "WITH" when nextIs("(") && i + 2 < t.Count && (t[i + 2].Is("NOLOCK") || t[i + 2].Is("UPDLOCK") || t[i + 2].Is("HOLDLOCK")): i = Match(t, i + 1); continue;
                 case "CAST" or "TRY_CAST" or "CONVERT" when nextIs("("):
                 {
                     int close = Match(t, i + 1);
