@@ -181,11 +181,10 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
         [System.Xml.Serialization.XmlElement(ElementName = "E1EDL28")]
         public E1EDL28 E1EDL28 { get; set; }
         /// <summary>
-        /// This is one object, not a list, so only one E1EDL24 element reaches the insert even when
-        /// the file carries several.
+        /// One entry per delivery item, so every E1EDL24 element in the file reaches the insert.
         /// </summary>
         [System.Xml.Serialization.XmlElement(ElementName = "E1EDL24")]
-        public E1EDL24 E1EDL24 { get; set; }
+        public List<E1EDL24> E1EDL24 { get; set; }
         [System.Xml.Serialization.XmlElement(ElementName = "E1EDL37")]
         public E1EDL37 E1EDL37 { get; set; }
         [System.Xml.Serialization.XmlAttribute(AttributeName = "SEGMENT")]
@@ -219,7 +218,7 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
     public class DELVRY03
     {
         /// <summary>
-        /// Only one IDOC per file is bound, so each file yields at most one order row.
+        /// Only one IDOC per file is bound, so each file yields the order rows of one delivery.
         /// </summary>
         [System.Xml.Serialization.XmlElement(ElementName = "IDOC")]
         public IDOC IDOC { get; set; }

@@ -2,6 +2,7 @@ using BRIBERIX.Core.Agent.Runtime;
 using BRIBERIX.Core.Helper.Logging;
 using Microsoft.Extensions.Configuration;
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
@@ -151,6 +152,9 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                         @plantcode, @localplantid
                     )";
 
+                // One row per delivery item; a file without E1EDL24 still gives one row, with the
+                // defaults below.
+                foreach (var e1edl24 in (iDOC?.E1EDL20.E1EDL24 ?? []).DefaultIfEmpty())
                 using (SqlCommand command = new SqlCommand(insertSql, connection))
                 {
                     command.Parameters.AddWithValue("@CREATEDBY", "INT");
@@ -164,21 +168,21 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                     command.Parameters.AddWithValue("@CARDESC", string.Empty);
                     command.Parameters.AddWithValue("@TRACTOR", string.Empty);
                     command.Parameters.AddWithValue("@ACTIVE", "1");
-                    // The ?. after E1EDL20 is missing here, so the fallback only covers a missing
-                    // E1EDL24. The same holds for the lines below.
-                    command.Parameters.AddWithValue("@TRMATER", iDOC?.E1EDL20.E1EDL24?.ARKTX ?? "NO NAME");
+                    // Each item fills its own row; a missing value takes the fallback, as in the
+                    // lines below.
+                    command.Parameters.AddWithValue("@TRMATER", e1edl24?.ARKTX ?? "NO NAME");
                     command.Parameters.AddWithValue("@CARIDNO", string.Empty);
                     command.Parameters.AddWithValue("@MATIDNO", string.Empty);
                     command.Parameters.AddWithValue("@TRAILERIDFLD", string.Empty);
                     // A missing net weight falls back to the string "25", and so does a missing
                     // UNTTO below.
-                    command.Parameters.AddWithValue("@VOLUMELIMIT", iDOC?.E1EDL20.E1EDL24?.NTGEW ?? "25");
+                    command.Parameters.AddWithValue("@VOLUMELIMIT", e1edl24?.NTGEW ?? "25");
                     // A file with no E1EDL24 falls back to the defaults here as well.
-                    command.Parameters.AddWithValue("@tolerance", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UNTTO ?? "25");
+                    command.Parameters.AddWithValue("@tolerance", e1edl24?.E1EDL26?.UNTTO ?? "25");
                     command.Parameters.AddWithValue("@documentid", iDOC?.EDIDC40?.DOCNUM ?? "NO DOC NO");
                     command.Parameters.AddWithValue("@locationid", iDOC?.E1EDL20?.VSTEL ?? "NO LOC");
                     command.Parameters.AddWithValue("@docrefno", string.Empty);
-                    command.Parameters.AddWithValue("@LOWLIMIT", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UEBTO ?? "NO LOW");
+                    command.Parameters.AddWithValue("@LOWLIMIT", e1edl24?.E1EDL26?.UEBTO ?? "NO LOW");
                     command.Parameters.AddWithValue("@DATEIN", string.Empty);
                     command.Parameters.AddWithValue("@DATEOUT", string.Empty);
                     command.Parameters.AddWithValue("@COMPLETEDDATE", string.Empty);
@@ -188,8 +192,8 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                     command.Parameters.AddWithValue("@localplantid", string.Empty);
 
                     // The connection is opened only after all the parameters are built, so a
-                    // failure while building them never opens it.
-                    connection.Open();
+                    // failure while building them never opens it; later items reuse it.
+                    if (connection.State != ConnectionState.Open) connection.Open();
                     command.ExecuteNonQuery();
                 }
             }
