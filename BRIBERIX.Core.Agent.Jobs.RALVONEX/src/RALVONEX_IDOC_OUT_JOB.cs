@@ -172,11 +172,25 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
             var serializer = new XmlSerializer(typeof(DELVRY03));
             using (var reader = new StringReader(fileContent))
             {
-                var order = serializer.Deserialize(reader) as DELVRY03;
-                LoggingHelper.LogInformation($"Processing file {file} - for {orderNo.Trim()} checking {order.IDOC.E1EDL20.VBELN}");
+                DELVRY03? order;
+                string vbeln;
+                try
+                {
+                    order = serializer.Deserialize(reader) as DELVRY03;
+                    vbeln = order.IDOC.E1EDL20.VBELN.Trim();
+                }
+                catch (Exception ex)
+                {
+                    // A file that is no delivery document with a delivery number goes to ERROR, as
+                    // in the IN job, so it can't stop the other files and orders.
+                    MoveErrorFile(file);
+                    LoggingHelper.LogError(ex.Message);
+                    continue;
+                }
+                LoggingHelper.LogInformation($"Processing file {file} - for {orderNo.Trim()} checking {vbeln}");
                 // The delivery number and the order number are both trimmed, so padding on either
                 // side does not stop a match.
-                if (order.IDOC.E1EDL20.VBELN.Trim() == orderNo.Trim())
+                if (vbeln == orderNo.Trim())
                 {
                     found = true;
                     // The direction and message type are overwritten so the document goes out as
