@@ -59,12 +59,12 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
             using var connection = new SqlConnection(connectionString);
             connection.Open();
 
-            // GetData records each order as reported while it reads, before SaveFile runs. An
-            // order whose file fails to save is therefore not picked up again.
+            // An order is recorded as reported only once its file is saved, so an order with no
+            // scale transaction yet, or whose file fails to save, comes back on the next tick.
             var data = GetData(connection);
             foreach (var record in data)
             {
-                SaveFile(record);
+                if (SaveFile(record)) MarkRecordAsProcessed(record.ORDERIDNO);
             }
         }
 
@@ -151,7 +151,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                         using var conn = new SqlConnection(Parameters?["ConnectionString"] ?? string.Empty);
                         conn.Open();
                         // Takes only the latest 'C' transaction for the order number. An order
-                        // with none gives no record but is still marked as reported below.
+                        // with none gives no record.
                         var q = "SELECT TOP 1 * FROM SCALE WHERE ORDERNO = @ORDERNO AND TRANTYPE='C' order by ORDERIDNO desc";
                         using var comand = new SqlCommand(q, conn);
                         // ORDERNO is trimmed here, but VBELN below takes it untrimmed, so padding
@@ -167,6 +167,7 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                                 // get the data
                                 var d = new OUT.E1EDL20
                                 {
+                                    ORDERIDNO = reader["ORDERIDNO"].ToString() ?? string.Empty,
                                     VBELN = reader["ORDERNO"].ToString() ?? string.Empty,
                                     BTGEW = red["LOADAMT"].ToString() ?? string.Empty,
                                     NTGEW = red["TRANSNET"].ToString() ?? string.Empty,
@@ -215,9 +216,6 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX
                                 LoggingHelper<IXNONIX_SAP_OUT_JOB>.LogError(ee.Message);
                             }
                         }
-
-                        // mark this as reported
-                        MarkRecordAsProcessed(reader["ORDERIDNO"].ToString() ?? string.Empty);
 
                         // close the connections
                         if (red != null)

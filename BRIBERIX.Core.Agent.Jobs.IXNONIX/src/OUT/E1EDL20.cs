@@ -23,6 +23,12 @@ namespace BRIBERIX.Core.Agent.Jobs.IXNONIX.OUT
         public string PODAT { get; set; }
         [XmlElement("POTIM")]
         public string POTIM { get; set; }
+        /// <summary>
+        /// The ORDERS row the record was read from, recorded in ORDERS_PROCESSED once the file is
+        /// saved; not written to the file.
+        /// </summary>
+        [XmlIgnore]
+        public string ORDERIDNO { get; set; }
 
         /// <summary>
         /// Serialized as repeated E1EDL24 elements directly under the root, without a wrapping list
