@@ -84,6 +84,8 @@ public class IDocJobTests
     // ORDERS as the RALVONEX/WELRITIX importers fill it, and as the IXNONIX jobs fill and read it.
     private static readonly string ScaleOrders = Site.Table("ORDERS", "ORDERIDNO", "CREATEDBY CREATEDATE EDITDATE EDITUSER ORDERNO CARCODE CARDESC TRACTOR ACTIVE TRMATER CARIDNO MATIDNO TRAILERIDFLD VOLUMELIMIT tolerance documentid locationid docrefno LOWLIMIT DATEIN DATEOUT COMPLETEDDATE TIMEIN TIMEOUT plantcode localplantid");
     private static readonly string HazOrders = Site.Table("ORDERS", "ORDERIDNO", "ORDERNO ORDERID BADGEID RECIDNO RECIDTYPE PLANT SHIPCOND VEHICLEI CARNO CARRIER CARARV MATCODE MATDESC CUSTNAME CUSTCITY COUNTRY CUSTPO LOADAMT MAXWGT LOADFLAG COMMENTS CUSTNO ACTIVE");
+    private static readonly string OrderTransfer = Site.Table("ordertransfer", "ordtransid", "orderno grosswgt transnet volumelimit tolerance documentid locationid docrefno underlimit seqnum");
+    private static readonly string Scale = Site.Table("SCALE", "ORDERIDNO", "ORDERNO TRANTYPE ORDERID MATCODE LOADAMT UOM TRANSNET GROSSWGT DATEOUT TIMEOUT vehiclei trailer s1 s2 s3");
 
     private const string Control = """
         <EDI_DC40 SEGMENT="1"><TABNAM>EDI_DC40</TABNAM><DOCNUM>0000000000451234</DOCNUM><DIRECT>1</DIRECT><MESTYP>SHPORD</MESTYP>
@@ -133,7 +135,7 @@ public class IDocJobTests
     [Fact]
     public async Task RalvonexOut_WritesOutboundIdocFromTransferRow_SwapsPartners_AndFilesSourceInSent()
     {
-        using var site = new Site(ScaleOrders, Site.Table("ordertransfer", "ordtransid", "orderno grosswgt transnet volumelimit tolerance documentid locationid docrefno underlimit seqnum"));
+        using var site = new Site(ScaleOrders, OrderTransfer);
         var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", Delvry03("80001234")), ["ConnectionString"] = site.ConnectionString };
         await site.Tick<RALVONEX_IDOC_IN_JOB>(parameters);
         site.Exec("INSERT INTO [dbo].[ordertransfer] (orderno, grosswgt, transnet, documentid, seqnum) VALUES (@p0, @p1, @p2, @p3, @p4)", "80001234 ", " 24980 ", "24000", "HU-0042", "7");
@@ -147,6 +149,40 @@ public class IDocJobTests
         Assert.Equal(("80001234", "HU-0042", "24980", "7"), (Value("E1EDL20/VBELN"), Value("E1EDL20/E1EDL37/EXIDV"), Value("E1EDL20/E1EDL37/NTGEW"), Value("E1EDL20/E1EDL37/EXIDV2")));
         Assert.Empty(site.Files("in/PROCESSED"));
         Assert.Single(site.Files("in/SENT"));
+        Assert.Empty(site.Rows("SELECT * FROM [dbo].[ordertransfer]"));
+    }
+
+    [Fact]
+    public async Task RalvonexMultiItemDelivery_InsertsEveryItem_AndTheOutboundIdocKeepsThemAll()
+    {
+        using var site = new Site(ScaleOrders, OrderTransfer);
+        var twoItems = Delvry03("80001234").Replace("</E1EDL24>", """</E1EDL24><E1EDL24 SEGMENT="1"><POSNR>000020</POSNR><ARKTX>Urea</ARKTX><NTGEW>12.0</NTGEW><E1EDL26 SEGMENT="1"><UEBTO>1.0</UEBTO><UNTTO>0.5</UNTTO></E1EDL26></E1EDL24>""");
+        var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", twoItems), ["ConnectionString"] = site.ConnectionString };
+        await site.Tick<RALVONEX_IDOC_IN_JOB>(parameters);
+
+        Assert.Equal(new[] { ("80001234", "Ammonium nitrate", "24.5", "1.5", "2.0"), ("80001234", "Urea", "12.0", "0.5", "1.0") },
+            site.Rows("SELECT * FROM [dbo].[ORDERS] ORDER BY ORDERIDNO").Select(r => (r["ORDERNO"], r["TRMATER"], r["VOLUMELIMIT"], r["tolerance"], r["LOWLIMIT"])));
+
+        site.Exec("INSERT INTO [dbo].[ordertransfer] (orderno, grosswgt, documentid, seqnum) VALUES (@p0, @p1, @p2, @p3)", "80001234", "36600", "HU-0043", "8");
+        await site.Tick<RALVONEX_IDOC_OUT_JOB>(parameters);
+        var idoc = XDocument.Load(Assert.Single(Directory.GetFiles(Path.Combine(site.Dir, "in/OUT")))).Root!.Element("IDOC")!;
+        Assert.Equal(new[] { "000010", "000020" }, idoc.Element("E1EDL20")!.Elements("E1EDL24").Select(e => e.Element("POSNR")!.Value));
+    }
+
+    [Fact]
+    public async Task RalvonexOut_FileInProcessedThatIsNoDelivery_GoesToError_AndTheOrdersStillGoOut()
+    {
+        using var site = new Site(ScaleOrders, OrderTransfer);
+        var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", Delvry03("80001234")), ["ConnectionString"] = site.ConnectionString };
+        await site.Tick<RALVONEX_IDOC_IN_JOB>(parameters);
+        site.Drop("in/PROCESSED", "readme.txt", "Deliveries received from SAP.");
+        // The first order's delivery is not in PROCESSED, so its search reads every file there.
+        site.Exec("INSERT INTO [dbo].[ordertransfer] (orderno, grosswgt, documentid, seqnum) VALUES (@p0, @p1, @p2, @p3), (@p4, @p5, @p6, @p7)", "80005555", "100", "HU-1", "1", "80001234", "24980", "HU-0042", "7");
+        await site.Tick<RALVONEX_IDOC_OUT_JOB>(parameters);
+
+        Assert.EndsWith("_80001234.xml", Assert.Single(site.Files("in/OUT")));
+        Assert.EndsWith("_readme.txt", Assert.Single(site.Files("in/ERROR")));
+        Assert.Empty(site.Files("in/PROCESSED"));
         Assert.Empty(site.Rows("SELECT * FROM [dbo].[ordertransfer]"));
     }
 
@@ -258,7 +294,7 @@ public class IDocJobTests
     [Fact]
     public async Task IxnonixSapOut_ExportsEachActiveOrdersScaleTransactionOnce()
     {
-        using var site = new Site(HazOrders, Site.Table("SCALE", "ORDERIDNO", "ORDERNO TRANTYPE ORDERID MATCODE LOADAMT UOM TRANSNET GROSSWGT DATEOUT TIMEOUT vehiclei trailer s1 s2 s3"));
+        using var site = new Site(HazOrders, Scale);
         site.Exec("INSERT INTO [dbo].[ORDERS] (ORDERNO, ACTIVE) VALUES (@p0, '1'), (@p1, '')", "80005678", "80005679");
         site.Exec("INSERT INTO [dbo].[SCALE] (ORDERNO, TRANTYPE, ORDERID, MATCODE, LOADAMT, UOM, TRANSNET, GROSSWGT, DATEOUT, TIMEOUT, vehiclei, trailer, s1, s2, s3) VALUES (@p0, 'C', '000010', 'UAN32', '24000', 'KG', '23850', '38900', '20261214', '101500', 'AB12CDE', 'TR-7', 'S-1', '', 'S-3')", "80005678");
         var parameters = new Dictionary<string, string> { ["OutFilePath"] = Path.Combine(site.Dir, "out"), ["ConnectionString"] = site.ConnectionString };
@@ -275,6 +311,30 @@ public class IDocJobTests
         File.Delete(file);
         await site.Tick<IXNONIX_SAP_OUT_JOB>(parameters);
         Assert.Empty(Directory.GetFiles(Path.Combine(site.Dir, "out")));
+        Assert.Equal("1", Assert.Single(site.Rows("SELECT ORDERIDNO FROM ORDERS_PROCESSED"))["ORDERIDNO"]);
+    }
+
+    [Fact]
+    public async Task IxnonixSapOut_OrderWithoutWrittenFile_StaysUnreported_UntilItsFileIsWritten()
+    {
+        using var site = new Site(HazOrders, Scale);
+        site.Exec("INSERT INTO [dbo].[ORDERS] (ORDERNO, ACTIVE) VALUES (@p0, '1')", "80005678");
+        var outFolder = Path.Combine(site.Dir, "out");
+        var parameters = new Dictionary<string, string> { ["OutFilePath"] = outFolder, ["ConnectionString"] = site.ConnectionString };
+        // Not weighed yet: no SCALE row, so no file.
+        await site.Tick<IXNONIX_SAP_OUT_JOB>(parameters);
+        Assert.Empty(Directory.GetFiles(outFolder));
+        Assert.Empty(site.Rows("SELECT ORDERIDNO FROM ORDERS_PROCESSED"));
+
+        // Weighed, but the file can't be saved: a folder holds its name.
+        site.Exec("INSERT INTO [dbo].[SCALE] (ORDERNO, TRANTYPE, ORDERID, MATCODE, LOADAMT, UOM, TRANSNET, GROSSWGT) VALUES (@p0, 'C', '000010', 'UAN32', '24000', 'KG', '23850', '38900')", "80005678");
+        Directory.CreateDirectory(Path.Combine(outFolder, "80005678.xml"));
+        await site.Tick<IXNONIX_SAP_OUT_JOB>(parameters);
+        Assert.Empty(site.Rows("SELECT ORDERIDNO FROM ORDERS_PROCESSED"));
+
+        Directory.Delete(Path.Combine(outFolder, "80005678.xml"));
+        await site.Tick<IXNONIX_SAP_OUT_JOB>(parameters);
+        Assert.Equal("80005678", XDocument.Load(Assert.Single(Directory.GetFiles(outFolder))).Root!.Element("VBELN")!.Value);
         Assert.Equal("1", Assert.Single(site.Rows("SELECT ORDERIDNO FROM ORDERS_PROCESSED"))["ORDERIDNO"]);
     }
 }
