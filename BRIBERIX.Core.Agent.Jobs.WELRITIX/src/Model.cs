@@ -444,11 +444,10 @@ public class E1EDL20
     public E1EDL28 E1EDL28 { get; set; }
 
     /// <summary>
-    /// Only one E1EDL24 item is bound, so the insert takes its material and limit values from a
-    /// single item even when the file holds more.
+    /// One entry per delivery item, so every E1EDL24 element in the file reaches the insert.
     /// </summary>
     [XmlElement(ElementName = "E1EDL24")]
-    public E1EDL24 E1EDL24 { get; set; }
+    public List<E1EDL24> E1EDL24 { get; set; }
 
     [XmlElement(ElementName = "E1EDL37")]
     public E1EDL37 E1EDL37 { get; set; }

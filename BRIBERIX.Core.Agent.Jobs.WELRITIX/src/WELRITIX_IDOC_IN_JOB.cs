@@ -2,6 +2,7 @@ using BRIBERIX.Core.Agent.Runtime;
 using BRIBERIX.Core.Helper;
 using BRIBERIX.Core.Helper.Logging;
 using Microsoft.Extensions.Configuration;
+using System.Data;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 
@@ -125,6 +126,9 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                         @plantcode, @localplantid
                     )";
 
+                // One row per delivery item; a file without E1EDL24 still gives one row, with the
+                // defaults below.
+                foreach (var e1edl24 in (iDOC?.E1EDL20.E1EDL24 ?? []).DefaultIfEmpty())
                 using (var command = new SqlCommand(insertQuery, connection))
                 {
                     command.Parameters.AddWithValue("@CREATEDBY", "INT");
@@ -137,20 +141,20 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                     command.Parameters.AddWithValue("@CARDESC", string.Empty);
                     command.Parameters.AddWithValue("@TRACTOR", string.Empty);
                     command.Parameters.AddWithValue("@ACTIVE", "1");
-                    // E1EDL20 is dereferenced without ?. here, so a file missing E1EDL20 throws at
-                    // this line; the exception is logged and rethrown and no row is inserted.
-                    command.Parameters.AddWithValue("@TRMATER", iDOC?.E1EDL20.E1EDL24?.ARKTX ?? "NO NAME");
+                    // Each item fills its own row; a missing value takes the fallback, as in the
+                    // lines below.
+                    command.Parameters.AddWithValue("@TRMATER", e1edl24?.ARKTX ?? "NO NAME");
                     command.Parameters.AddWithValue("@CARIDNO", string.Empty);
                     command.Parameters.AddWithValue("@MATIDNO", string.Empty);
                     command.Parameters.AddWithValue("@TRAILERIDFLD", string.Empty);
                     // VOLUMELIMIT takes the item NTGEW value and falls back to "25" when the item
                     // or the value is absent.
-                    command.Parameters.AddWithValue("@VOLUMELIMIT", iDOC?.E1EDL20.E1EDL24?.NTGEW ?? "25");
-                    command.Parameters.AddWithValue("@tolerance", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UNTTO ?? "25");
+                    command.Parameters.AddWithValue("@VOLUMELIMIT", e1edl24?.NTGEW ?? "25");
+                    command.Parameters.AddWithValue("@tolerance", e1edl24?.E1EDL26?.UNTTO ?? "25");
                     command.Parameters.AddWithValue("@documentid", iDOC?.EDIDC40?.DOCNUM ?? "NO DOC NO");
                     command.Parameters.AddWithValue("@locationid", iDOC?.E1EDL20?.VSTEL ?? "NO LOC");
                     command.Parameters.AddWithValue("@docrefno", string.Empty);
-                    command.Parameters.AddWithValue("@LOWLIMIT", iDOC?.E1EDL20.E1EDL24?.E1EDL26?.UEBTO ?? "NO LOW");
+                    command.Parameters.AddWithValue("@LOWLIMIT", e1edl24?.E1EDL26?.UEBTO ?? "NO LOW");
                     command.Parameters.AddWithValue("@DATEIN", string.Empty);
                     command.Parameters.AddWithValue("@DATEOUT", string.Empty);
                     command.Parameters.AddWithValue("@COMPLETEDDATE", string.Empty);
@@ -160,8 +164,8 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                     command.Parameters.AddWithValue("@localplantid", string.Empty);
 
                     // The connection is opened only after every parameter is built, so a failure
-                    // while building them never opens it.
-                    connection.Open();
+                    // while building them never opens it; later items reuse it.
+                    if (connection.State != ConnectionState.Open) connection.Open();
                     command.ExecuteNonQuery();
                 }
             }

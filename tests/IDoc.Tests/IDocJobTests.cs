@@ -153,14 +153,16 @@ public class IDocJobTests
     }
 
     [Fact]
-    public async Task RalvonexMultiItemDelivery_InsertsEveryItem_AndTheOutboundIdocKeepsThemAll()
+    public async Task MultiItemDelivery_InsertsEveryItem_AndTheOutboundIdocKeepsThemAll()
     {
         using var site = new Site(ScaleOrders, OrderTransfer);
-        var twoItems = Delvry03("80001234").Replace("</E1EDL24>", """</E1EDL24><E1EDL24 SEGMENT="1"><POSNR>000020</POSNR><ARKTX>Urea</ARKTX><NTGEW>12.0</NTGEW><E1EDL26 SEGMENT="1"><UEBTO>1.0</UEBTO><UNTTO>0.5</UNTTO></E1EDL26></E1EDL24>""");
-        var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", twoItems), ["ConnectionString"] = site.ConnectionString };
+        const string secondItem = """</E1EDL24><E1EDL24 SEGMENT="1"><POSNR>000020</POSNR><ARKTX>Urea</ARKTX><NTGEW>12.0</NTGEW><E1EDL26 SEGMENT="1"><UEBTO>1.0</UEBTO><UNTTO>0.5</UNTTO></E1EDL26></E1EDL24>""";
+        var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", Delvry03("80001234").Replace("</E1EDL24>", secondItem)), ["ConnectionString"] = site.ConnectionString };
         await site.Tick<RALVONEX_IDOC_IN_JOB>(parameters);
+        var welritixInbox = site.Drop("win", "d1.xml", $"""<IDOC BEGIN="1">{Control}{Delivery("80009999").Replace("</E1EDL24>", secondItem)}</IDOC>""");
+        await site.Tick<WELRITIX_IDOC_IN_JOB>(new() { ["InFilePath"] = welritixInbox, ["ConnectionString"] = site.ConnectionString });
 
-        Assert.Equal(new[] { ("80001234", "Ammonium nitrate", "24.5", "1.5", "2.0"), ("80001234", "Urea", "12.0", "0.5", "1.0") },
+        Assert.Equal(new[] { ("80001234", "Ammonium nitrate", "24.5", "1.5", "2.0"), ("80001234", "Urea", "12.0", "0.5", "1.0"), ("80009999", "Ammonium nitrate", "24.5", "1.5", "2.0"), ("80009999", "Urea", "12.0", "0.5", "1.0") },
             site.Rows("SELECT * FROM [dbo].[ORDERS] ORDER BY ORDERIDNO").Select(r => (r["ORDERNO"], r["TRMATER"], r["VOLUMELIMIT"], r["tolerance"], r["LOWLIMIT"])));
 
         site.Exec("INSERT INTO [dbo].[ordertransfer] (orderno, grosswgt, documentid, seqnum) VALUES (@p0, @p1, @p2, @p3)", "80001234", "36600", "HU-0043", "8");
