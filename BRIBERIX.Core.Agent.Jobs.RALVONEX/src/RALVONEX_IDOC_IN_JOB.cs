@@ -153,7 +153,8 @@ namespace BRIBERIX.Core.Agent.Jobs.RALVONEX
                     )";
 
                 // One row per delivery item; a file without E1EDL24 still gives one row, with the
-                // defaults below.
+                // defaults below. The ?. after E1EDL20 is missing here, so the fallback only covers
+                // a missing E1EDL24.
                 foreach (var e1edl24 in (iDOC?.E1EDL20.E1EDL24 ?? []).DefaultIfEmpty())
                 using (SqlCommand command = new SqlCommand(insertSql, connection))
                 {

@@ -127,7 +127,8 @@ namespace BRIBERIX.Core.Agent.Jobs.WELRITIX
                     )";
 
                 // One row per delivery item; a file without E1EDL24 still gives one row, with the
-                // defaults below.
+                // defaults below. E1EDL20 is dereferenced without ?. here, so a file missing E1EDL20
+                // throws at this line; the exception is logged and rethrown and no row is inserted.
                 foreach (var e1edl24 in (iDOC?.E1EDL20.E1EDL24 ?? []).DefaultIfEmpty())
                 using (var command = new SqlCommand(insertQuery, connection))
                 {
