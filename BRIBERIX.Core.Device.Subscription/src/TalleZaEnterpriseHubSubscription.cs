@@ -290,10 +290,9 @@ namespace BRIBERIX.Core.Device.Subscription
                 await EnsureConnectionHealthAsync();
 
                 // Get all agents for this customer via HTTP API
-                HttpHelper.API_KEY = _customerApiKey;
                 // Agents that give no device info are left out, so the list can be shorter than
                 // the agent count, or empty.
-                var availableAgents = await HttpHelper.GetAllAgents();
+                var availableAgents = await HttpHelper.GetAllAgents(_customerApiKey);
 
                 var deviceList = new List<Dictionary<string, object>>();
 
@@ -366,9 +365,7 @@ namespace BRIBERIX.Core.Device.Subscription
             {
                 // Send command
                 var serializedMessage = JsonConvert.SerializeObject(messageRequest);
-                // The key is set again before every send because it is a static member and other
-                // calls may have changed it.
-                HttpHelper.API_KEY = _customerApiKey;
+                // The key goes with this send, so other instances' keys never reach it.
                 await HttpHelper.Send(new SendAgentMessageRequest()
                 {
                     Caller = _customerIdentifier,
@@ -376,7 +373,7 @@ namespace BRIBERIX.Core.Device.Subscription
                     Method = SubscriptionMessageEnum.ReceiveDirectMessage,
                     Level = 1,
                     Message = serializedMessage
-                });
+                }, _customerApiKey);
 
                 // Wait for response with timeout
                 var completedTask = await Task.WhenAny(messageReceived.Task, Task.Delay(timeoutMilliseconds));

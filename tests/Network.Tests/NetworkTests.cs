@@ -48,7 +48,7 @@ public sealed class Answerer : IAsyncDisposable
 /// </summary>
 public sealed class Site : IAsyncLifetime
 {
-    public const string Key = "local-test-key";
+    public const string Key = "local-test-key", CustomerKey = "local-customer-key";
     public static readonly string Address = $"http://127.0.0.1:{Proc.FreePort()}";
     public static readonly string Id = Environment.ProcessId.ToString();
     public readonly string Queen = $"queen-q-{Id}", Worker = $"worker-w-{Id}", Device = $"device-d-{Id}";
@@ -73,7 +73,7 @@ public sealed class Site : IAsyncLifetime
         var seed = Path.Combine(Folder, "seed.json");
         File.WriteAllText(seed, JsonConvert.SerializeObject(new
         {
-            ApiKeys = new[] { Key },
+            ApiKeys = new[] { Key, CustomerKey },
             Agents = new[] { new { Id = 1, Hash = Queen, Name = "Queen" }, new { Id = 2, Hash = Worker, Name = "Worker" }, new { Id = 3, Hash = Device, Name = "Device" } }
         }));
         QueenCache = new FileCacheService(Path.Combine(Folder, Queen));
@@ -208,9 +208,13 @@ public class NetworkTests(Site site) : IClassFixture<Site>
     [Fact]
     public async Task TalleZaHubSubscription_AsksTheDevice_AndItsExampleReadsEveryDevice()
     {
-        var hub = new TalleZaEnterpriseHubSubscription(Site.Key, Hash("customer"));
+        var hub = new TalleZaEnterpriseHubSubscription(Site.CustomerKey, Hash("customer"));
         await hub.StartConnectionAsync();
         Assert.Equal("GetDeviceInfo", ((JObject)(await hub.GetDeviceInfoAsync(site.Device))["data"])["Command"]);
+        // The customer's key goes with its own request only: the process-wide key other senders use
+        // is still the agent's after a command (here to a device that never answers).
+        await Assert.ThrowsAsync<TimeoutException>(() => hub.SendDeviceCommandAsync(Hash("absent"), new() { ["Caller"] = Hash("customer"), ["Command"] = "GetDeviceInfo" }, 1000));
+        Assert.Equal(Site.Key, HttpHelper.API_KEY);
         Assert.True(await hub.SubscribeToDeviceAsync(site.Device, _ => { }));
         Assert.Equal([site.Device], hub.SubscribedDevices);
         Assert.True(await hub.UnsubscribeFromDeviceAsync(site.Device));

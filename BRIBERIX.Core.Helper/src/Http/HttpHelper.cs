@@ -61,12 +61,13 @@ namespace BRIBERIX.Core.Helper.Http
             }
         }
 
-        public static async Task<List<AgentConfigurationModel>> GetAllAgents()
+        /// <param name="apiKey">Key for this call; when not given, API_KEY is used.</param>
+        public static async Task<List<AgentConfigurationModel>> GetAllAgents(string? apiKey = null)
         {
             try
             {
                 var client = SharedClient;
-                using var request = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Get, ApiHelper.BaseAddress + "/Agent/getallagents").ConfigureAwait(false);
+                using var request = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Get, ApiHelper.BaseAddress + "/Agent/getallagents", apiKey).ConfigureAwait(false);
                 var response = await client.SendAsync(request).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -739,17 +740,17 @@ namespace BRIBERIX.Core.Helper.Http
         }
 
         // ULTRA-PERFORMANCE-OPTIMIZED: Single header only, no expensive operations
-        private static HttpRequestMessage CreateAuthenticatedRequest(HttpMethod method, string requestUrl)
+        private static HttpRequestMessage CreateAuthenticatedRequest(HttpMethod method, string requestUrl, string? apiKey = null)
         {
             var request = new HttpRequestMessage(method, requestUrl);
             
             // Only add API key header - skip all expensive string operations
-            if (!string.IsNullOrEmpty(API_KEY))
+            if (!string.IsNullOrEmpty(apiKey ?? API_KEY))
             {
                 // The key is trimmed before use, and a value containing CR or LF is refused. When
                 // that happens the request is still returned, but without an Authorization header,
                 // so the server sees it as unauthenticated rather than the call failing here.
-                var apiKeyToUse = API_KEY.Trim();
+                var apiKeyToUse = (apiKey ?? API_KEY).Trim();
                 if (!string.IsNullOrEmpty(apiKeyToUse) && !apiKeyToUse.Contains('\n') && !apiKeyToUse.Contains('\r'))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKeyToUse);
@@ -766,7 +767,7 @@ namespace BRIBERIX.Core.Helper.Http
         /// <summary>
         /// Creates an authenticated request with optional health check validation
         /// </summary>
-        private static async Task<HttpRequestMessage> CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod method, string requestUrl)
+        private static async Task<HttpRequestMessage> CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod method, string requestUrl, string? apiKey = null)
         {
             // Perform health check if enabled
             if (_healthCheckEnabled)
@@ -781,7 +782,7 @@ namespace BRIBERIX.Core.Helper.Http
                 }
             }
             
-            return CreateAuthenticatedRequest(method, requestUrl);
+            return CreateAuthenticatedRequest(method, requestUrl, apiKey);
         }
 
         // Safe logging method that avoids recursion with SignalR logging
@@ -1726,7 +1727,8 @@ namespace BRIBERIX.Core.Helper.Http
         /// This enables inter-agent/user communication through the API.
         /// </summary>
         /// <param name="request">The agent message request containing sender, recipient, and message details.</param>
-        public static async Task Send(SendAgentMessageRequest request)
+        /// <param name="apiKey">Key for this call; when not given, API_KEY is used.</param>
+        public static async Task Send(SendAgentMessageRequest request, string? apiKey = null)
         {
             // Set flag to prevent recursive logging while sending
             // This prevents infinite recursion where HTTP POST triggers logging which triggers HTTP POST
@@ -1738,7 +1740,7 @@ namespace BRIBERIX.Core.Helper.Http
                 var client = SharedClient;
                 var requestUrl = ApiHelper.BaseAddress + "/Agent/send";
 
-                using var httpRequest = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Post, requestUrl).ConfigureAwait(false);
+                using var httpRequest = await CreateAuthenticatedRequestWithHealthCheckAsync(HttpMethod.Post, requestUrl, apiKey).ConfigureAwait(false);
 
                 var jsonContent = JsonSerializer.Serialize(request);
 
