@@ -1,3 +1,5 @@
+using System.Security;
+
 namespace BRIBERIX.Core.Models
 {
     /// <summary>
@@ -30,38 +32,38 @@ namespace BRIBERIX.Core.Models
         public string? RouteNum { get; set; }
         public string? Reference { get; set; }
         /// <summary>
-        /// Values are inserted verbatim, without XML escaping, so characters such as &lt; or &amp;
-        /// pass through as they are. A null value gives an empty element. The result starts with a
-        /// newline and keeps the source indentation.
+        /// Values are XML-escaped, so characters such as &lt; or &amp; read back as they were. A
+        /// null value gives an empty element. The result starts with a newline and keeps the source
+        /// indentation.
         /// </summary>
         public string ToXml()
         {
             return $@"
               <Ticket>
-                <CompanyCode>{CompanyCode}</CompanyCode>
-                <numb>{numb}</numb>
-                <datein>{datein}</datein>
-                <timein>{timein}</timein>
-                <timeout>{timeout}</timeout>
-                <customer>{customer}</customer>
-                <truck>{truck}</truck>
-                <gross>{gross}</gross>
-                <tare>{tare}</tare>
-                <net>{net}</net>
-                <vtype>{vtype}</vtype>
-                <origin>{origin}</origin>
-                <material>{material}</material>
-                <per>{per}</per>
-                <blad>{blad}</blad>
-                <facility>{facility}</facility>
-                <rateId>{rateId}</rateId>
-                <workorder>{workorder}</workorder>
-                <scaleUOM>{scaleUOM}</scaleUOM>
-                <containerId>{containerId}</containerId>
-                <TrackingQty>{TrackingQty}</TrackingQty>
-                <TrackingUOM>{TrackingUOM}</TrackingUOM>
-                <RouteNum>{RouteNum}</RouteNum>
-                <Reference>{Reference}</Reference>
+                <CompanyCode>{SecurityElement.Escape(CompanyCode)}</CompanyCode>
+                <numb>{SecurityElement.Escape(numb)}</numb>
+                <datein>{SecurityElement.Escape(datein)}</datein>
+                <timein>{SecurityElement.Escape(timein)}</timein>
+                <timeout>{SecurityElement.Escape(timeout)}</timeout>
+                <customer>{SecurityElement.Escape(customer)}</customer>
+                <truck>{SecurityElement.Escape(truck)}</truck>
+                <gross>{SecurityElement.Escape(gross)}</gross>
+                <tare>{SecurityElement.Escape(tare)}</tare>
+                <net>{SecurityElement.Escape(net)}</net>
+                <vtype>{SecurityElement.Escape(vtype)}</vtype>
+                <origin>{SecurityElement.Escape(origin)}</origin>
+                <material>{SecurityElement.Escape(material)}</material>
+                <per>{SecurityElement.Escape(per)}</per>
+                <blad>{SecurityElement.Escape(blad)}</blad>
+                <facility>{SecurityElement.Escape(facility)}</facility>
+                <rateId>{SecurityElement.Escape(rateId)}</rateId>
+                <workorder>{SecurityElement.Escape(workorder)}</workorder>
+                <scaleUOM>{SecurityElement.Escape(scaleUOM)}</scaleUOM>
+                <containerId>{SecurityElement.Escape(containerId)}</containerId>
+                <TrackingQty>{SecurityElement.Escape(TrackingQty)}</TrackingQty>
+                <TrackingUOM>{SecurityElement.Escape(TrackingUOM)}</TrackingUOM>
+                <RouteNum>{SecurityElement.Escape(RouteNum)}</RouteNum>
+                <Reference>{SecurityElement.Escape(Reference)}</Reference>
               </Ticket>";
         }
     }

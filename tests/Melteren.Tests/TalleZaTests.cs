@@ -112,4 +112,12 @@ public class TalleZaTests(MelterenStandIn standIn) : IClassFixture<MelterenStand
         var held = Assert.Single(JsonNode.Parse(File.ReadAllText(standIn.DataPath))!["T1"]!["import"]!.AsArray())!;
         Assert.Equal(("T-900", "2024/06/03", "14:05", "1001", "15850"), ((string?)held["numb"], (string?)held["datein"], (string?)held["timein"], (string?)held["customer"], (string?)held["net"]));
     }
+
+    [Fact]
+    public void SoldeliaTicketXml_ReadsBackFieldsHoldingAmpersandsAndAngleBrackets()
+    {
+        var ticket = new BRIBERIX.Core.Models.SoldeliaTicketModel { numb = "T-901", customer = "Smith & Sons", material = "<ASPH>", Reference = "PO 7 & 8" };
+        var xml = System.Xml.Linq.XElement.Parse(ticket.ToXml());
+        Assert.Equal(("T-901", "Smith & Sons", "<ASPH>", "PO 7 & 8", ""), ((string?)xml.Element("numb"), (string?)xml.Element("customer"), (string?)xml.Element("material"), (string?)xml.Element("Reference"), (string?)xml.Element("truck")));
+    }
 }
