@@ -52,6 +52,13 @@ public class PortalTests(StandIns standIns)
         await downloader.DownloadFile("videos/video.bin", back, moveFile: true);
         Assert.Equal(File.ReadAllBytes(large), File.ReadAllBytes(back));
         await Assert.ThrowsAsync<HttpRequestException>(() => downloader.DownloadFile("videos/video.bin", back));
+        // A whole-file upload that fails reaches its caller as a failure.
+        var missing = Path.Combine(Settings.Dir, "missing.txt");
+        await Assert.ThrowsAsync<FileNotFoundException>(() => uploader.UploadFile(missing));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => uploader.UploadFile(missing, "tickets"));
+        var nowhere = new FileUploader(Settings.Portal + "/File/Nowhere", Settings.ApiKey);
+        await Assert.ThrowsAsync<HttpRequestException>(() => nowhere.UploadFile(small));
+        await Assert.ThrowsAsync<HttpRequestException>(() => nowhere.UploadFile(small, "tickets"));
     }
 
     [Fact]

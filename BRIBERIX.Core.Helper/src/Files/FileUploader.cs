@@ -53,8 +53,8 @@ public class FileUploader
                     {
                         formData.Add(fileContent, "file", Path.GetFileName(filePath));
 
-                        // Failures are logged and never thrown, so callers can't detect a failed
-                        // upload.
+                        // Failures are logged and then thrown, as the chunked upload does, so
+                        // callers can detect a failed upload.
                         HttpResponseMessage response = await httpClient.PostAsync(_baseUploadUrl, formData);
 
                         if (response.IsSuccessStatusCode)
@@ -64,6 +64,7 @@ public class FileUploader
                         else
                         {
                             LoggingHelper<FileUploader>.LogError($"Error uploading file '{Path.GetFileName(filePath)}': {response.StatusCode} - {response.ReasonPhrase}");
+                            throw new HttpRequestException($"Error uploading file '{Path.GetFileName(filePath)}': {response.StatusCode} - {response.ReasonPhrase}");
                         }
                     }
                 }
@@ -72,6 +73,7 @@ public class FileUploader
         catch (Exception ex)
         {
             LoggingHelper<FileUploader>.LogError("Error occurred during file upload: " + ex.Message);
+            throw;
         }
     }
 
@@ -105,6 +107,7 @@ public class FileUploader
                         else
                         {
                             LoggingHelper<FileUploader>.LogError($"Error uploading file '{Path.GetFileName(filePath)}' to '{path}': {response.StatusCode} - {response.ReasonPhrase}");
+                            throw new HttpRequestException($"Error uploading file '{Path.GetFileName(filePath)}' to '{path}': {response.StatusCode} - {response.ReasonPhrase}");
                         }
                     }
                 }
@@ -113,6 +116,7 @@ public class FileUploader
         catch (Exception ex)
         {
             LoggingHelper<FileUploader>.LogError("Error occurred during file upload: " + ex.Message);
+            throw;
         }
     }
 
