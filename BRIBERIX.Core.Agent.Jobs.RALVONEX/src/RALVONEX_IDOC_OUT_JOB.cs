@@ -124,12 +124,11 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
                             string underlimit = reader["underlimit"].ToString();
                             string seqnum = reader["seqnum"].ToString();
                             LoggingHelper.LogInformation($"Processing order {ordtransid}: {orderno}");
-                            SaveOutXml(ordtransid, orderno, grosswgt, transnet, volumelimit, tolerance, documentid, locationid, docrefno, underlimit, seqnum);
-                            // The row is deleted after SaveOutXml returns, whether or not a
-                            // matching file was found, since SaveOutXml only logs a miss. If
-                            // SaveOutXml throws, this delete is skipped and the row stays for the
-                            // next tick.
-                            DeleteRecord(connectionString, ordtransid);
+                            // The row is deleted only when SaveOutXml wrote the order's file. A
+                            // row whose delivery is not in PROCESSED yet, or a throw, leaves it
+                            // for the next tick.
+                            if (SaveOutXml(ordtransid, orderno, grosswgt, transnet, volumelimit, tolerance, documentid, locationid, docrefno, underlimit, seqnum))
+                                DeleteRecord(connectionString, ordtransid);
                         }
                     }
                 }
@@ -158,9 +157,10 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
 
     /// <summary>
     /// This searches PROCESSED for the received delivery whose VBELN equals orderNo. It writes the
-    /// changed document to OUT and then files the source in SENT.
+    /// changed document to OUT and then files the source in SENT. It returns whether it wrote the
+    /// document.
     /// </summary>
-    private void SaveOutXml(string orderId, string orderNo, string grosswgt, string transnet, string volumelimit, string tolerance, string documentid, string locationid, string docrefno, string underlimit, string seqnum)
+    private bool SaveOutXml(string orderId, string orderNo, string grosswgt, string transnet, string volumelimit, string tolerance, string documentid, string locationid, string docrefno, string underlimit, string seqnum)
     {
         bool found = false;
         var remove = new List<string>();
@@ -223,12 +223,13 @@ public class RALVONEX_IDOC_OUT_JOB : BaseJob
         if (!found)
         {
             LoggingHelper.LogError($"Could not find order {orderNo} in the processed folder");
-            return;
+            return false;
         }else
         {
             // The source file is moved to SENT only after the OUT file has been written, so a
             // failed write leaves it in PROCESSED.
             remove.ForEach(f => MoveToSentFolder(f));
+            return true;
         }
     }
 

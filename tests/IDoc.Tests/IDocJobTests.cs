@@ -172,7 +172,7 @@ public class IDocJobTests
     }
 
     [Fact]
-    public async Task RalvonexOut_FileInProcessedThatIsNoDelivery_GoesToError_AndTheOrdersStillGoOut()
+    public async Task RalvonexOut_FileInProcessedThatIsNoDelivery_GoesToError_TheOrdersStillGoOut_AndAnOrderWithoutItsDeliveryWaits()
     {
         using var site = new Site(ScaleOrders, OrderTransfer);
         var parameters = new Dictionary<string, string> { ["InFilePath"] = site.Drop("in", "80001234.xml", Delvry03("80001234")), ["ConnectionString"] = site.ConnectionString };
@@ -185,7 +185,8 @@ public class IDocJobTests
         Assert.EndsWith("_80001234.xml", Assert.Single(site.Files("in/OUT")));
         Assert.EndsWith("_readme.txt", Assert.Single(site.Files("in/ERROR")));
         Assert.Empty(site.Files("in/PROCESSED"));
-        Assert.Empty(site.Rows("SELECT * FROM [dbo].[ordertransfer]"));
+        // No file was written for 80005555, so its row stays for a later tick.
+        Assert.Equal("80005555", Assert.Single(site.Rows("SELECT * FROM [dbo].[ordertransfer]"))["orderno"]);
     }
 
     [Fact]
