@@ -24,6 +24,11 @@ namespace BRIBERIX.Core.Device.Subscription
 
         private readonly object _lockObject = new();
         private readonly SemaphoreSlim _startLock = new(1, 1);
+        /// <summary>
+        /// One gate per target agent: a SendResultToCaller reply names only the agent that sent it,
+        /// not the command it answers, so one command at a time waits on each agent.
+        /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _commandGates = new(StringComparer.OrdinalIgnoreCase);
         private bool _disposed = false;
 
         public AgentSignalRClient(string apiKey, string classOwnerRegisteredAgentHash)
@@ -719,10 +724,14 @@ namespace BRIBERIX.Core.Device.Subscription
             // because TrySetResult and TrySetException ignore every call after the first.
             var messageReceived = new TaskCompletionSource<List<Dictionary<string, object>>>();
             await EnsureConnectionAsync();
+            // A second command to the same agent waits here until the first has its reply or has
+            // timed out, so each reply completes the command it answers.
+            var commandGate = _commandGates.GetOrAdd(agentHashToSendTo, _ => new SemaphoreSlim(1, 1));
+            await commandGate.WaitAsync();
 
             // This handler is added next to the permanent SendResultToCaller handler, so a
             // matching reply fires both: it raises OnResultReceived and it also completes this
-            // call. The finally block disposes only this subscription.
+            // call. The finally block disposes only this subscription and opens the gate.
             var resultSubscription = _hubConnection.On<string, string>(SubscriptionMessageEnum.SendResultToCaller, (agentHashMessageFrom, message) =>
             {
                 // Replies from other agents are ignored here, so commands to different agents can
@@ -806,6 +815,7 @@ namespace BRIBERIX.Core.Device.Subscription
             {
                 // Clean up the event handler to prevent memory leaks
                 resultSubscription.Dispose();
+                commandGate.Release();
             }
         }
 

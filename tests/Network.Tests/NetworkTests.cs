@@ -138,7 +138,7 @@ public class NetworkTests(Site site) : IClassFixture<Site>
     }
 
     [Fact]
-    public async Task SendCommand_TakesOnlyTheAskedAgentsReply_AndTimesOutWithoutOne()
+    public async Task SendCommand_TakesOnlyTheAskedAgentsReplyToItsOwnCommand_AndTimesOutWithoutOne()
     {
         var (a, b, c, d) = (Hash("filter-a"), Hash("filter-b"), Hash("filter-c"), Hash("filter-d"));
         await using var sender = new AgentSignalRClient(Site.Key, a);
@@ -150,6 +150,9 @@ public class NetworkTests(Site site) : IClassFixture<Site>
         // Both first sends start the sender's connection; neither goes out before it is registered.
         var replies = await Task.WhenAll(new[] { b, c }.Select(h => sender.SendCommandAsync(h, Echo(a, h), 10000)));
         Assert.Equal(new object[] { b, c }, replies.Select(r => r.Single()["from"]));
+        // Two commands to one agent at once each get the reply to their own.
+        var both = await Task.WhenAll(new[] { "1", "2" }.Select(v => sender.SendCommandAsync(b, Echo(a, v), 10000)));
+        Assert.Equal(["1", "2"], both.Select(r => ((JObject)r.Single()["data"])["Value"]!.ToString()));
         await Assert.ThrowsAsync<TimeoutException>(() => sender.SendCommandAsync(d, Echo(a, "x"), 2000));
     }
 
