@@ -100,6 +100,8 @@ public class SqlCacheTests
             insert.CommandText = "INSERT INTO Tickets (Truck, Net) VALUES ('T4', 500); SELECT Id FROM Tickets WHERE Truck = 'T4'";
             Assert.Equal(4L, await insert.ExecuteScalarAsync());
         }
+        // Initializing the copy with the server out of reach fails instead of reporting it done.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new OfflineCapableConnectionFactory(Settings.Sql(Settings.FreePort()), local).InitializeOfflineDatabaseAsync(["Tickets"]));
 
         using var cache = new CacheManager(connection, Path.Combine(Settings.Dir, Guid.NewGuid().ToString("N") + ".db"), NullLogger<CacheManager>.Instance,
             new CacheConfigurationBuilder().AddTables("Tickets").PreferCacheWhenOnline().Build());

@@ -34,7 +34,8 @@ namespace BRIBERIX.Core.Cache.OleDb
         {
             try
             {
-                await _synchronizer.InitializeSQLiteFromOleDbAsync(tableNames);
+                var result = await _synchronizer.InitializeSQLiteFromOleDbAsync(tableNames);
+                if (!result.IsSuccess) throw new InvalidOperationException(result.ErrorMessage);
             }
             catch (Exception ex)
             {

@@ -102,8 +102,8 @@ namespace BRIBERIX.Core.Cache.OleDb
                 // Create SQLite tables first
                 foreach (var tableName in tableNames)
                 {
-                    // Table creation falls back silently to a generic shape on any error, so a
-                    // failure here rarely reaches the catch below.
+                    // A table whose schema can't be read or mirrored throws to the catch below,
+                    // which reports it and skips the data copy.
                     await CreateTableInSQLiteFromOleDbSchemaAsync(tableName);
                 }
 
@@ -293,8 +293,9 @@ namespace BRIBERIX.Core.Cache.OleDb
             }
             catch (Exception)
             {
-                // Fallback to simple table
-                await CreateSimpleTableInSQLiteAsync(tableName);
+                // The error goes to the caller, as in the SQL Server synchronizer: a generic table
+                // made here would keep, through IF NOT EXISTS, columns that no later insert matches.
+                throw;
             }
         }
 

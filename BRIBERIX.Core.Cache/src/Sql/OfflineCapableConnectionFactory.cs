@@ -45,7 +45,8 @@ namespace BRIBERIX.Core.Cache.Sql
 
             try
             {
-                await _synchronizer.InitializeSQLiteFromServerAsync(tableNames);
+                var result = await _synchronizer.InitializeSQLiteFromServerAsync(tableNames);
+                if (!result.IsSuccess) throw new InvalidOperationException(result.ErrorMessage);
                 _logger?.LogInformation("Offline database initialization completed");
             }
             catch (Exception ex)
