@@ -188,7 +188,8 @@ public class Invoice : IDisposable
     /// <exception cref="ObjectDisposedException">Thrown if the object has already been disposed when this method is called.</exception>
     /// <exception cref="ArgumentException">Thrown if <paramref name="customerListId"/> is null or empty, or if <paramref name="lineItems"/> is null or
     /// contains no items.</exception>
-    /// <exception cref="InvalidOperationException">Thrown if the invoice could not be added due to an unexpected error during the operation.</exception>
+    /// <exception cref="InvalidOperationException">Thrown if the invoice could not be added due to an unexpected error during the operation,
+    /// or if a custom field could not be set on the added invoice; the message then names its TxnID.</exception>
     public async Task<string> AddAsync(
         string customerListId,
         List<Dictionary<string, string>> lineItems,
@@ -207,6 +208,8 @@ public class Invoice : IDisposable
         if (lineItems is null || !lineItems.Any())
             throw new ArgumentException("Line items cannot be null or empty", nameof(lineItems));
 
+        // Set once the add has returned the new invoice's id.
+        string? txnId = null;
         try
         {
             // The shared message request is reset, so only this add request is sent.
@@ -297,7 +300,7 @@ public class Invoice : IDisposable
                 // The first TxnID anywhere in the add response is taken as the new invoice's id.
                 // Custom fields can only be written after the add, because the invoice must exist
                 // and this id is only known from the response.
-                var txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
+                txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
 
                 // If the add response holds no TxnID, the custom fields are skipped silently and
                 // the add response is returned on its own.
@@ -327,7 +330,9 @@ public class Invoice : IDisposable
         }
         catch (Exception ex)
         {
-            throw new InvalidOperationException("Failed to add invoice", ex);
+            // After the add has returned its id the invoice exists, so the error says so and a
+            // caller does not add it again.
+            throw new InvalidOperationException(txnId is null ? "Failed to add invoice" : $"Invoice {txnId} was added, but its custom fields were not all set", ex);
         }
     }
 
@@ -368,6 +373,8 @@ public class Invoice : IDisposable
         if (lineItems is null || !lineItems.Any())
             throw new ArgumentException("Line items cannot be null or empty", nameof(lineItems));
 
+        // Set once the add has returned the new invoice's id.
+        string? txnId = null;
         try
         {
             _session.ResetMessageRequest();
@@ -445,7 +452,7 @@ public class Invoice : IDisposable
                 doc.LoadXml(response);
                 // The first TxnID anywhere in the add response is taken as the new invoice's id.
                 // Custom fields need this id, so they are written only after the add.
-                var txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
+                txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
 
                 if (!string.IsNullOrEmpty(txnId))
                 {
@@ -473,7 +480,9 @@ public class Invoice : IDisposable
         }
         catch (Exception ex)
         {
-            throw new InvalidOperationException("Failed to add invoice", ex);
+            // After the add has returned its id the invoice exists, so the error says so and a
+            // caller does not add it again.
+            throw new InvalidOperationException(txnId is null ? "Failed to add invoice" : $"Invoice {txnId} was added, but its custom fields were not all set", ex);
         }
     }
 
