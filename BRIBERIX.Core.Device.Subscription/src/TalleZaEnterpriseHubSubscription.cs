@@ -23,6 +23,11 @@ namespace BRIBERIX.Core.Device.Subscription
         private readonly string _customerIdentifier;
         private readonly Dictionary<string, Action<Dictionary<string, object>>> _deviceSubscriptions;
         private readonly object _lockObject = new object();
+        /// <summary>
+        /// One gate per device: a SendResultToCaller reply names only the device that sent it, not
+        /// the command it answers, so one command at a time waits on each device.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _commandGates = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Connection state of the subscription client
@@ -333,11 +338,14 @@ namespace BRIBERIX.Core.Device.Subscription
             Dictionary<string, string> messageRequest,
             int timeoutMilliseconds = 30000)
         {
-            // A fresh completion source is created for each call, so separate commands never share
-            // a result.
+            // A fresh completion source is created for each call, and a second command to the same
+            // device waits at its gate until the first has its reply or has timed out, so separate
+            // commands never share a result.
             var messageReceived = new TaskCompletionSource<Dictionary<string, object>>();
 
             await EnsureConnectionHealthAsync();
+            var commandGate = _commandGates.GetOrAdd(deviceHash, _ => new SemaphoreSlim(1, 1));
+            await commandGate.WaitAsync();
 
             // The reply handler is registered before the command is sent, so a fast reply is not
             // missed. Only replies whose sender hash equals deviceHash, ignoring case, can
@@ -397,6 +405,7 @@ namespace BRIBERIX.Core.Device.Subscription
             finally
             {
                 replyHandler.Dispose();
+                commandGate.Release();
             }
         }
 

@@ -214,6 +214,9 @@ public class NetworkTests(Site site) : IClassFixture<Site>
         var hub = new TalleZaEnterpriseHubSubscription(Site.CustomerKey, Hash("customer"));
         await hub.StartConnectionAsync();
         Assert.Equal("GetDeviceInfo", ((JObject)(await hub.GetDeviceInfoAsync(site.Device))["data"])["Command"]);
+        // Two commands to the device at once each get the reply to their own.
+        var both = await Task.WhenAll(new[] { "GetDeviceInfo", "GetCurrentScaleReading" }.Select(c => hub.SendDeviceCommandAsync(site.Device, new() { ["Caller"] = Hash("customer"), ["Command"] = c })));
+        Assert.Equal(["GetDeviceInfo", "GetCurrentScaleReading"], both.Select(r => ((JObject)r["data"])["Command"]!.ToString()));
         // The customer's key goes with its own request only: the process-wide key other senders use
         // is still the agent's after a command (here to a device that never answers).
         await Assert.ThrowsAsync<TimeoutException>(() => hub.SendDeviceCommandAsync(Hash("absent"), new() { ["Caller"] = Hash("customer"), ["Command"] = "GetDeviceInfo" }, 1000));
