@@ -96,6 +96,8 @@ public class SalesOrder : IDisposable
         if (string.IsNullOrEmpty(customerListId) && string.IsNullOrEmpty(customerName))
             throw new ArgumentException("Must supply either customerListId or customerName");
 
+        // Set once the add has returned the new sales order's id.
+        string? txnId = null;
         try
         {
             // The message set is reused across calls, so it is cleared first to keep requests from
@@ -228,6 +230,7 @@ public class SalesOrder : IDisposable
             string response = await Task.Run(() => _session.DoAction().ToXMLString(), cancellationToken);
             XmlDocument doc = new();
             doc.LoadXml(response);
+            txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
             // Cleared so the second DoAction sends only the data extension requests.
             _session.ResetMessageRequest();
 
@@ -292,8 +295,10 @@ public class SalesOrder : IDisposable
         catch (Exception ex)
         {
             // Every failure, including the InvalidOperationExceptions thrown above, is wrapped
-            // once more, so callers should look at InnerException for the cause.
-            throw new InvalidOperationException($"Failed to add sales order", ex);
+            // once more, so callers should look at InnerException for the cause. After the add
+            // has returned its id the order exists, so the error says so and a caller does not
+            // add it again.
+            throw new InvalidOperationException(txnId is null ? "Failed to add sales order" : $"Sales order {txnId} was added, but its asset or custom fields were not all set", ex);
         }
     }
 
@@ -324,6 +329,8 @@ public class SalesOrder : IDisposable
         if (string.IsNullOrEmpty(customerListId) && string.IsNullOrEmpty(customerName))
             throw new ArgumentException("Must supply either customerListId or customerName");
 
+        // Set once the add has returned the new sales order's id.
+        string? txnId = null;
         try
         {
             _session.ResetMessageRequest();
@@ -439,6 +446,7 @@ public class SalesOrder : IDisposable
             string response = _session.DoAction().ToXMLString();
             XmlDocument doc = new();
             doc.LoadXml(response);
+            txnId = doc.SelectSingleNode("//TxnID")?.InnerText;
             _session.ResetMessageRequest();
 
             // Handle asset data extension
@@ -494,7 +502,7 @@ public class SalesOrder : IDisposable
         }
         catch (Exception ex)
         {
-            throw new InvalidOperationException($"Failed to add sales order", ex);
+            throw new InvalidOperationException(txnId is null ? "Failed to add sales order" : $"Sales order {txnId} was added, but its asset or custom fields were not all set", ex);
         }
     }
 
