@@ -4,6 +4,7 @@ using BRIBERIX.Core.Helper.Http;
 using BRIBERIX.Core.Helper.Logging;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace BRIBERIX.Core.Device.Subscription
@@ -28,7 +29,7 @@ namespace BRIBERIX.Core.Device.Subscription
         /// One gate per target agent: a SendResultToCaller reply names only the agent that sent it,
         /// not the command it answers, so one command at a time waits on each agent.
         /// </summary>
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _commandGates = new(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _commandGates = new(StringComparer.OrdinalIgnoreCase);
         private bool _disposed = false;
 
         public AgentSignalRClient(string apiKey, string classOwnerRegisteredAgentHash)
